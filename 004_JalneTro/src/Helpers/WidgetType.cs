@@ -1,0 +1,19 @@
+namespace JalneTro.Helpers
+{
+    /// <summary>
+    /// Explicit values matter because widget types may be persisted by number.
+    /// </summary>
+    public enum WidgetType
+    {
+        Speed_Digital = 0,
+        Elevation_Digital = 1,
+        Total_Distance = 2,
+        Image = 3,
+        GPSPath = 4,
+        Speedometer = 5,
+        Altimeter = 6,
+        SpeedChart = 7,
+        Timer = 8,
+        Compass = 9,
+    }
+}

@@ -1,0 +1,15 @@
+namespace JalneTro.Models;
+
+/// <summary>
+/// Kinds of telemetry moments a story can pick out as highlights.
+/// </summary>
+public enum TelemetryHighlightKind
+{
+    MaximumSpeed = 0,
+    Acceleration = 1,
+    Braking = 2,
+    Climb = 3,
+    Descent = 4,
+    Stop = 5,
+    TelemetryGap = 6,
+}

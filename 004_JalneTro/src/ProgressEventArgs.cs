@@ -1,0 +1,13 @@
+using System;
+
+/// <summary>
+/// Progress payload: which export, its whole percentage, and its state.
+/// </summary>
+public class ProgressEventArgs
+{
+    public Guid Id { get;  set; }
+
+    public int Percentage { get;  set; }
+
+    public JalneTro.Helpers.ExportStatus ProgressState { get; set; }
+}

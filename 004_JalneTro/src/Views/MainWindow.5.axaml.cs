@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace JalneTro.Views
+{
+    public partial class MainWindow : Window
+    {
+    }
+}

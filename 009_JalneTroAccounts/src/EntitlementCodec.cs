@@ -1,0 +1,16 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace JalneTro.Accounts;
+
+public static class EntitlementCodec
+{
+    public static SignedEntitlement Sign(Entitlement grant, string keyId, RSA key)
+    {
+        // The signed bytes are kept verbatim as the payload, so verification needs no
+        // reserialization.
+        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(grant);
+        byte[] signature = key.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+        return new SignedEntitlement(keyId, Convert.ToBase64String(bytes), Convert.ToBase64String(signature));
+    }
+}
