@@ -50,7 +50,7 @@ public sealed class InstallLayout
         bool healthy = false;
         // A missing, unreadable or malformed health file counts as unhealthy; the candidate is
         // kept only when both token and version match the transaction.
-        try { var health = Read<StartupHealth>(HealthPath(transaction.Token)); healthy = health.Token == transaction.Token && health.Version == transaction.Candidate; } catch (Exception ex) when (ex is IOException or JsonException) { }
+        try { var health = Read<StartupHealth>(HealthPath(transaction.Token)); healthy = health.Token == transaction.Token && health.Version == transaction.Candidate; } catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException) { }
         // Current is rewritten before the transaction is deleted, so a crash between the two steps
         // just repeats this recovery on the next start.
         SetCurrent(healthy ? transaction.Candidate : transaction.Previous);

@@ -27,7 +27,7 @@ public static class AdaptiveStoryPlanner
         treatment ??= new StoryTreatment();
         // A zero or negative source length yields a plan with no segments.
         if (sourceDuration <= TimeSpan.Zero)
-            return new StoryPlan(template, requestedDuration, sourceDuration, Array.Empty<StorySegment>()) { Treatment = treatment };
+            return new StoryPlan(template, requestedDuration, sourceDuration, Array.Empty<StorySegment>(), 0) { Treatment = treatment };
 
         var maximumSeconds = sourceDuration.TotalSeconds;
         // The lower bound never exceeds the source, so a 2 s source gets a 2 s target instead of 3
@@ -136,8 +136,7 @@ public static class AdaptiveStoryPlanner
         {
             // The copy keeps the timeline stamp off the segment instances returned by the earlier
             // steps.
-            var stamped = segment with { };
-            stamped.TimelineStart = timelineCursor;
+            var stamped = segment with { TimelineStart = timelineCursor };
             timelineCursor += segment.Duration;
             return stamped;
         }).ToList();

@@ -3,6 +3,11 @@ using System.Text.Json;
 
 namespace JalneTro.Accounts;
 
+// The account grant the desktop app reads: its plan, the features it carries and when it ends.
+public sealed record Entitlement(string Plan, string[] Features, DateTimeOffset ExpiresAt);
+
+public sealed record SignedEntitlement(string KeyId, string Payload, string Signature);
+
 public static class EntitlementCodec
 {
     public static SignedEntitlement Sign(Entitlement grant, string keyId, RSA key)

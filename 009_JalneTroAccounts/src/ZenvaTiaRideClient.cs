@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -75,7 +76,15 @@ public sealed record ZenvaTiaRide(Guid Id, string Title, DateTimeOffset Started,
     }
 }
 
-public sealed record ZenvaTiaRidePage(ZenvaTiaRide[] Rides, int? NextOffset);
+public sealed record ZenvaTiaRidePage(ZenvaTiaRide[] Rides, int? NextOffset)
+{
+    public bool HasMore => NextOffset is not null;
+}
+
+// Web defaults (camelCase, case-insensitive), as the account server's other JSON.
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
+[JsonSerializable(typeof(ZenvaTiaRidePage))]
+internal sealed partial class ZenvaTiaRideJson : JsonSerializerContext;
 
 /// <summary>Ride catalogue and bounded GPX downloads. Callers supply the bearer token for each request.</summary>
 public sealed class ZenvaTiaRideClient(string origin, Func<CancellationToken, Task<string>> token, HttpClient? http = null)
@@ -86,9 +95,10 @@ public sealed class ZenvaTiaRideClient(string origin, Func<CancellationToken, Ta
     private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
     { Timeout = TimeSpan.FromSeconds(30) };
 
-    public async Task<ZenvaTiaRidePage> ListAsync(int offset, CancellationToken ct)
+    public async Task<ZenvaTiaRidePage> ListAsync(int offset, int count, string name, CancellationToken ct)
     {
-        using HttpResponseMessage response = await SendAsync("/api/account/zenvatia/rides?offset=" + offset, ct);
+        using HttpResponseMessage response = await SendAsync(
+            $"/api/account/zenvatia/rides?offset={offset}&count={count}&name={Uri.EscapeDataString(name)}", ct);
         response.EnsureSuccessStatusCode();
         await using Stream stream = await response.Content.ReadAsStreamAsync(ct);
         // A JSON null body yields an empty page with no next offset.

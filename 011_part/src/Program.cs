@@ -45,18 +45,25 @@ internal class Program
                 // pattern, e.g. -1 as FFFFFFFF.
                 if (child.WaitForExit(5000) && child.ExitCode != 0)
                 {
-                    // 0x10 is MB_ICONERROR; a zero handle gives the box no owner window.
-                    MessageBox(nint.Zero,
+                    Show(
                         $"JalneTro closed during startup (exit code 0x{child.ExitCode:X8}). If it keeps happening, contact JalneTro support with this code.",
-                        "JalneTro could not start", 0x10);
+                        "JalneTro could not start");
                 }
             }
         }
         catch (Exception ex)
         {
-            MessageBox(nint.Zero,
+            Show(
                 "JalneTro could not start. An update may still be running.\n\n" + ex.Message,
-                "JalneTro", 0x10);
+                "JalneTro");
         }
+    }
+
+    // user32 exists only on Windows; elsewhere the message goes to standard error. 0x10 is
+    // MB_ICONERROR; a zero handle gives the box no owner window.
+    private static void Show(string text, string caption)
+    {
+        if (OperatingSystem.IsWindows()) MessageBox(nint.Zero, text, caption, 0x10);
+        else Console.Error.WriteLine(caption + ": " + text);
     }
 }

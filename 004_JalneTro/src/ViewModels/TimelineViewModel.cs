@@ -268,7 +268,7 @@ namespace JalneTro.ViewModels
         /// </summary>
         public TelemetrySpeedPlan CreateSpeedPlan(bool slowMotionEnabled, bool accelerationRampsEnabled, TelemetrySpeedIntensity intensity)
         {
-            var highlights = TelemetryHighlightAnalyzer.Analyze(_highlightTelemetry, MeasurementSystem)
+            var highlights = Storytelling.TelemetryHighlightAnalyzer.Analyze(TelemetryStoryAdapter.Convert(_highlightTelemetry), MeasurementSystem)
                 .Select(item => item with { SourceTime = item.SourceTime - Telemetry.Instance.EffectiveSyncOffset })
                 .Where(item => (slowMotionEnabled && item.Kind is TelemetryHighlightKind.CornerEntry
                                                       or TelemetryHighlightKind.BrakingStart
@@ -433,7 +433,7 @@ namespace JalneTro.ViewModels
             HighlightMarkers.Clear();
             // Markers are rebuilt from scratch, each shifted by the current sync offset into
             // source time.
-            foreach (var highlight in TelemetryHighlightAnalyzer.Analyze(_highlightTelemetry, MeasurementSystem)
+            foreach (var highlight in Storytelling.TelemetryHighlightAnalyzer.Analyze(TelemetryStoryAdapter.Convert(_highlightTelemetry), MeasurementSystem)
                          .Select(item => item with
                          {
                              SourceTime = item.SourceTime - Telemetry.Instance.EffectiveSyncOffset
