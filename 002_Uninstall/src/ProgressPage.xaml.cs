@@ -13,8 +13,10 @@ public partial class ProgressPage : Page
 	private readonly ProgressVm _vm = new();
 	private readonly CancellationTokenSource _cts = new();
 	private bool started;
-	public ProgressPage(NavigationService nav)
+	private readonly bool _removeShortcuts;
+	public ProgressPage(NavigationService nav, bool removeShortcuts)
 	{
+		_removeShortcuts = removeShortcuts;
 		InitializeComponent();
 		_nav = nav;
 		DataContext = _vm;
@@ -94,7 +96,7 @@ public partial class ProgressPage : Page
 		// Runs off the UI thread so the window keeps responding.
 		return Task.Run(() =>
 		{
-			UninstallOperations.Remove(installDir, progress, ct);
+			UninstallOperations.Remove(installDir, progress, ct, _removeShortcuts, _removeShortcuts);
 		}, ct);
 	}
 

@@ -25,7 +25,7 @@ public partial class UninstallConfirmPage : Page
 	private void Uninstall_Click(object sender, RoutedEventArgs e)
 	{
 		// The progress page starts removing as soon as it loads, with no further confirmation.
-		_nav.Navigate(new ProgressPage(_nav));
+		_nav.Navigate(new ProgressPage(_nav, _vm.RemoveShortcuts));
 	}
 
 	private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -9,7 +9,9 @@ public static class UninstallOperations
     public static void Remove(
         string directory,
         IProgress<int> progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        bool removeDesktopShortcut = true,
+        bool removeStartMenuShortcut = true)
     {
         if (string.IsNullOrWhiteSpace(directory))
             throw new InvalidOperationException("The JalneTro installation could not be located.");
@@ -75,8 +77,9 @@ public static class UninstallOperations
 
         progress.Report(80);
 
-        ShortcutHelper.DeleteDesktopShortcut("JalneTro");
-        ShortcutHelper.DeleteStartMenuShortcut("Alvilix", "JalneTro");
+        // The confirm page's "Remove shortcuts" choice.
+        if (removeDesktopShortcut) ShortcutHelper.DeleteDesktopShortcut("JalneTro");
+        if (removeStartMenuShortcut) ShortcutHelper.DeleteStartMenuShortcut("Alvilix", "JalneTro");
 
         // Registry entries are removed last, so any earlier failure still leaves the app findable
         // for a retry.

@@ -60,7 +60,7 @@ namespace JalneTro.Installer
             // canceled, the task is canceled without starting.
             return Task.Run(() =>
             {
-                UninstallOperations.Remove(_opt.InstallDir, progress, ct);
+                UninstallOperations.Remove(_opt.InstallDir, progress, ct, _opt.DesktopShortcut, _opt.StartMenuShortcut);
             }, ct);
         }
 

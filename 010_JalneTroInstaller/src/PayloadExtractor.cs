@@ -17,8 +17,18 @@ namespace JalneTro.Installer
         /// and root files into place, and returns the staging path for later cleanup; the layout
         /// lock is held throughout.
         /// </summary>
-        public static async Task<string> ExtractPayloadZipAsync(
+        public static Task<string> ExtractPayloadZipAsync(
             string destinationDir,
+            IProgress<int> progress,
+            CancellationToken ct)
+            => ExtractPayloadZipAsync(destinationDir, () => Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"), progress, ct);
+
+        /// <summary>
+        /// The same with the payload opened by the caller (the tests hand in zips they build).
+        /// </summary>
+        internal static async Task<string> ExtractPayloadZipAsync(
+            string destinationDir,
+            Func<Stream?> openPayload,
             IProgress<int> progress,
             CancellationToken ct)
         {
@@ -31,8 +41,7 @@ namespace JalneTro.Installer
             // DeleteSuccessfulStaging accepts.
             var staging = SafePath.Child(layout.Updates, "installer-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
-            var assembly = Assembly.GetExecutingAssembly();
-            using var raw = assembly.GetManifestResourceStream("payload.zip")
+            using var raw = openPayload()
                                  ?? throw new FileNotFoundException("Installer payload is missing.");
             var zipPath = SafePath.Child(staging, "payload.zip");
             using (var output = File.Create(zipPath)) await raw.CopyToAsync(output, ct);
