@@ -37,6 +37,28 @@ internal sealed class LinuxAudioQueue : IAudioPlaybackOutput
     private bool playRequested;
     private bool primed;
 
+    internal LinuxAudioQueue()
+    {
+        Check(snd_pcm_open(out device, "default", Playback, NonBlocking), "Open ALSA playback");
+        try
+        {
+            Check(snd_pcm_set_params(device,
+                BitConverter.IsLittleEndian ? Signed16LittleEndian : Signed16BigEndian, Interleaved,
+                Constants.AudioChannelCount, Constants.AudioSampleRate, 1, LatencyMicroseconds),
+                "Configure ALSA playback");
+            Check(snd_pcm_get_params(device, out nuint bufferSize, out _), "Read ALSA buffer size");
+            // Keeps no more than the playback's chunks queued, so latency stays what it expects.
+            reservedFrames = Math.Max(0, (nint)bufferSize -
+                ClockedAudioPlayback.BufferCount * ClockedAudioPlayback.BufferFrames);
+            pending = new short[ClockedAudioPlayback.BufferFrames * Constants.AudioChannelCount];
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
+
     public bool HasSpace
     {
         get
