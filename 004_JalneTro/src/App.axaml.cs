@@ -36,6 +36,11 @@ public class App : Avalonia.Application
     private readonly TaskCompletionSource<bool> nativeReady =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
+    /// <summary>
+    /// Completes once the native libraries were loaded (true) or failed to load (false).
+    /// </summary>
+    internal Task<bool> NativeReady => nativeReady.Task;
+
     public App()
     {
         // Both the shipped config and the fallback configure this same repository.

@@ -33,6 +33,7 @@ public sealed class InsightsClient
     private int failures;
     private DateTimeOffset? sessionStarted;
     private bool editingSession;
+    private string? accountToken;
 
     public InsightsClient(string directory, Uri origin, string version, string platform, HttpClient http,
         TimeProvider? clock = null)
@@ -62,7 +63,11 @@ public sealed class InsightsClient
             Save();
         }
     }
-    public void StartSession()
+    /// <summary>
+    /// accountToken (from the account server, for this origin) attributes the session's uploads
+    /// to the signed-in account as a bearer token; null starts the session unattributed.
+    /// </summary>
+    public void StartSession(string? accountToken = null)
     {
         bool empty;
         lock (gate)
@@ -71,6 +76,7 @@ public sealed class InsightsClient
             // most once per open session.
             empty = sessionStarted is null; if (!empty) return;
             sessionStarted = clock.GetUtcNow();
+            this.accountToken = accountToken;
             // SessionOpen still true from disk means the last run never reached EndSession.
             if (state.SessionOpen) Track("previous_session_unclosed");
             if (!string.IsNullOrEmpty(state.LastVersion) && state.LastVersion != version) Track("installed_version_changed");
@@ -145,6 +151,9 @@ public sealed class InsightsClient
 
     public string? FeedbackError { get; private set; }
 
+    /// <summary>Why the last upload failed ("HTTP 503", an exception type); null once one succeeds.</summary>
+    public string? LastDeliveryFailure { get; private set; }
+
     public async Task<bool> SendFeedbackAsync(int rating, string? comment, string? email,
         CancellationToken cancellationToken = default, Guid? submissionId = null)
     {
@@ -181,23 +190,26 @@ public sealed class InsightsClient
                 pending = state.Pending.Take(100).ToArray();
             }
             if (pending.Length == 0) return;
-            var response = await http.PostAsJsonAsync(endpoint, pending, cancellationToken);
-            if (!response.IsSuccessStatusCode) { Backoff(); return; }
+            using var request = new HttpRequestMessage(HttpMethod.Post, endpoint) { Content = JsonContent.Create(pending) };
+            if (accountToken is not null) request.Headers.Authorization = new("Bearer", accountToken);
+            var response = await http.SendAsync(request, cancellationToken);
+            if (!response.IsSuccessStatusCode) { Backoff($"HTTP {(int)response.StatusCode}"); return; }
             var ids = pending.Select(item => item.Id).ToHashSet();
             // Removes by Id, not position, so events tracked or evicted during the upload are not
             // lost.
             lock (gate) { state.Pending.RemoveAll(item => ids.Contains(item.Id)); Save(); }
-            nextUpload = clock.GetUtcNow().AddMinutes(1); failures = 0;
+            nextUpload = clock.GetUtcNow().AddMinutes(1); failures = 0; LastDeliveryFailure = null;
         }
-        catch (HttpRequestException) { Backoff(); }
-        catch (OperationCanceledException) { Backoff(); }
-        catch (IOException) { Backoff(); }
-        catch (UnauthorizedAccessException) { Backoff(); }
+        catch (HttpRequestException) { Backoff(nameof(HttpRequestException)); }
+        catch (OperationCanceledException) { Backoff("timeout"); }
+        catch (IOException) { Backoff(nameof(IOException)); }
+        catch (UnauthorizedAccessException) { Backoff(nameof(UnauthorizedAccessException)); }
         finally { uploadGate.Release(); }
     }
 
-    private void Backoff()
+    private void Backoff(string failure)
     {
+        LastDeliveryFailure = failure;
         // Waits 2, 4, 8, 16, 32, then 60 minutes; the exponent caps at 6, and 64 clamps to 60.
         nextUpload = clock.GetUtcNow().AddMinutes(Math.Min(60, Math.Pow(2, Math.Min(++failures, 6))));
     }

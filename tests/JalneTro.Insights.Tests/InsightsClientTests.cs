@@ -10,9 +10,11 @@ sealed class RecordingHandler : HttpMessageHandler
     public readonly List<(Uri Uri, JsonElement Body)> Sent = [];
     public HttpStatusCode Status = HttpStatusCode.OK;
     public bool Fail;
+    public string? Auth;
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
     {
         if (Fail) throw new HttpRequestException("offline");
+        Auth = request.Headers.Authorization?.ToString();
         Sent.Add((request.RequestUri!, JsonDocument.Parse(await request.Content!.ReadAsStringAsync(token)).RootElement.Clone()));
         return new HttpResponseMessage(Status);
     }
@@ -80,6 +82,7 @@ public sealed class InsightsClientTests : IDisposable
         client.Track("widget_added");
         server.Status = HttpStatusCode.InternalServerError;
         await client.FlushAsync();
+        Assert.Equal("HTTP 500", client.LastDeliveryFailure);
         clock.Now += TimeSpan.FromSeconds(119);
         await client.FlushAsync();
         Assert.Single(server.Sent);
@@ -87,6 +90,7 @@ public sealed class InsightsClientTests : IDisposable
         clock.Now += TimeSpan.FromSeconds(1);
         server.Fail = true;
         await client.FlushAsync();
+        Assert.Equal("HttpRequestException", client.LastDeliveryFailure);
         server.Fail = false;
         server.Status = HttpStatusCode.OK;
         clock.Now += TimeSpan.FromMinutes(3.9);
@@ -95,18 +99,21 @@ public sealed class InsightsClientTests : IDisposable
         clock.Now += TimeSpan.FromMinutes(0.1);
         await client.FlushAsync();
         Assert.Equal(2, server.Sent.Count);
+        Assert.Null(client.LastDeliveryFailure);
         Assert.Equal(server.Sent[0].Body[0].GetProperty("id").GetGuid(), server.Sent[1].Body[0].GetProperty("id").GetGuid());
         clock.Now += TimeSpan.FromMinutes(1);
         await client.FlushAsync();
         Assert.Equal(2, server.Sent.Count);
     }
 
-    [Fact]
-    public async Task Session_start_and_end_are_tracked_once_with_its_length()
+    [Theory]
+    [InlineData(null, null)]
+    [InlineData("account-token", "Bearer account-token")]
+    public async Task Session_start_and_end_are_tracked_once_with_its_length(string? account, string? auth)
     {
         var client = New();
-        client.StartSession();
-        client.StartSession();
+        client.StartSession(account);
+        client.StartSession("other");
         clock.Now += TimeSpan.FromSeconds(90);
         client.EndSession();
         client.EndSession();
@@ -114,6 +121,7 @@ public sealed class InsightsClientTests : IDisposable
         var body = Assert.Single(server.Sent).Body;
         Assert.Equal(["session_started", "session_ended"], Names(body));
         Assert.Equal(90, body[1].GetProperty("durationSeconds").GetDouble());
+        Assert.Equal(auth, server.Auth);
     }
 
     [Fact]

@@ -48,7 +48,7 @@ internal static class DesktopInsights
     {
         // Keeps at most the 20 newest error descriptions, discarding the oldest first.
         lock (Gate) { if (RecentErrors.Count >= 20) RecentErrors.Dequeue(); RecentErrors.Enqueue(Insights.InsightEvent.DescribeError(error)); }
-        Client?.Track("error", description: Insights.InsightEvent.DescribeError(error));
+        Client?.Track("error", detail: Insights.InsightEvent.DescribeError(error));
     }
     public static string DiagnosticPreview { get { lock (Gate) { return string.Join(Environment.NewLine, RecentErrors); } } }
     /// <summary>

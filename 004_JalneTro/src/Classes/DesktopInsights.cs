@@ -116,7 +116,7 @@ internal static class DesktopInsights
             if (RecentErrors.Count == 20) RecentErrors.Dequeue();
             RecentErrors.Enqueue(InsightEvent.DescribeError(error));
         }
-        Client?.Track("error", description: InsightEvent.DescribeError(error));
+        Client?.Track("error", detail: InsightEvent.DescribeError(error));
     }
 
     public static string DiagnosticPreview

@@ -64,7 +64,7 @@ internal static class ProjectAccess
         if (speed != null && speed.Zones is { Count: > 0 } && !PlanAccessPolicy.Has(grant, "telemetry.speed")) return "Pro or Ultimate is required to export telemetry speed effects. Upgrade or remove these edits; nothing will be silently removed.";
         // Checks run in a fixed order and only the first failing one is reported, so a project
         // with several premium edits gets one message at a time.
-        if (output != ExportOutputKind.Video && !PlanAccessPolicy.Has(grant, "export.advanced")) return "Pro or Ultimate is required for PNG, transparent, chroma and grayscale-matte exports. Free exports video with standard widgets and a watermark.";
+        if (output != ExportOutputKind.VideoWithWidgets && !PlanAccessPolicy.Has(grant, "export.advanced")) return "Pro or Ultimate is required for PNG, transparent, chroma and grayscale-matte exports. Free exports video with standard widgets and a watermark.";
         if (HasVisualEffects(filters) && !PlanAccessPolicy.Has(grant, "edit.effects")) return "Pro or Ultimate is required for grayscale, filters and visual adjustments. Remove the effects or upgrade.";
         if (widgets is not null && widgets.Any(IsCustomized) && !PlanAccessPolicy.Has(grant, "widgets.customize")) return "Pro or Ultimate is required for custom widget styles and colors. Use standard styles/colors or upgrade; your project has not been changed.";
         return null;

@@ -40,6 +40,27 @@ namespace JalneTro.Controls
         }
 
         /// <summary>
+        /// True for a clip of the base video (its track's IsBaseVideo, or the Smart Cuts source
+        /// strip); false for overlay clips.
+        /// </summary>
+        public static readonly StyledProperty<bool> IsVideoClipProperty =
+            AvaloniaProperty.Register<TimelineClipControl, bool>(nameof(IsVideoClip));
+        public bool IsVideoClip
+        {
+            get => GetValue(IsVideoClipProperty);
+            set => SetValue(IsVideoClipProperty, value);
+        }
+
+        public TimelineClipControl()
+        {
+            InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+            PointerPressed += OnPointerPressed;
+            PointerMoved += OnPointerMoved;
+            PointerReleased += OnPointerReleased;
+        }
+
+        /// <summary>
         /// Unhooks the previous clip before hooking the new one, so a recycled control never reacts
         /// to a clip it no longer shows.
         /// </summary>

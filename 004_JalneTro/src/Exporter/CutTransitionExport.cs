@@ -106,7 +106,7 @@ sealed unsafe class CutTransitionExport : IDisposable
                 }
 
                 CutTransitionDrawing.Apply(stagingPointer, width, height, rowBytes, second,
-                    transition.Settings.Kind, progress, originalToNext: false);
+                    transition.Settings.Kind, progress);
 
                 if (ffmpeg.sws_scale(fromBgra, destination, rowStride, 0, height,
                         output->data, output->linesize) != height)

@@ -90,8 +90,7 @@ public sealed class Renderer : IDisposable
 			animation,
 			hasVisibilityRange ? TimelinePos.TotalSeconds : sourceTime,
 			visibilityRange?.Start ?? config.VisibleFromSeconds ?? 0,
-			visibilityRange?.End ?? config.VisibleUntilSeconds ?? animationTimeline.Duration,
-			FinalEntryElapsedSeconds: 0));
+			visibilityRange?.End ?? config.VisibleUntilSeconds ?? animationTimeline.Duration));
 	}
 
 	/// <summary>
@@ -192,43 +191,43 @@ public sealed class Renderer : IDisposable
 		switch (widgetConfig[id].Type)
 		{
 			case "Text":
-				var text = new TextWidget(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var text = new TextWidget(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return text;
 
 			case "Speedometer":
-				var speedometer = new Speedometer(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var speedometer = new Speedometer(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return speedometer;
 
 			case "GPSPath":
-				var gpsPath = new GPSPath(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var gpsPath = new GPSPath(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return gpsPath;
 
 			case "Altimeter":
-				var altimeter = new Altimeter(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var altimeter = new Altimeter(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return altimeter;
 
 			case "SpeedChart":
-				var speedChart = new SpeedChart(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var speedChart = new SpeedChart(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return speedChart;
 
 			case "Speed_Digital":
-				var speedDigital = new SpeedDigital(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var speedDigital = new SpeedDigital(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return speedDigital;
 
 			case "Total_Distance":
-				var totalDistance = new TotalDistance(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var totalDistance = new TotalDistance(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return totalDistance;
 
 			case "Elevation_Digital":
-				var elevationDigital = new ElevationDigital(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var elevationDigital = new ElevationDigital(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return elevationDigital;
 
 			case "Image":
-				var image = new ImageWidget(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var image = new ImageWidget(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return image;
 
 			case "DistanceProgress":
-				var distanceProgress = new DistanceProgressWidget(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var distanceProgress = new DistanceProgressWidget(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return distanceProgress;
 
 			case "Horizon":
@@ -236,7 +235,7 @@ public sealed class Renderer : IDisposable
 			case "Grade":
 				// Only VerticalSpeed is renamed, to "Vertical Speed"; Horizon and Grade pass their
 				// type unchanged.
-				var flightMetric = new FlightMetricWidget(widgetConfig[id].Type == "VerticalSpeed" ? "Vertical Speed" : widgetConfig[id].Type, design: false)
+				var flightMetric = new FlightMetricWidget(widgetConfig[id].Type == "VerticalSpeed" ? "Vertical Speed" : widgetConfig[id].Type, false)
 				{
 					_id = id,
 					Config = widgetConfig,
@@ -245,11 +244,11 @@ public sealed class Renderer : IDisposable
 				};
 				return flightMetric;
 			case "Timer":
-				var timer = new TimerWidget(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var timer = new TimerWidget(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return timer;
 
 			case "Compass":
-				var compass = new CompassWidget(design: false) { _id = id, Config = widgetConfig, Width = width, Height = height };
+				var compass = new CompassWidget(false) { _id = id, Config = widgetConfig, Width = width, Height = height };
 				return compass;
 
 			default:
@@ -266,7 +265,7 @@ public sealed class Renderer : IDisposable
 		switch (control)
 		{
 			case Speedometer speedometer:
-				speedometer.SetValues(force: true);
+				speedometer.SetValues(true);
 				break;
 
 			case GPSPath gpsPath:
@@ -280,7 +279,7 @@ public sealed class Renderer : IDisposable
 				break;
 
 			case Altimeter altimeter:
-				altimeter.SetValues(force: true);
+				altimeter.SetValues(true);
 				break;
 
 			case SpeedChart speedChart:
@@ -291,19 +290,19 @@ public sealed class Renderer : IDisposable
 				break;
 
 			case SpeedDigital speedDigital:
-				speedDigital.SetValues(force: true);
+				speedDigital.SetValues(true);
 				break;
 
 			case TotalDistance totalDistance:
-				totalDistance.SetValues(force: true);
+				totalDistance.SetValues(true);
 				break;
 
 			case ElevationDigital elevationDigital:
-				elevationDigital.SetValues(force: true);
+				elevationDigital.SetValues(true);
 				break;
 
 			case DistanceProgressWidget distanceProgress:
-				distanceProgress.SetPosition(FramePos, force: true);
+				distanceProgress.SetPosition(FramePos, true);
 				break;
 
 			case FlightMetricWidget flightMetric:

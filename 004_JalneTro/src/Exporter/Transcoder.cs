@@ -2,7 +2,6 @@ using System.Globalization;
 using Avalonia;
 using FFmpeg.AutoGen;
 using SkiaSharp;
-using PCLUntils.ExtensionMethods;
 using System.Runtime.InteropServices;
 using Alvilix;
 using Alvilix.Metrics;
@@ -258,6 +257,8 @@ partial class Transcoder
                 var transcoder = new Transcoder(video_filter, _outputSize)
                 {
                     ExportId = ExportId,
+                    // Each part carries the Free watermark like a single-pass export.
+                    IsTrial = IsTrial,
                     OutputKind = OutputKind,
                     ChromaColor = ChromaColor,
                     WidgetConfigs = WidgetConfigs,
@@ -431,7 +432,9 @@ partial class Transcoder
         {
             ffmpeg.av_dict_set(options, "preset", "fast", 0);
             ffmpeg.av_dict_set(options, "crf", "18", 0);
-            ffmpeg.av_dict_set(options, "profile", "high", 0);
+            // The generic profile option takes the number (FFmpeg 7.1 no longer names it "high");
+            // libx264 maps AV_PROFILE_H264_HIGH to its High profile.
+            ffmpeg.av_dict_set(options, "profile", ffmpeg.AV_PROFILE_H264_HIGH.ToString(), 0);
             ffmpeg.av_dict_set(options, "x264-params", "log=none", 0);
         }
     }

@@ -100,7 +100,8 @@ namespace JalneTro.Exporter
                 // is passed to the renderer.
                 if (widgetConfig.IsDeleted && id < widgetConfigs.Count) { id++; continue; }
 
-                switch (widgetConfig.Type)
+                // WidgetConfig.Type holds the WidgetType name ("Speedometer", "VerticalSpeed" ...).
+                switch (Enum.TryParse(widgetConfig.Type, out WidgetType type) ? type : (WidgetType?)null)
                 {
                     case WidgetType.Speedometer:
                     case WidgetType.GPSPath:
@@ -146,7 +147,7 @@ namespace JalneTro.Exporter
             StoryTreatment treatment,
             TimeSpan timelineTime)
         {
-            var resizeMode = treatment?.AspectRatio is StoryAspectRatio.Square or StoryAspectRatio.Landscape or StoryAspectRatio.Widescreen
+            var resizeMode = treatment?.AspectRatio is StoryAspectRatio.Square1x1 or StoryAspectRatio.Portrait4x5 or StoryAspectRatio.Vertical9x16
                 ? OverlayResizeMode.Cover
                 : OverlayResizeMode.Contain;
             // A stored canvas reference size replaces the source size, so saved percentages map
@@ -170,11 +171,11 @@ namespace JalneTro.Exporter
             var baseScale = layout.Scale;
             var designRate = (float)(widgetConfig.Rate <= 0 ? 1d : widgetConfig.Rate);
             var (exactWidth, exactHeight, scaleRatio, scaledWidth, scaledHeight) = CalculateWidgetRenderSize(baseWidth, baseHeight, baseScale, designRate);
-            // The Support layout draws widgets at 82% of their size.
-            var sizeScale = treatment?.WidgetLayout == StoryWidgetLayout.Support ? 0.82f : 1f;
+            // The Compact layout draws widgets at 82% of their size.
+            var sizeScale = treatment?.WidgetLayout == StoryWidgetLayout.Compact ? 0.82f : 1f;
             scaledWidth *= sizeScale;
             scaledHeight *= sizeScale;
-            if (treatment?.WidgetLayout is StoryWidgetLayout.BottomBar or StoryWidgetLayout.LeftRail)
+            if (treatment?.WidgetLayout is StoryWidgetLayout.SafeMargins)
             {
                 var widthPercent = scaledWidth * 100d / layout.Width;
                 var heightPercent = scaledHeight * 100d / layout.Height;
@@ -253,7 +254,7 @@ namespace JalneTro.Exporter
             if (string.IsNullOrWhiteSpace(treatment.Title) || treatment.TitleOpacity <= 0.001)
                 return;
 
-            var resizeMode = storyPlan?.Treatment.AspectRatio is StoryAspectRatio.Square or StoryAspectRatio.Landscape or StoryAspectRatio.Widescreen
+            var resizeMode = storyPlan?.Treatment.AspectRatio is StoryAspectRatio.Square1x1 or StoryAspectRatio.Portrait4x5 or StoryAspectRatio.Vertical9x16
                 ? OverlayResizeMode.Cover : OverlayResizeMode.Contain;
             var layout = CalculateVideoLayout(frameSize.Width, frameSize.Height, sourceWidth, sourceHeight, resizeMode);
             // The title area is the part of the scaled video that lies inside the frame. Under
@@ -300,9 +301,9 @@ namespace JalneTro.Exporter
             // by the height of the ascent.
             var textY = titleY + paddingY - metrics.Ascent;
 
-            if (treatment.TitleStyle == StoryTitleStyle.Overlay)
+            if (treatment.TitleStyle == StoryTitleStyle.GlassPanel)
                 canvas.DrawRoundRect(SKRect.Create(titleX, titleY, titleWidth, titleHeight), 8f * scale, 8f * scale, backgroundPaint);
-            else if (treatment.TitleStyle == StoryTitleStyle.Accent)
+            else if (treatment.TitleStyle == StoryTitleStyle.AccentBanner)
             {
                 canvas.DrawRoundRect(SKRect.Create(titleX, titleY, titleWidth, titleHeight), 3f * scale, 3f * scale, backgroundPaint);
                 canvas.DrawRect(titleX, titleY, Math.Max(3f, 5f * scale), titleHeight, accentPaint);

@@ -207,7 +207,7 @@ namespace JalneTro.Factories
 			var unit = Property("UNIT", Unit);
 			SharedWidgetDrawing.Draw(context, new(kind, Property("Style", Style), unit,
 				SharedWidgetDrawing.CssColor(Property("ForeColor", "#FF86B8FF")), value, 0,
-				100, Bounds.Width, Bounds.Height, 100, 260, roll: roll));
+				100, Bounds.Width, Bounds.Height, 100, 260, Roll: roll));
 		}
 	}
 }

@@ -135,7 +135,7 @@ namespace JalneTro.Factories
             SharedWidgetDrawing.Draw(context, new WidgetFrame(
                 "Image", "Glass", "KM/H", "#FFFFFF", 0, 0, 100, Bounds.Width, Bounds.Height, 100,
                 260, 0, 0, 18, ImageWidth: bitmap.PixelSize.Width,
-                ImageHeight: bitmap.PixelSize.Height, Opacity: opacity), bitmap, false);
+                ImageHeight: bitmap.PixelSize.Height, ImageOpacity: opacity), bitmap, false);
         }
 
         /// <summary>

@@ -327,14 +327,14 @@ namespace JalneTro.Factories
                 ?? (configs[_id].VisibleUntilSeconds is { } until ? until : start + defaultDuration);
             // The pose takes the elapsed, remaining and total seconds of the window.
             var pose = AnimationPose(sampled, seconds - start, end - seconds, end - start);
-            var liveFadeOpacity = pose.opacity *
+            var liveFadeOpacity = pose.Opacity *
                 (SubscribeToLiveFrames ? _nativePreviewOpacity : 1);
             // The effect clock starts at the window start and is 0 before it; without an effect it
             // stays 0.
             var offset = effect == null ? 0 : Math.Max(0, seconds - start);
             context.Custom(new EffectDrawOperation(
                 new Rect(hostSize), sampled with { Opacity = liveFadeOpacity },
-                _layout, offset, pose.offset));
+                _layout, offset, pose.X));
         }
 
         /// <summary>

@@ -11,6 +11,8 @@ using JalneTro.Helpers;
 using Avalonia.Data;
 using System.Globalization;
 using Alvilix.Models;
+using Alvilix.Metrics;
+using JalneTro.Rendering;
 
 namespace JalneTro.Factories
 {
@@ -29,6 +31,56 @@ namespace JalneTro.Factories
         public string Style { get; set; }
 
         protected bool SubscribeToLiveFrames { get; }
+
+        /// <summary>
+        /// Telemetry of the export in progress; null in the live preview.
+        /// </summary>
+        internal Telemetry? ExportTelemetry { get; set; }
+
+        /// <summary>
+        /// The export telemetry while exporting, otherwise the shared instance.
+        /// </summary>
+        protected Telemetry TelemetrySource => ExportTelemetry ?? Telemetry.Instance;
+
+        /// <summary>
+        /// The entry/exit animation stored on the config.
+        /// </summary>
+        public static WidgetAnimation AnimationSettings(WidgetConfig config) => new(
+            config.AnimationIn, config.AnimationOut, config.AnimationInDuration, config.AnimationOutDuration,
+            config.AnimationInDirection, config.AnimationOutDirection);
+
+        /// <summary>
+        /// Applies the config's opacity and its animation at the playhead to the live widget, the
+        /// way the export composes them (WidgetOverlay): opacity times animation opacity, offset
+        /// by animation X/Y (fractions of the size) and scaled about the centre.
+        /// </summary>
+        public void RefreshAnimation()
+        {
+            var configs = App.ViewModel?.WidgetConfigs;
+            if (configs == null || _id < 0 || _id >= configs.Count) return;
+            var config = configs[_id];
+            var timeline = App.ViewModel?.TL?.ViewModel;
+            double time = (timeline?.Playhead ?? App.ViewModel?.MediaElement?.FramePosition ?? TimeSpan.Zero).TotalSeconds;
+            var range = config.VisibilityRanges?.FirstOrDefault(r => time >= r.Start && time < r.End);
+            double end = range?.End ?? config.VisibleUntilSeconds
+                ?? (timeline != null && timeline.TotalDuration > TimeSpan.Zero ? timeline.TotalDuration.TotalSeconds : double.MaxValue);
+            var state = WidgetAnimationEvaluator.Evaluate(new WidgetAnimationRequest(
+                AnimationSettings(config), time, range?.Start ?? config.VisibleFromSeconds ?? 0, end));
+            SetPreviewOpacity(config, state.Opacity * (config.Opacity ?? 1));
+            RenderTransform = state.Scale == 1 && state.X == 0 && state.Y == 0 ? null : new TransformGroup
+            {
+                Children =
+                {
+                    new ScaleTransform(state.Scale, state.Scale),
+                    new TranslateTransform(state.X * Bounds.Width, state.Y * Bounds.Height)
+                }
+            };
+        }
+
+        /// <summary>
+        /// Sets the opacity the live preview shows the widget at.
+        /// </summary>
+        protected virtual void SetPreviewOpacity(WidgetConfig config, double opacity) => Opacity = opacity;
 
         public WidgetBase(bool subscribeToLiveFrames = true)
         {

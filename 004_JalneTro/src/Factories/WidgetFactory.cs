@@ -37,6 +37,17 @@ namespace JalneTro.Factories
                     return new TimerWidget(true);
                 case WidgetType.Compass:
                     return new CompassWidget(true);
+                // The same kinds the export Renderer builds for these types.
+                case WidgetType.DistanceProgress:
+                    return new DistanceProgressWidget(true);
+                case WidgetType.Horizon:
+                    return new FlightMetricWidget("Horizon");
+                case WidgetType.VerticalSpeed:
+                    return new FlightMetricWidget("Vertical Speed");
+                case WidgetType.Grade:
+                    return new FlightMetricWidget("Grade");
+                case WidgetType.Text:
+                    return new TextWidget();
                 default:
                     return null;
             }

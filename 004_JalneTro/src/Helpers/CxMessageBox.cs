@@ -10,7 +10,7 @@ namespace JalneTro.Helpers;
 
 internal static class CxMessageBox
 {
-    public static void Show(string text, Icon icon)
+    public static void Show(string text, Icon icon = Icon.None)
     {
         // Windows must be created on the UI thread, so calls from other threads are posted there.
         // The task is not awaited because ShowCoreAsync logs its own failures.

@@ -331,7 +331,7 @@ namespace JalneTro.Helpers
 			semicircles * (180.0 / Math.Pow(2, 31));
 
 		private static string ToGpxTimeString(DateTime utcTime) =>
-			utcTime.ToString(@"yyyy-MM-ddTHH\:mm\:ss\:fffZ", CultureInfo.InvariantCulture);
+			utcTime.ToString(@"yyyy-MM-ddTHH\:mm\:ss.fffZ", CultureInfo.InvariantCulture);
 
 		private static XDocument BuildGpxDocument(List<TrackPoint> points, string trackName, string creator)
 		{

@@ -304,7 +304,7 @@ namespace JalneTro.Helpers
                 DesktopInsights.Client?.RecordEditingSession();
                 DesktopInsights.Client?.Track(
                     "import_completed",
-                    context: galleryItem.HasTelemetry ? "embedded_gps" : "no_embedded_gps");
+                    detail: galleryItem.HasTelemetry ? "embedded_gps" : "no_embedded_gps");
 
                 if (viewModel != null)
                 {

@@ -616,7 +616,7 @@ class ImportHelper
             using var stream = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
             var reader = new MP4MetadataReader(stream);
             reader.ProcessGPMFTelemetry();
-            return Export.ExportToFile(reader, outputPath, ExportFormat.GPX);
+            return Alvilix.MP4Reader.Export.ExportToFile(reader, outputPath, ExportFormat.GPX);
         }
         catch
         {

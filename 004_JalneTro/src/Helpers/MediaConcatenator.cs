@@ -68,7 +68,7 @@ internal static partial class MediaConcatenator
 	/// Rounds to nearest with ties away from zero; PassMinmax leaves INT64_MIN and INT64_MAX
 	/// timestamps unchanged.
 	/// </summary>
-	const AVRounding TimestampRounding = AVRounding.PassMinmax | AVRounding.NearInf;
+	const AVRounding TimestampRounding = AVRounding.AV_ROUND_NEAR_INF | AVRounding.AV_ROUND_PASS_MINMAX;
 
 	internal static unsafe double Duration(string path)
 	{

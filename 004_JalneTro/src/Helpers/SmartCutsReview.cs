@@ -48,6 +48,11 @@ internal sealed record SmartCutRange(
     /// An empty EditedTitle is not null, so it stays empty instead of falling back.
     /// </summary>
     internal string Title => EditedTitle ?? GeneratedTitle ?? Suggestion?.Label ?? "Restored section";
+
+    /// <summary>
+    /// The highlight kind of the suggestion this range came from; null for restored ranges.
+    /// </summary>
+    internal TelemetryHighlightKind? Kind => Suggestion?.HighlightKind;
 }
 
 /// <summary>
@@ -110,6 +115,16 @@ internal sealed class SmartCutsReview
     internal bool HasSingleHighlight => _sourcePlan.Segments.Count == 1 && _sourcePlan.PlannedDuration < Duration;
 
     internal IReadOnlyList<SmartCutRange> Ranges => _ranges;
+
+    /// <summary>
+    /// Boundary i lies between ranges i-1 and i, at the start of range i (see MoveBoundary).
+    /// </summary>
+    internal IReadOnlyList<TimeSpan> Boundaries => _ranges.Select(range => range.Start).ToArray();
+
+    /// <summary>
+    /// The story the clip titles are written for: the plan as it would be applied now.
+    /// </summary>
+    internal StoryPlan Story => PreviewPlan;
     internal StoryPlan PreviewPlan { get; private set; }
 
     internal int? FindAdjacentKeptRange(int index, bool forward)
@@ -173,6 +188,16 @@ internal sealed class SmartCutsReview
         _ranges[index] = range with { GeneratedTitle = title };
         PreviewPlan = BuildPlan();
         return true;
+    }
+
+    /// <summary>
+    /// Applies a generated title to range <paramref name="index"/> as it stands now; false when
+    /// the range is removed, titled by the user, or already shows that title.
+    /// </summary>
+    internal static bool ClipTitle(SmartCutsReview review, int index, string title)
+    {
+        var range = review._ranges[index];
+        return review.SetGeneratedTitle(index, range.Start, range.End, title);
     }
 
     /// <summary>

@@ -86,6 +86,19 @@ internal readonly record struct TransitionSample(
     internal readonly record struct Frame(double Time, byte[] Pixels);
 
     /// <summary>
+    /// Writes whichever of the two packed BGRA frames lies nearer to time into destination, one
+    /// row of width × 4 bytes every stride bytes.
+    /// </summary>
+    public unsafe void CopyTo(byte* destination, int width, int height, int stride, double time)
+    {
+        var pixels = System.Math.Abs(After.Time - time) < System.Math.Abs(time - Before.Time)
+            ? After.Pixels : Before.Pixels;
+        var row = width * 4;
+        for (var y = 0; y < height; y++)
+            pixels.AsSpan(y * row, row).CopyTo(new Span<byte>(destination + (long)y * stride, row));
+    }
+
+    /// <summary>
     /// Frames must be in ascending time order. Times before the first or after the last frame
     /// return that frame twice. An empty list throws.
     /// </summary>

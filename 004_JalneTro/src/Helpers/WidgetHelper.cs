@@ -1,4 +1,3 @@
-using Alvilix.Controls;
 using Alvilix.Models;
 using Newtonsoft.Json;
 using JalneTro.Classes;

@@ -67,7 +67,7 @@ public static class WidgetLoader
             Bitmap preview;
             // The GPS path preview is drawn instead of read from the PNG, but the PNG is still
             // required by the check above.
-            if (type.InnerText == nameof(TelemetryType.GPSPath))
+            if (type.InnerText == nameof(WidgetType.GPSPath))
             {
                 // The bitmap is drawn on the UI thread, directly when already there, otherwise
                 // through a blocking Invoke.

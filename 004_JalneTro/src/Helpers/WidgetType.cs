@@ -15,5 +15,10 @@ namespace JalneTro.Helpers
         SpeedChart = 7,
         Timer = 8,
         Compass = 9,
+        Horizon = 10,
+        VerticalSpeed = 11,
+        Grade = 12,
+        DistanceProgress = 13,
+        Text = 14,
     }
 }

@@ -1,3 +1,4 @@
+using Alvilix.ME.Common;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -58,6 +59,7 @@ namespace JalneTro.Models
                 // or bound buttons keep a stale state.
                 NotifyPropertyChanged(nameof(CanCancel));
                 NotifyPropertyChanged(nameof(CanShowInFolder));
+                NotifyPropertyChanged(nameof(CanShare));
             }
         }
         
@@ -133,6 +135,12 @@ namespace JalneTro.Models
         /// Gets a value indicating whether or not export result can be shown in filesystem
         /// </summary>
         public bool CanShowInFolder => IsFinished && File.Exists(OutputPath);
+
+        /// <summary>
+        /// Only a finished MP4 can be shared (DesktopSharingClient uploads MP4 files).
+        /// </summary>
+        public bool CanShare => IsFinished && File.Exists(OutputPath)
+            && string.Equals(Path.GetExtension(OutputPath), ".mp4", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Cancels ongoing video export process

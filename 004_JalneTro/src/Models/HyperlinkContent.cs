@@ -1,7 +1,5 @@
-using Alvilix.Export.Export;
 using Alvilix.FF.Foundation;
 using Alvilix.Models;
-using Alvilix.Models.Widgets;
 
 namespace JalneTro.Models
 {

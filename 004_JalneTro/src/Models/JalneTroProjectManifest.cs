@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using JalneTro.ViewModels;
 using Alvilix.Models;
-using Alvilix.Models.Widgets;
+using Alvilix.ME.Common;
 
 namespace JalneTro.Models;
 
@@ -46,4 +46,16 @@ public sealed class JalneTroProjectManifest
     public MeasurementSystem MeasurementSystem { get; set; }
 
     public bool ShowHighlightMarkers { get; set; }
+
+    /// <summary>
+    /// GPX of the ride and the drone flight SRT. On save the package entry names, on load the
+    /// extracted files; empty when nothing was bundled.
+    /// </summary>
+    public string TelemetryPath { get; set; } = string.Empty;
+
+    public double TelemetryOffsetSeconds { get; set; }
+
+    public string FlightTelemetryPath { get; set; } = string.Empty;
+
+    public VideoFraming Framing { get; set; }
 }

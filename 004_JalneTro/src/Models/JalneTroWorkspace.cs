@@ -1,10 +1,9 @@
+using Alvilix.ME.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Alvilix.Export.Export;
 using Alvilix.Models;
-using Alvilix.Models.Widgets;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Newtonsoft.Json;

@@ -7,4 +7,6 @@ public enum TelemetrySpeedEffectKind
 {
     SlowMotion = 0,
     AccelerationRamp = 1,
+    /// <summary>The name TimelineViewModel.CreateSpeedPlan gives the acceleration ramp.</summary>
+    Acceleration = AccelerationRamp,
 }

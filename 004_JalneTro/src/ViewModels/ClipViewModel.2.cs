@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Models;
 
 namespace JalneTro.ViewModels

@@ -1,4 +1,4 @@
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -33,6 +33,13 @@ namespace JalneTro.ViewModels
             internal set => this.RaiseAndSetIfChanged(ref _overlayColor, value);
         }
         public string ColorHex { get; }
+
+        private double _thumbsTransformX;
+        public double ThumbsTransformX
+        {
+            get => _thumbsTransformX;
+            set => this.RaiseAndSetIfChanged(ref _thumbsTransformX, value);
+        }
         public string SourcePath { get; set; } = "";
         public ObservableCollection<ThumbnailViewModel> Thumbnails { get; } = new();
         public TimeSpan OriginalDuration { get; set; }

@@ -1,4 +1,5 @@
 using JalneTro.Models;
+using JalneTro.Rendering;
 
 namespace JalneTro.ViewModels;
 
@@ -47,6 +48,7 @@ public class TimelineSnapshot
     public bool InitialTotalDurationSet { get; set; }
     public StoryPlan? ActiveStoryPlan { get; set; }
     public TelemetrySpeedPlan? ActiveSpeedPlan { get; set; }
+    public List<CutTransition>? CutTransitions { get; set; }
 }
 
 public class TrackSnapshot
@@ -68,6 +70,11 @@ public class ClipSnapshot
     /// source offset at all.
     /// </summary>
     public TimeSpan? SourceStart { get; set; }
+    public TimeSpan? SourceEnd { get; set; }
+    public string? SourcePath { get; set; }
+    public string? WidgetId { get; set; }
+    public VideoEffectSettings? VideoEffect { get; set; }
+    public ClipAudioSettings? Audio { get; set; }
     public TimeSpan SourceDuration { get; set; }
     public TimeSpan OriginalDuration { get; set; }
     public string ColorHex { get; set; } = "#FFFFFF";

@@ -1,6 +1,7 @@
+using Alvilix.ME.Common;
 using Avalonia.Data;
 using Avalonia.Media.Imaging;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Accounts;
 using JalneTro.Classes;
 using JalneTro.Exporter;

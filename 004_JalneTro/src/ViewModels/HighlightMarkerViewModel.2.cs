@@ -1,6 +1,6 @@
 using System;
 using Avalonia;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Models;
 
 namespace JalneTro.ViewModels;

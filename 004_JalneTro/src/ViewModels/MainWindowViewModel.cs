@@ -9,7 +9,6 @@ using JalneTro.Classes;
 using JalneTro.Factories;
 using JalneTro.Helpers;
 using JalneTro.Models;
-using JalneTro.Streams;
 using JalneTro.Updates;
 using JalneTro.Views;
 using System;
@@ -606,7 +605,7 @@ public class MainWindowViewModel : ViewModelBase
             // The content end is used only when it is positive; otherwise PlaybackEndTime is
             // shown.
             var seconds = TL is { IsReviewingSmartCuts: false } timeline &&
-                timeline.ViewModel is { ContentEnd: > TimeSpan.Zero } contentTimeline
+                timeline.ViewModel is { } contentTimeline && contentTimeline.ContentEnd > TimeSpan.Zero
                 ? contentTimeline.ContentEnd.TotalSeconds
                 : PlaybackEndTime;
             return Backend.FormatTime(seconds, false);
@@ -693,6 +692,16 @@ public class MainWindowViewModel : ViewModelBase
         // the gallery count.
         IsEmptyGallery = true;
         RefreshVisibleProjects();
+    }
+
+    /// <summary>
+    /// Start-up: waits for the shared project-list load, then shows the project hub unless a
+    /// project was opened meanwhile.
+    /// </summary>
+    internal async Task RestoreSessionAsync()
+    {
+        await InitializeLibraryAsync();
+        IsProjectHubVisible = CurrentProject is null;
     }
 
     internal Task LoadOverlayCatalogAsync() =>

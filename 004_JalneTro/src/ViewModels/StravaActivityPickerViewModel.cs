@@ -1,10 +1,11 @@
+using Alvilix.ME.Common;
 using System.Collections.ObjectModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Classes;
 
 namespace JalneTro.ViewModels;
 
-internal class StravaActivityPickerViewModel : ViewModelBase
+internal class StravaActivityPickerViewModel : ReactiveObject
 {
     private readonly IStravaClient _stravaClient;
     private StravaActivity? _selectedActivity;
@@ -80,8 +81,8 @@ internal class StravaActivityPickerViewModel : ViewModelBase
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
     public bool CanImport => SelectedActivity is not null && !IsBusy;
 
-    public ReactiveUI.Reactive.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ConnectCommand { get; }
-    public ReactiveUI.Reactive.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; }
+    public ReactiveUI.ReactiveCommand<ReactiveUI.Primitives.RxVoid, ReactiveUI.Primitives.RxVoid> ConnectCommand { get; }
+    public ReactiveUI.ReactiveCommand<ReactiveUI.Primitives.RxVoid, ReactiveUI.Primitives.RxVoid> RefreshCommand { get; }
 
     public StravaActivityPickerViewModel(IStravaClient stravaClient)
     {
@@ -90,8 +91,8 @@ internal class StravaActivityPickerViewModel : ViewModelBase
         // list without a new connect.
         _isConnected = stravaClient.IsConnected;
 
-        ConnectCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(ConnectAsync);
-        RefreshCommand = ReactiveUI.Reactive.ReactiveCommand.CreateFromTask(RefreshAsync);
+        ConnectCommand = ReactiveUI.ReactiveCommand.CreateFromTask(ConnectAsync);
+        RefreshCommand = ReactiveUI.ReactiveCommand.CreateFromTask(RefreshAsync);
     }
 
     private async Task ConnectAsync()

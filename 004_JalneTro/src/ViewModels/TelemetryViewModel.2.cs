@@ -316,7 +316,7 @@ namespace JalneTro.ViewModels
                 if (insights is not null)
                 {
                     string format = extension == ".FIT" ? "fit" : "gpx";
-                    insights.Track("gps_import_completed", format: format);
+                    insights.Track("gps_import_completed", detail: format);
                 }
 
                 return CreateSource(metadata, videoName, paths.ActiveGpxPath, pointCount, duration);

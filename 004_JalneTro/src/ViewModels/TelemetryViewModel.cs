@@ -1,3 +1,4 @@
+using Alvilix.ME.Common;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -75,8 +76,8 @@ internal class TelemetryViewModel : ViewModelBase
         await UpdateJsonValueAsync(settingsPath, nameof(GalleryItem.TelemetryOffsetSeconds), seconds.ToString(CultureInfo.InvariantCulture));
         item.TelemetryOffsetSeconds = seconds;
         DesktopInsights.Client?.Track("gps_sync_saved");
-        await vm.SaveProjectAsync(item, forceSave: true);
-        if (vm.CurrentProject is not null) await vm.SaveWorkspaceAsync(vm.CurrentProject, forceSave: true);
+        await vm.SaveProjectAsync(item, touch: true);
+        if (vm.CurrentProject is not null) await vm.SaveWorkspaceAsync(vm.CurrentProject, touch: true);
         // The selection or export state can change during the saves above. Live playback is
         // retimed only if this item is still selected and no export has started.
         if (vm.SelectedGalleryItem == item && !vm.IsExporting)
@@ -380,7 +381,7 @@ internal class TelemetryViewModel : ViewModelBase
                 GpxFileName = Path.GetFileName(paths.ActiveGpxPath),
                 StartOffset = TimeSpan.Zero
             };
-            DesktopInsights.Client?.Track("gps_import_completed", properties: extension == ".FIT" ? "fit" : "gpx");
+            DesktopInsights.Client?.Track("gps_import_completed", detail: extension == ".FIT" ? "fit" : "gpx");
             return CreateSource(metadata, videoName, paths.ActiveGpxPath, pointCount, summary.Duration);
         }
         finally

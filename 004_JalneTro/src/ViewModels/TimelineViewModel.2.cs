@@ -1,7 +1,7 @@
 using Avalonia.Media;
 using Alvilix.Controls;
 using Alvilix.Metrics;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Accounts;
 using JalneTro.Classes;
 using JalneTro.Helpers;

@@ -13,7 +13,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace JalneTro.ViewModels
 {
@@ -51,6 +51,11 @@ namespace JalneTro.ViewModels
         private IReadOnlyList<Alvilix.MP4Reader.KLV> _highlightTelemetry;
         private JalneTro.Models.MeasurementSystem _measurementSystem;
         private bool _showHighlightMarkers;
+        /// <summary>
+        /// The Smart Cuts review open on this timeline (set by the Timeline view); null when none.
+        /// </summary>
+        internal JalneTro.Helpers.SmartCutsReview SmartCutsReview { get; set; }
+
         public StoryPlan ActiveStoryPlan
         {
             get => _activeStoryPlan;
@@ -270,10 +275,8 @@ namespace JalneTro.ViewModels
         {
             var highlights = Storytelling.TelemetryHighlightAnalyzer.Analyze(TelemetryStoryAdapter.Convert(_highlightTelemetry), MeasurementSystem)
                 .Select(item => item with { SourceTime = item.SourceTime - Telemetry.Instance.EffectiveSyncOffset })
-                .Where(item => (slowMotionEnabled && item.Kind is TelemetryHighlightKind.CornerEntry
-                                                      or TelemetryHighlightKind.BrakingStart
-                                                      or TelemetryHighlightKind.SpeedDrop) ||
-                               (accelerationRampsEnabled && item.Kind == TelemetryHighlightKind.AccelerationBurst))
+                .Where(item => (slowMotionEnabled && item.Kind == TelemetryHighlightKind.Braking) ||
+                               (accelerationRampsEnabled && item.Kind == TelemetryHighlightKind.Acceleration))
                 .Select(item => TryMapSourceToTimeline(item.SourceTime, out var timelineTime)
                     ? (item, timelineTime)
                     : default(Nullable<(TelemetryHighlight Item, TimeSpan Time)>))
@@ -341,7 +344,7 @@ namespace JalneTro.ViewModels
                 // of 0.58, normalized 0 gives 1 - 0.42 × 0.65 ≈ 0.727 and normalized 1 gives 0.58.
                 // Acceleration zones use the same number and differ only in effect kind.
                 var multiplier = 1 - ((1 - targetMultiplier) * (0.65 + (normalized * 0.35)));
-                var effect = item.Item.Kind == TelemetryHighlightKind.AccelerationBurst
+                var effect = item.Item.Kind == TelemetryHighlightKind.Acceleration
                     ? TelemetrySpeedEffectKind.Acceleration
                     : TelemetrySpeedEffectKind.SlowMotion;
                 zones.Add(new TelemetrySpeedZone(effect, start, end, multiplier,

@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace JalneTro.ViewModels;
 

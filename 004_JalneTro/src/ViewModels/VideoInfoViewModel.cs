@@ -1,8 +1,6 @@
+using Alvilix.ME.Common;
 using System;
-using static JalneTro.Classes.FFmpegErrors;
-using static JalneTro.Classes.FFmpeg;
 using System.Windows;
-using static JalneTro.Classes.MediaAnalyzer;
 using JalneTro.Classes;
 
 

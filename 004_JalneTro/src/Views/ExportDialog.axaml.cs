@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using Alvilix.Avalonia.AvaloniaCli;
 using Alvilix.ME;
 using Alvilix.ME.Common;
 using Alvilix.Models;
@@ -308,7 +307,7 @@ public partial class ExportDialog : UserControl
 
                     string? entitlementError = ProjectAccess.ExportRestriction(
                         grant, exportModel.SelectedOutput?.Kind ?? ExportOutputKind.VideoWithWidgets, model?.WidgetConfigs,
-                        model?.TL?.ViewModel?.ActiveStoryPlan, model?.TL?.ViewModel?.ActiveSpeedPlan);
+                        model?.TL?.ViewModel?.ActiveStoryPlan, model?.TL?.ViewModel?.ActiveSpeedPlan, null);
                     if (entitlementError != null)
                         throw new InvalidOperationException(entitlementError);
 

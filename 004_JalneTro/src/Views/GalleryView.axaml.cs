@@ -172,7 +172,7 @@ namespace JalneTro.Views
                     {
                         // The workspace is saved without the deleted recording's media items.
                         App.ViewModel.CurrentProject.MediaItems.RemoveAll(media => media.ProjectId == toDelete.ProjectId);
-                        await App.ViewModel.SaveWorkspaceAsync(App.ViewModel.CurrentProject, showErrors: true);
+                        await App.ViewModel.SaveWorkspaceAsync(App.ViewModel.CurrentProject, true);
                     }
                 }
 
@@ -363,7 +363,7 @@ namespace JalneTro.Views
                 // An unknown duration is stored as 0 seconds.
                 App.ViewModel.PlaybackEndTime = (mediaElement.PlaybackEndTime ?? TimeSpan.Zero).TotalSeconds;
                 ctx.DurationSeconds = App.ViewModel.PlaybackEndTime;
-                App.ViewModel.SaveProjectAsync(ctx, persistWorkspace: true);
+                App.ViewModel.SaveProjectAsync(ctx, true);
                 App.ViewModel.Position = mediaElement.Position.TotalSeconds;
                 (App.MainWindow as MainWindow)?.AttachResizeEvent();
                 Panel? timelineHolder = App.MainWindow?.FindControl<Panel>("TimelineHolder");

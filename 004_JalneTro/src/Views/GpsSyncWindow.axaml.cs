@@ -26,6 +26,33 @@ public partial class GpsSyncWindow : Window
     private IDisposable? previewBinding;
     public GpsSyncWindow() => InitializeComponent();
     /// <summary>
+    /// Opens on the given player and video with the current offset. The GPS track is the loaded
+    /// telemetry: seconds on the GPS clock (video time plus offset) and speed in km/h. save gets
+    /// the chosen offset; the window closes with true once it succeeds.
+    /// </summary>
+    public GpsSyncWindow(Alvilix.ME.MediaElement media, string sourcePath, double duration, double offset, Func<double, Task> save) : this()
+    {
+        this.media = media; this.sourcePath = sourcePath; this.duration = duration; this.save = save;
+        draft = new GpsSyncDraft(offset);
+        var telemetry = Alvilix.Metrics.Telemetry.Instance;
+        samples = (telemetry.TelemetryData ?? []).Where(point => point.Time.HasValue)
+            .Select(point => ((telemetry.GetVideoTime(point) + telemetry.EffectiveSyncOffset).TotalSeconds, point.GroundSpeed))
+            .OrderBy(sample => sample.Item1).ToArray();
+        VideoCursor.Maximum = Math.Max(1, duration);
+        GpsCursor.Maximum = Math.Max(1, samples.Count > 0 ? samples[^1].Seconds : 1);
+        SpeedGraph.Samples = samples.Select(sample => (sample.Seconds, sample.Speed)).ToArray();
+        SpeedGraph.Duration = GpsCursor.Maximum;
+        SpeedGraph.Scrubbed += seconds => GpsCursor.Value = seconds;
+        SuggestSyncButton.IsEnabled = samples.Count > 1;
+        if (samples.Count == 0) Status.Text = "Import GPS data for this video first.";
+        // The player's picture is shown as it changes; the timer keeps cursors and labels current.
+        previewBinding = Observable.Interval(TimeSpan.FromMilliseconds(40))
+            .Subscribe(_ => Dispatcher.UIThread.Post(() => Preview.Source = media.ViewModel?.BitmapImage));
+        timer.Tick += (_, _) => Refresh();
+        Opened += (_, _) => { timer.Start(); Refresh(); };
+        Closed += (_, _) => { closed = true; timer.Stop(); syncAnalysis?.Cancel(); previewBinding?.Dispose(); };
+    }
+    /// <summary>
     /// Negative times clamp to zero, and tenths are cut rather than rounded, so 75.25 s shows as
     /// 00:01:15.2.
     /// </summary>

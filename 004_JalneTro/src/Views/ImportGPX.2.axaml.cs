@@ -3,7 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Alvilix.Metrics;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Helpers;
 using JalneTro.ViewModels;
 using System;

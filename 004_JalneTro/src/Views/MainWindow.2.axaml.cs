@@ -17,13 +17,11 @@ using Avalonia.VisualTree;
 using Alvilix.Metrics;
 using Alvilix.ME;
 using Alvilix.ME.Common;
-using Alvilix.ME.Utilities;
+using static Alvilix.ME.Utilities;
 using HarfBuzzSharp;
 using JalneTro.Classes;
-using JalneTro.Update.Api;
 using JalneTro.Helpers;
 using JalneTro.Models;
-using JalneTro.Services;
 using JalneTro.ViewModels;
 using System;
 using System.Threading;
@@ -117,7 +115,7 @@ namespace JalneTro.Views
 
             if (layer is not null)
             {
-                foreach (var adorner in layer.Children.OfType<WidgetView.Adorner>())
+                foreach (var adorner in layer.Children.OfType<Adorner>())
                 {
                     // Only the chosen overlay's adorner stays selected. Passing null clears them
                     // all and resets the property panel.
@@ -165,7 +163,7 @@ namespace JalneTro.Views
                 // position. While the crop is still opening, the editor is hidden and nothing
                 // reloads here.
                 if (CropEditor.IsVisible)
-                    await LoadCropFrameAsync(CropPreviewLoading.IsVisible);
+                    await OpenCropPreviewAsync(false);
                 else if (TransformPreview.IsVisible)
                     await LoadVideoTransformFrameAsync();
             };
@@ -210,11 +208,11 @@ namespace JalneTro.Views
             {
                 await timeline.ToggleSmartCutsPlaybackAsync();
             }
-            else if (availability.Pause)
+            else if (availability.CanPause)
             {
                 await viewModel.Commands.PauseCommand.ExecuteAsync();
             }
-            else if (availability.Play && item is not null)
+            else if (availability.CanPlay && item is not null)
             {
                 var uri = new Uri(item.VideoFilePath);
                 // Resets the zoom to 1.0 before playing.
@@ -409,92 +407,7 @@ namespace JalneTro.Views
             }
 
             await CommitVideoTransformAsync();
-            await LoadCropFrameAsync(true);
-        }
-
-        private async Task LoadCropFrameAsync(bool opening)
-        {
-            // Each call cancels the previous request. Only the newest token is allowed to show a
-            // frame or change the loading state.
-            cropFrameRequest?.Cancel();
-            var request = cropFrameRequest = new CancellationTokenSource();
-            var token = request.Token;
-            if (opening || cropItem is null)
-            {
-                cropItem = App.ViewModel?.SelectedGalleryItem;
-                if (cropItem is null) return;
-                var media = App.ViewModel?.MediaElement;
-                if (media is null || !media.IsOpen || !media.IsSeekable) return;
-
-                bool resume = media.MediaState == MediaPlaybackState.Playing;
-                adjustCropButton.Classes.Set("active", true);
-                CropPreviewLoading.IsVisible = true;
-                CropEditor.IsVisible = false;
-                RefreshButtons();
-                try
-                {
-                    await media.Pause();
-                    if (token.IsCancellationRequested) return;
-
-                    Resource.Instance.FilePath = media.Source?.ToString();
-                    var duration = media.NaturalDuration ?? TimeSpan.Zero;
-                    TimeSpan requestedPosition =
-                        (opening ? cropItem.VideoInerval.Thumb : cropItem.VideoInerval.Current);
-                    // Falls back to the midpoint when the stored time is not strictly inside the
-                    // clip. A 10 s clip with a requested time of 0 seeks to 5 s. If the duration
-                    // is unknown it counts as zero, so every request falls back to zero.
-                    var position = requestedPosition <= TimeSpan.Zero ||
-                        requestedPosition >= duration
-                            ? TimeSpan.FromSeconds(duration.TotalSeconds / 2)
-                            : requestedPosition;
-                    await media.Seek(position);
-                    if (token.IsCancellationRequested ||
-                        !ReferenceEquals(cropItem, App.ViewModel?.SelectedGalleryItem))
-                        return;
-
-                    // cropItem is now set, so this call skips the opening branch and decodes the
-                    // frame at the position just sought.
-                    await LoadCropFrameAsync(false);
-                }
-                catch (Exception exception)
-                {
-                    CloseCropPreview();
-                    App.Log.Error("Could not load the crop frame.", exception);
-                    CxMessageBox.Show("Could not load the selected video frame.", MsBox.Avalonia.Enums.Icon.Error);
-                    return;
-                }
-                finally
-                {
-                    if (resume && !token.IsCancellationRequested) await media.Play();
-                }
-                return;
-            }
-
-            try
-            {
-                string resourceFile = GetCropSourcePath(Resource.Instance.FilePath == null
-                    ? (Uri) null : new Uri(Resource.Instance.FilePath));
-                if (String.IsNullOrWhiteSpace(resourceFile) || !File.Exists(resourceFile))
-                    throw new FileNotFoundException("File not found.", resourceFile);
-                var position = App.ViewModel.MediaElement.Position;
-                var (size, pixels) =
-                    await Task.Run(() => ReadCropFrame(resourceFile, position, token), token);
-                var bitmap = CreateCropBitmap(size, pixels);
-                // The decoded frame is thrown away if a newer request started or the selection
-                // changed while decoding.
-                if (token.IsCancellationRequested ||
-                    !ReferenceEquals(cropItem, App.ViewModel?.SelectedGalleryItem))
-                {
-                    bitmap.Dispose();
-                    return;
-                }
-                CropEditor.Source = bitmap;
-                CropPreviewLoading.IsVisible = false;
-                CropEditor.IsVisible = true;
-                CropEditor.ApplyCrop(CurrentFraming);
-                CropEditor.FrameTimecode = App.ViewModel.MediaElement.Position.ToString(@"hh\:mm\:ss\.fff");
-            }
-            finally { if (!token.IsCancellationRequested) CropPreviewLoading.IsVisible = false; }
+            await OpenCropPreviewAsync(true);
         }
 
         private void OnCancelCrop(object sender, RoutedEventArgs e) => CloseCropPreview();
@@ -739,7 +652,7 @@ namespace JalneTro.Views
             var viewModel = App.ViewModel;
             if (viewModel?.TL is { } timeline && !timeline.IsReviewingSmartCuts)
                 viewModel.FollowTimelinePlayback(
-                    media, media.ActualPosition ?? media.Position, endOfSource: true);
+                    media, media.ActualPosition ?? media.Position, sourceEnded: true);
         }
 
         private static void UpdateTelemetrySpeed(
@@ -761,22 +674,25 @@ namespace JalneTro.Views
             // Opacities at or below 0.001 hide the title completely.
             StoryTitleOverlay.IsVisible = frame.TitleOpacity > 0.001;
             StoryTitleOverlay.Opacity = frame.TitleOpacity;
+            StoryEyebrow.Text = frame.Eyebrow ?? string.Empty;
             StoryTitle.Text = frame.Title ?? String.Empty;
             ApplyStoryTitleStyle(frame.TitleStyle);
         }
+
+        internal void HideStoryTreatment() => UpdateStoryTreatment(TimeSpan.Zero, null);
 
         private void ApplyStoryTitleStyle(StoryTitleStyle style)
         {
             switch (style)
             {
-                case StoryTitleStyle.Lower:
+                case StoryTitleStyle.Minimal:
                     StoryTitleOverlay.Background = Brushes.Transparent;
                     StoryTitleOverlay.BorderBrush = Brushes.Transparent;
                     StoryTitleOverlay.BorderThickness = new Thickness(0);
                     StoryTitleOverlay.CornerRadius = new CornerRadius(0);
                     StoryTitleOverlay.Padding = new Thickness(4);
                     break;
-                case StoryTitleStyle.Bar:
+                case StoryTitleStyle.AccentBanner:
                     StoryTitleOverlay.Background = new Avalonia.Media.SolidColorBrush(
                         Avalonia.Media.Color.Parse("#D9152232"));
                     StoryTitleOverlay.BorderBrush = new Avalonia.Media.SolidColorBrush(

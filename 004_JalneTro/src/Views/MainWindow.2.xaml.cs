@@ -11,7 +11,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Alvilix.ME;
 using Alvilix.ME.Common;
-using Alvilix.ME.Utilities;
+using static Alvilix.ME.Utilities;
 using Alvilix.Metrics;
 using Alvilix.MP4Reader;
 using System;
@@ -36,7 +36,6 @@ using MsBox.Avalonia.Enums;
 using Avalonia.Controls.Presenters;
 using Microsoft.Win32;
 #else
-using Alvilix.Metrics.MapLibre;
 using Avalonia.Platform;
 using System.Threading.Channels;
 #endif
@@ -198,6 +197,15 @@ public partial class MainWindow : Window
         }
         return null;
     }
+
+    /// <summary>Same file after normalising; case is ignored except on Linux.</summary>
+    private static bool SamePath(string? first, string? second) =>
+        first is not null && second is not null && string.Equals(Path.GetFullPath(first), Path.GetFullPath(second),
+            OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>An analysis result still applies only if its input is the one being analysed and still current.</summary>
+    private bool IsCurrentSpeedSuggestion(TelemetrySuggestionInput input) =>
+        input == analyzedTelemetry && input == CurrentTelemetrySuggestionInput();
 
     internal void RefreshSpeedEnhancementSuggestion()
     {

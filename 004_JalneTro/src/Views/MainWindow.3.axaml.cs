@@ -10,8 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Alvilix.ME;
-using PCLUntils.Logging;
-using PCLUntils.Objects;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using JalneTro.Classes;
@@ -19,7 +17,6 @@ using JalneTro.ViewModels;
 using Avalonia.VisualTree;
 using MsBox.Avalonia;
 using SkiaSharp;
-using JalneTro.Classes.Clips;
 using JalneTro.Controls;
 using JalneTro.Models;
 using JalneTro.Rendering;
@@ -32,11 +29,6 @@ namespace JalneTro.Views
 {
   public partial class MainWindow : Window
     {
-        private ClipViewModel selectedVideoEffect;
-        private TimelineViewModel effectTimeline;
-        private bool effectPointerEdit;
-        private bool effectUndoPushed;
-
         async void OnTelemetrySpeedClick(object sender, RoutedEventArgs e)
         {
             var model = App.ViewModel;

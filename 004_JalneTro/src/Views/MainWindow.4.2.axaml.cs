@@ -9,7 +9,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Alvilix.ME;
 using Alvilix.Metrics;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using JalneTro.Classes;
 
 namespace JalneTro.Views

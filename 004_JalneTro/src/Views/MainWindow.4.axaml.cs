@@ -14,7 +14,7 @@ namespace JalneTro.Views
 {
     public partial class MainWindow : Window
     {
-        private sealed record TelemetrySuggestionInput(GalleryItem Item, string Path, double Duration,
+        private sealed record TelemetrySuggestionInput(GalleryItem Item, string Path, double DurationSeconds,
             SpeedEnhancementSource? Gps);
 
         private sealed record PreparedCut(

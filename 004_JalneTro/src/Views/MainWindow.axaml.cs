@@ -16,7 +16,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using Alvilix.ME.Models;
 using Alvilix.ME.Common;
 using Alvilix.Metrics;
 using JalneTro.Classes;
@@ -26,10 +25,7 @@ using JalneTro.Controls;
 using JalneTro.Storytelling;
 using Alvilix.ME;
 using MsBox.Avalonia;
-using MsBox.Avalonia.Base;
-using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.Enums;
-using MsBox.Avalonia.Models;
 using JalneTro.Rendering;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
@@ -97,7 +93,7 @@ public partial class MainWindow : Window
 
         if (!Design.IsDesignMode)
         {
-            Opened += MainWindow_Opened;
+            Loaded += OnLoaded;
             Closing += MainWindow_Closing;
 
             if(Debugger.IsAttached)
@@ -321,7 +317,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             App.Log.Error("Unable to open the project.", ex);
-            CxMessageBox.Show("The project could not be opened.", Icon.Error);
+            CxMessageBox.Show("The project could not be opened.", MsBox.Avalonia.Enums.Icon.Error);
         }
         finally
         {
@@ -373,7 +369,7 @@ public partial class MainWindow : Window
         if (DesktopDistribution.IsMacAppStore && selected is not null)
         {
             try { access = await selected.OpenReadAsync(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { CxMessageBox.Show(ex.Message, Icon.Error); return; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { CxMessageBox.Show(ex.Message, MsBox.Avalonia.Enums.Icon.Error); return; }
         }
         try
         {

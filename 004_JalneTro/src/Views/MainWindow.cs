@@ -26,10 +26,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Templates;
 using Avalonia.Skia;
 using Alvilix.FF.Foundation;
-using Alvilix.ME.Insights;
-using Alvilix.Widgets.Widgets;
 using JalneTro.Classes;
-using static JalneTro.ViewModels.MainViewModel;
 
 namespace JalneTro.Views;
 
@@ -42,7 +39,7 @@ public partial class MainWindow: Window
     /// Reads the frame at the current position and loads it into the transform preview. When not
     /// opening, it only refreshes a preview already bound to the selected item.
     /// </summary>
-    private async Task PreparePreparedVideoTransformPreviewAsync(bool opening)
+    private async Task LoadVideoTransformFrameAsync(bool opening = false)
     {
         var item = App.ViewModel?.SelectedGalleryItem;
         var media = App.ViewModel?.MediaElement;
@@ -151,7 +148,7 @@ public partial class MainWindow: Window
         if (media != null)
         {
             media.VideoFrameProcessor = ProcessVideoPreviewFrame;
-            media.WhenChanged(() => Dispatcher.UIThread.Post(() => PlayPauseVideo(media.MediaState == MediaState.Play),
+            media.WhenChanged(() => Dispatcher.UIThread.Post(() => PlayPauseVideo(media.MediaState == MediaPlaybackState.Play),
                 DispatcherPriority.Background), "IsOpen", "MediaState", "CanPause", "HasMediaEnded", "IsChanging");
             media.VideoFrameProcessor = ProcessVideoPreviewFrame;
             media.WhenChanged(() => Dispatcher.UIThread.Post(SyncTransformForVideo,
@@ -211,7 +208,7 @@ public partial class MainWindow: Window
         }
     }
 
-    private async void TimelineHolder_OnDrop(object? sender, DragEventArgs e)
+    private async void OnTimelineVideoDrop(object? sender, DragEventArgs e)
     {
         var added = GetDraggedVideo(e);
         var timeline = TimelineHolder.Children.OfType<Timeline>().FirstOrDefault();
@@ -309,5 +306,105 @@ public partial class MainWindow: Window
         if (result == null)
             return;
         await galleryView.OpenProjectAsync(result);
+    }
+
+    /// <summary>
+    /// Joins the dropped recording after the timeline's source into <paramref name="output"/> and
+    /// inserts it as a clip at <paramref name="index"/>, shifting later clips, overlays and plans.
+    /// </summary>
+    private async Task<GalleryItem?> InsertTimelineRecordingAsync(TimelineViewModel timeline, GalleryItem current,
+        GalleryItem added, TimelineSaveModel snapshot, int index, List<WidgetConfig> widgets, string directory,
+        string output, TextBlock status, ProgressBar progress, System.Threading.CancellationToken token)
+    {
+        Directory.CreateDirectory(directory);
+        status.Text = $"Adding {added.Title} to {current.Title}…";
+        return await new ImportHelper().ImportCombined([current, added], output, token, snapshot, index, widgets,
+            value => Dispatcher.UIThread.Post(() =>
+            {
+                progress.IsIndeterminate = false;
+                progress.Value = value * 100;
+            }));
+    }
+
+    /// <summary>The play/pause glyph and the player controls follow the player state.</summary>
+    private void PlayPauseVideo(bool playing = false) => RefreshButtons();
+
+    /// <summary>When the player's seekability changes, an open transform preview reloads its frame.</summary>
+    private async void SyncTransformForVideo()
+    {
+        if (TransformPreview.IsVisible) await LoadVideoTransformFrameAsync();
+    }
+
+    /// <summary>
+    /// While the transform preview is open, the arrow keys move the picture by 1% of the frame.
+    /// </summary>
+    private void TransformPlayer_OnKey(KeyEventArgs e)
+    {
+        if (!TransformPreview.IsVisible || transformItem is null || e.Handled) return;
+        var (x, y) = e.Key switch
+        {
+            Key.Left => (-0.01, 0.0),
+            Key.Right => (0.01, 0.0),
+            Key.Up => (0.0, -0.01),
+            Key.Down => (0.0, 0.01),
+            _ => (0.0, 0.0)
+        };
+        if (x == 0 && y == 0) return;
+        var framing = TransformPreview.Framing;
+        TransformPreview.Framing = framing with
+        {
+            X = Math.Clamp(framing.X + x, -VideoFraming.MaxPositionOffset, VideoFraming.MaxPositionOffset),
+            Y = Math.Clamp(framing.Y + y, -VideoFraming.MaxPositionOffset, VideoFraming.MaxPositionOffset)
+        };
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Draws the timeline's cut transition and video effects at this frame's timeline time. The
+    /// frame is scaled to at most 960 px into one of two bitmaps used in turn, so the player gets a
+    /// new picture each time and the raw frame stays untouched for later refreshes.
+    /// </summary>
+    private WriteableBitmap ProcessVideoPreviewFrame(WriteableBitmap frame, TimeSpan sourceTime)
+    {
+        var timeline = App.ViewModel?.TL?.ViewModel;
+        if (timeline is null || !timeline.TryMapSourceToTimeline(sourceTime, out var time)) return frame;
+        var size = EffectPreviewSize(frame.PixelSize, 960);
+        var effect = JalneTro.Models.VideoEffectFrame.At(timeline.CurrentVideoEffects, time);
+        var (cut, prepared) = FindPreviewTransition(timeline, time, size);
+        var transition = cut.HalfDuration > TimeSpan.Zero && time >= cut.Start && time < cut.End;
+        if (!effect.IsActive && !transition) return frame;
+
+        (previewEffectFrame, previousEffectFrame) = (previousEffectFrame, previewEffectFrame);
+        if (previewEffectFrame?.PixelSize != size)
+        {
+            previewEffectFrame?.Dispose();
+            previewEffectFrame = new WriteableBitmap(size, frame.Dpi, Avalonia.Platform.PixelFormat.Bgra8888,
+                Avalonia.Platform.AlphaFormat.Premul);
+        }
+
+        using (var source = frame.Lock())
+        using (var target = previewEffectFrame.Lock())
+        {
+            var info = new SkiaSharp.SKImageInfo(source.Size.Width, source.Size.Height,
+                SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul);
+            using var from = new SkiaSharp.SKPixmap(info, source.Address, source.RowBytes);
+            using var to = new SkiaSharp.SKPixmap(info.WithSize(size.Width, size.Height), target.Address, target.RowBytes);
+            from.ScalePixels(to, new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear));
+            if (transition)
+            {
+                // Before the cut the outgoing clip is on screen and the incoming one is drawn in,
+                // and the other way round after it.
+                var progress = cut.Progress(time);
+                var incoming = progress >= 0.5;
+                var opposite = cut.Settings.UsesBothClips && prepared is { } frames
+                    ? TransitionSample.At(incoming ? frames.Outgoing : frames.Incoming,
+                        cut.SampleTime(!incoming, progress)).After.Pixels.AsSpan(0, size.Width * size.Height * 4)
+                    : default;
+                JalneTro.Models.CutTransitionDrawing.Apply(target.Address, size.Width, size.Height, target.RowBytes,
+                    opposite, cut.Settings.Kind, progress);
+            }
+            if (effect.IsActive) effect.Apply(target.Address, size.Width, size.Height, target.RowBytes);
+        }
+        return previewEffectFrame;
     }
 }

@@ -10,9 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Alvilix.Helpers;
 using Alvilix.ME.Common;
-using Alvilix.ME.Renderers;
 using Alvilix.Models;
 using MessageIcon = MsBox.Avalonia.Enums.Icon;
 using JalneTro.Classes;
@@ -21,7 +19,6 @@ using JalneTro.Helpers;
 using JalneTro.Models;
 using JalneTro.Rendering;
 using JalneTro.Updates;
-using JalneTro.Views.Validation;
 using static JalneTro.Factories.WidgetFactory;
 namespace JalneTro.Views
 {
@@ -487,6 +484,12 @@ namespace JalneTro.Views
                 FlipVertical = !CurrentFraming.FlipVertical
             });
 
+        private enum VideoAxis { Horizontal, Vertical }
+
+        private Task ToggleVideoFlipAsync(VideoAxis axis) => ApplyDesktopFramingAsync(axis == VideoAxis.Horizontal
+            ? CurrentFraming with { FlipHorizontal = !CurrentFraming.FlipHorizontal }
+            : CurrentFraming with { FlipVertical = !CurrentFraming.FlipVertical });
+
         private async void OnResetFraming(object? sender, RoutedEventArgs e)
             => await ApplyDesktopFramingAsync(VideoFraming.Default);
 
@@ -511,7 +514,7 @@ namespace JalneTro.Views
                 // The item is updated only after the player accepts the framing. The catch
                 // restores both the item and the player to the previous framing.
                 item.Framing = framing;
-                await viewModel!.SaveProjectAsync(item, preserveThumbnail: true);
+                await viewModel!.SaveProjectAsync(item, true);
             }
             catch (Exception ex)
             {

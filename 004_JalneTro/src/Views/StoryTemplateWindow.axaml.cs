@@ -55,7 +55,7 @@ public partial class StoryTemplateWindow : Window
         TransitionPicker.ItemsSource = new Choice<StoryTransitionStyle>[]
         {
             new(StoryTransitionStyle.Cut, "Clean cut"),
-            new(StoryTransitionStyle.Fade, "Dip to black")
+            new(StoryTransitionStyle.DipToBlack, "Dip to black")
         };
         TitlePositionPicker.ItemsSource = new Choice<StoryTitlePosition>[]
         {

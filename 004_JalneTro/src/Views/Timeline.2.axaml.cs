@@ -17,7 +17,7 @@ using JalneTro.Helpers;
 
 public partial class Timeline : UserControl
 {
-    private async void OnSmartCutsChanged(object? sender, EventArgs? e)
+    private async void OnSmartCutsChanged(object? sender, RoutedEventArgs? e)
     {
         var player = App.ViewModel?.MediaElement;
         var vm = _vm;
@@ -70,7 +70,7 @@ public partial class Timeline : UserControl
         }
     }
 
-    private async void OnSmartCutsHideRequested(object? sender, EventArgs? e)
+    private async void OnSmartCutsHideRequested(object? sender, RoutedEventArgs? e)
     {
         var review = _smartCutsReview;
         if (review is null || _smartCutsPlayerBusy || _applyingSmartCuts)
@@ -88,7 +88,7 @@ public partial class Timeline : UserControl
 
     // The flat review describes the current mixed Story structure in source
     // time.
-    private async Task ShowSmartCutsReview(StoryPlan plan)
+    private async Task BeginSmartCutsReviewAsync(StoryPlan plan)
     {
         var player = App.ViewModel?.MediaElement;
         if (_vm is null ||
@@ -118,6 +118,7 @@ public partial class Timeline : UserControl
                     review.SetTitle(i, segment.Label);
             }
         _smartCutsReview = review;
+        _vm.SmartCutsReview = review;
         _smartCutsSource = player.Source;
         // Hiding the review seeks back to this position.
         _smartCutsPreviousPosition = player.Position;
@@ -201,10 +202,13 @@ public partial class Timeline : UserControl
             false);
     }
 
+#if LEGACY_TRANSITION_MARKER
+    // Older transition menu (Fade/Dissolve only) and marker: Timeline.cs holds the full
+    // CreateTransitionMenu, and UpdateTransitionMarkers/ConfigurePlainCutMarker draw the markers.
     private static MenuFlyout CreateTransitionMenu(TimelineViewModel vm, TimelineViewModel.CutBoundary cut) {
         var transition = cut.Transition ?? new CutTransition();
         // The editor must also be able to remove an existing Fade/Dissolve.
-        var menu = new MenuFlyout { Placement = Avalonia.Controls.Primitives.PlacementMode.Pointer };
+        var menu = new MenuFlyout { Placement = PlacementMode.Pointer };
         var none = new MenuItem { Header = "None" };
         none.Click += (_, _) => vm.SetCutTransition(cut, null, 0);
         menu.Items.Add(none);
@@ -291,4 +295,5 @@ public partial class Timeline : UserControl
         };
         timeline.MarkerLayer.Children.Add(marker);
     }
+#endif
 }

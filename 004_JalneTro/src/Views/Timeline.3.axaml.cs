@@ -7,9 +7,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
-using JalneTro.Constants;
 using JalneTro.Models;
-using JalneTro.Services;
 using JalneTro.ViewModels;
 
 namespace JalneTro.Views

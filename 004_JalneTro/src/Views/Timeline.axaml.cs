@@ -10,11 +10,12 @@ using AvaloniaTimeline = Avalonia.Controls.UserControl;
 using Avalonia.Threading;
 using Alvilix.ME;
 using JalneTro.Helpers;
-using JalneTro.PCL;
 using JalneTro.Models;
 using JalneTro.ViewModels;
+#if LEGACY_PENDING_EFFECTS
 using static JalneTro.PLV.AppHelper;
 using JalneTro.Handlers;
+#endif
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -408,6 +409,11 @@ namespace JalneTro.Views
             if (_draggedSmartCutBoundary >= 0) { _draggedSmartCutBoundary = -1; RestartClipTitles(); }
         }
 
+#if LEGACY_PENDING_EFFECTS
+        // Older Cancel/Apply handlers of the pending-effect editing model (TransitionHandler,
+        // AppHelper.Cut/Deselect), which is not in the tree. The Cancel and Apply buttons use
+        // OnSmartCutsHideRequested and OnSmartCutsChanged (Timeline.2.axaml.cs), which apply the
+        // review through TimelineViewModel.ApplyStoryPlan.
         async void OnCancelSmartCuts(object? sender, RoutedEventArgs e)
         {
             if (_smartCutsReview is not { } review) return;
@@ -474,6 +480,8 @@ namespace JalneTro.Views
                 _applyingSmartCuts = false; if (_smartCutsReview == review) { _smartCutsReview = null; if (TopLevel.GetTopLevel(this) is MainWindow window) window.HideStoryTreatment(); UpdateTransitionVisibility(); }
             }
         }
+
+#endif
 
         void UpdateTransitionMarkers()
         {

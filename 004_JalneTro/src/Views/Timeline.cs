@@ -16,7 +16,6 @@ using Avalonia.Platform;
 using JalneTro.Classes;
 using JalneTro.Controls;
 using JalneTro.Models;
-using JalneTro.Storytelling.Smartcut;
 using JalneTro.ViewModels;
 
 namespace JalneTro.Views
@@ -24,6 +23,21 @@ namespace JalneTro.Views
     public partial class Timeline : UserControl
     {
         private static readonly Cursor TrimCursor = new(StandardCursorType.SizeWestEast);        private static readonly Cursor RangeCursor = new(StandardCursorType.Hand);
+
+        public Timeline()
+        {
+            InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+            AttachedToVisualTree += OnAttachedToVisualTree;
+            // The playhead is dragged to scrub; a click elsewhere on the timeline seeks there.
+            _playhead = Playhead;
+            Playhead.PointerPressed += OnPlayheadPointerPressed;
+            Playhead.PointerMoved += OnPlayheadPointerMoved;
+            Playhead.PointerReleased += OnPlayheadPointerReleased;
+            PointerPressed += Timeline_OnPointerPressed;
+            SmartCutsTitleBox.TextChanged += (_, _) => UpdateSmartCutsTitle(SmartCutsTitleBox.Text);
+            SmartCutsRanges.GetObservable(BoundsProperty).Subscribe(BuildSmartCutsRuler);
+        }
 
         private static void ConfigurePlainCutMarker(Button marker, double x, double trackWidth, TimelineViewModel timeline, TimelineViewModel.CutBoundary cut)
         {

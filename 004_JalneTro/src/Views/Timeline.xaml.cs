@@ -328,7 +328,7 @@ public partial class Timeline : UserControl
 
             if (e.Key == Key.Escape)
             {
-                OnCancelSmartCuts(sender, e);
+                OnSmartCutsHideRequested(sender, e);
                 e.Handled = true;
             }
 
@@ -547,7 +547,7 @@ public partial class Timeline : UserControl
                     catch (Exception exception) when (exception is not OperationCanceledException)
                     {
                         unavailable = true;
-                        App.Log.Warning("Timeline clip title generation failed", exception);
+                        App.Log.Warn("Timeline clip title generation failed", exception);
                     }
 
                     // The result is dropped if the run was cancelled, the title was not applied,
@@ -618,6 +618,7 @@ public partial class Timeline : UserControl
 
         // The player's cut lookahead is cleared so normal playback ignores the review's cuts.
         App.ViewModel?.MediaElement?.SetPlaybackCutLookahead(null);
+        if (_vm?.SmartCutsReview == _smartCutsReview) _vm!.SmartCutsReview = null;
         _smartCutsReview = null;
         _smartCutsPreviewSpeedPlan = null;
         _smartCutsSource = null;

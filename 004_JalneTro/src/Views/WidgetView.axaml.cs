@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ThemeEditor.Controls.ColorPicker;
 using Alvilix.Models;
 using JalneTro.Factories;
 using JalneTro.Helpers;

@@ -31,7 +31,7 @@ namespace JalneTro.Views
                 // start no drag.
                 if (sender is Panel { DataContext: WidgetItem widget })
                 {
-                    IDataTransfer data = new DataTransfer();
+                    DataTransfer data = new DataTransfer();
                     MainWindowViewModel vm = App.ViewModel;
                     // When vm is null, CanAdd still runs with null paths.
                     if (!FlightMetricWidget.CanAdd(widget.Type,

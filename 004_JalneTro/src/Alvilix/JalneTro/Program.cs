@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Avalonia;
-using ReactiveUI.Avalonia.Reactive;
+using ReactiveUI.Avalonia;
 using JalneTro.Updates;
 
 namespace Alvilix.JalneTro;
