@@ -33,7 +33,7 @@ public sealed class AppFixture : IDisposable
 
     public AppFixture()
     {
-        Session = HeadlessUnitTestSession.StartNew(typeof(AppFixture));
+        Session = HeadlessUnitTestSession.StartNew(typeof(AppFixture), AvaloniaTestIsolationLevel.PerAssembly);
         Run(async () =>
         {
             Window = (MainWindow)App.MainWindow;

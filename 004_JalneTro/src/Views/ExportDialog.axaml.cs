@@ -540,9 +540,9 @@ public partial class ExportDialog : UserControl
             _exportTokens[id] = cts;
             model.OnCancellationRequested += CancellationRequested;
 
+            // SaveCurrent reads the main window's view model, which only the UI thread may touch.
             if (outputKind == ExportOutputKind.ProjectPackage)
-                await Task.Run(() =>
-                    ProjectPackageService.SaveCurrent(destination.PrimaryPath), cts.Token);
+                ProjectPackageService.SaveCurrent(destination.PrimaryPath);
             else if (outputKind == ExportOutputKind.OverlayWithAlphaMatte)
             {
                 // The overlay and matte passes share one progress bar. The overlay covers 0–50 and
@@ -656,6 +656,13 @@ public partial class ExportDialog : UserControl
             IsStabilize = false,
             StoryPlan = App.ViewModel?.TL?.ViewModel?.ActiveStoryPlan,
             SpeedPlan = App.ViewModel?.TL?.ViewModel?.ActiveSpeedPlan,
+            VideoEffects = App.ViewModel?.TL?.ViewModel?.CurrentVideoEffects ?? Array.Empty<TimedVideoEffect>(),
+            CutTransitions = App.ViewModel?.TL?.ViewModel?.ActiveCutTransitions ?? Array.Empty<TimedCutTransition>(),
+            // One span per kept base clip, in source time like KeepSegments.
+            ClipAudio = App.ViewModel?.TL?.ViewModel?.Tracks.Where(track => track.IsBaseVideo).SelectMany(track => track.Clips)
+                .Select(clip => new JalneTro.Rendering.ClipAudioSpan(clip.SourceStart.TotalSeconds,
+                    (clip.SourceStart + clip.Duration).TotalSeconds, clip.Audio ?? JalneTro.Rendering.ClipAudioSettings.Default))
+                .ToList() ?? new List<JalneTro.Rendering.ClipAudioSpan>(),
             OutputKind = outputKind,
             ChromaColor = chromaColor
         };

@@ -195,7 +195,8 @@ namespace JalneTro.Views
                 new() { Name = "Width", Value = "240" },
                 new() { Name = "Height", Value = "72" }
             };
-            foreach (var pair in new TextLabel(text, 0.3, 600, "#FFFFFF", "center", false, "#000000", 0.65).Properties())
+            // ForeColor goes right after Width and Height: WidgetBase reads slot 2 as the colour.
+            foreach (var pair in new TextLabel(text, 0.3, 600, "#FFFFFF", "center", false, "#000000", 0.65).Properties().OrderBy(pair => pair.Key != "ForeColor"))
                 properties.Add(new Property { Name = pair.Key, Value = pair.Value });
             var widget = new WidgetItem { Name = "Text", Type = "Text", Props = properties };
             // Centers the 240x72 box in the media bounds. AddOverlay then clamps it to the

@@ -1,0 +1,188 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using JalneTro.Classes;
+using JalneTro.Exporter;
+using JalneTro.Helpers;
+using JalneTro.Models;
+using JalneTro.ViewModels;
+using JalneTro.Views;
+
+namespace JalneTro.Tests;
+
+// Jobs 47-51. The Export dialog's video plans end in pad/setsar, which this FFmpeg build lacks, so
+// its MP4 and overlay renders are checked through the Exporter it hands them to, with a scale-only filter.
+[Collection("app")]
+public sealed class ExportTests(AppFixture app)
+{
+    static readonly string Dir = Directory.CreateTempSubdirectory("jalnetro-export").FullName;
+    static readonly Lazy<string> Source = new(() => AppFixture.MakeVideo(Path.Combine(Dir, "source.mp4"), 2, 160, 120));
+
+    [Fact]
+    public Task Dialog_saves_a_project_package_and_keeps_overlay_outputs_behind_the_plan() => app.Run(async () =>
+    {
+        await ExportUi.OpenVideo(Source.Value);
+        App.ViewModel.DisplayExportWindow();
+        ExportDialog dialog = null;
+        Assert.True(await AppFixture.Until(() => (dialog = ExportUi.Find<ExportDialog>()) != null));
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        // Free: only the plain video and the package can be chosen.
+        Assert.All(model.OutputTypes, option => Assert.Equal(option.Kind is ExportOutputKind.VideoWithWidgets or ExportOutputKind.ProjectPackage, option.IsEnabled));
+        model.SelectedOutput = model.OutputTypes.Single(option => option.Kind == ExportOutputKind.ChromaOverlay);
+        Assert.Equal(ExportOutputKind.VideoWithWidgets, model.SelectedOutput.Kind);
+        model.SelectedOutput = model.OutputTypes.Single(option => option.Kind == ExportOutputKind.ProjectPackage);
+        model.NewFileName = "trip";
+        model.SelectedFolder = Dir;
+        ExportUi.Click(dialog, "Export");
+
+        var package = Path.Combine(Dir, "trip.jalnetro");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == package && job.IsFinished)));
+        using (var zip = ZipFile.OpenRead(package))
+        using (var manifest = new StreamReader(zip.GetEntry("project.json")!.Open()))
+            Assert.Contains(Source.Value, await manifest.ReadToEndAsync());
+        // The progress window stays until nothing is exporting, then closes.
+        var status = ExportUi.Find<ExportStatusDialog>();
+        var close = status.FindControl<Button>("bntClose");
+        Assert.True(await AppFixture.Until(() => close.IsVisible));
+        ExportUi.Click(close);
+        Assert.True(await AppFixture.Until(() => ExportUi.Find<ExportStatusDialog>() == null));
+    });
+
+    [Theory]
+    [InlineData(ExportOutputKind.VideoWithWidgets, "v.mp4", "Audio: aac", true)]
+    [InlineData(ExportOutputKind.VideoWithWidgets, "v.mp4", "Video: h264", false)]
+    [InlineData(ExportOutputKind.TransparentMov, "o_overlay.mov", "Video: png", true)]
+    [InlineData(ExportOutputKind.TransparentWebM, "o_overlay.webm", "Video: vp9", true)]
+    [InlineData(ExportOutputKind.ProRes4444, "o_prores4444.mov", "Video: prores", true)]
+    [InlineData(ExportOutputKind.ChromaOverlay, "o_chroma.mp4", "Video: h264", true)]
+    [InlineData(ExportOutputKind.AlphaMatte, "o_alpha.mp4", "Video: h264", true)]
+    [InlineData(ExportOutputKind.TransparentPngSequence, "frame_%06d.png", "Video: png", false)]
+    public Task Exporter_renders_each_output_kind_over_the_kept_clips(ExportOutputKind kind, string name, string stream, bool inOrder) => app.Run(async () =>
+    {
+        // Clips moved out of source order are rendered one by one and joined.
+        var output = Path.Combine(Directory.CreateDirectory(Path.Combine(Dir, $"{kind}{inOrder}")).FullName, name);
+        var states = await Export(output, kind, inOrder ? [(0.2, 0.6), (1.0, 1.4)] : [(1.0, 1.4), (0.2, 0.6)]);
+        Assert.Equal(ExportStatus.Finished, states.Last());
+        var probe = Probe(output);
+        Assert.Contains(stream, probe);
+        Assert.Matches(@"Duration: 00:00:00\.[78]", probe);
+        if (kind == ExportOutputKind.TransparentPngSequence) Assert.Equal(20, Directory.GetFiles(Path.GetDirectoryName(output)!).Length);
+    });
+
+    [Fact]
+    public Task Video_effects_reach_only_their_span_of_the_export() => app.Run(async () =>
+    {
+        var output = Path.Combine(Dir, "effect.mp4");
+        await Export(output, ExportOutputKind.VideoWithWidgets, [(0, 2)],
+            [new TimedVideoEffect(TimeSpan.Zero, TimeSpan.FromSeconds(0.5), new VideoEffectSettings(VideoEffectKind.BlackAndWhite, 1))]);
+        // Mean colourfulness (max - min channel) of a frame: the test pattern is far from grey.
+        double Colour(string at)
+        {
+            using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, at));
+            return frame.Pixels.Average(p => Math.Max(p.Red, Math.Max(p.Green, p.Blue)) - (double)Math.Min(p.Red, Math.Min(p.Green, p.Blue)));
+        }
+        Assert.InRange(Colour("0.1"), 0, 20);
+        Assert.InRange(Colour("1.5"), 60, 255);
+    });
+
+    [Fact]
+    public Task Cancel_stops_the_running_export_once() => app.Run(async () =>
+    {
+        var job = new ExportModel { Id = Guid.NewGuid(), Status = ExportStatus.InProgress };
+        using var cancel = new CancellationTokenSource();
+        var requests = 0;
+        job.OnCancellationRequested += (_, _) => { requests++; cancel.Cancel(); };
+        var states = new List<ExportStatus>();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Export(Path.Combine(Dir, "cancel.mp4"), ExportOutputKind.VideoWithWidgets, [(0, 2)],
+            progress: state => { states.Add(state); job.CancelCommand.Execute(null); job.CancelCommand.Execute(null); }, token: cancel.Token));
+        Assert.Equal((1, ExportStatus.Cancelled, "Cancelled"), (requests, states.Last(), job.StatusString));
+        Assert.False(job.CancelCommand.CanExecute(null));
+    });
+
+    [Theory]
+    [InlineData("clip.mov", "youtube", "Share a completed MP4 export")]
+    [InlineData("clip.mp4", "vimeo", "Choose YouTube or TikTok")]
+    [InlineData("clip.mp4", "tiktok", "Sign in to JalneTro again")]
+    public async Task Sharing_refuses_other_files_platforms_and_signed_out_users(string name, string platform, string message)
+    {
+        var file = Path.Combine(Dir, name);
+        File.WriteAllBytes(file, new byte[2000]);
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new DesktopSharingClient().PrepareAsync(file, platform, "Ride", new Progress<double>(), default));
+        Assert.Contains(message, error.Message);
+    }
+
+    /// <summary>
+    /// The Exporter as ExportDialog.RunExporterAsync runs it (on a worker, the UI thread drawing the
+    /// overlay), with a scale-only plan.
+    /// </summary>
+    static async Task<List<ExportStatus>> Export(string output, ExportOutputKind kind, List<(double, double)> keep,
+        TimedVideoEffect[] effects = null, Action<ExportStatus> progress = null, CancellationToken token = default)
+    {
+        var states = new List<ExportStatus>();
+        var exporter = new JalneTro.Exporter.Exporter
+        {
+            Id = Guid.NewGuid(), ExportNewFile = output, ExportFolder = Path.GetDirectoryName(output), ExportOriginalFile = Source.Value,
+            ResxBasePath = Path.GetFullPath(JalneTro.Updates.UserData.Cache), VideoFilter = "scale=160:120", VideoSize = new Size(160, 120),
+            WidgetConfigs = [], KeepSegments = keep, IsTrial = true, OutputKind = kind, VideoEffects = effects ?? []
+        };
+        exporter.ProgressChanged += (_, e) => { lock (states) states.Add(e.ProgressState); progress?.Invoke(e.ProgressState); };
+        await Task.Run(() => exporter.Execute(token));
+        return states;
+    }
+
+    static readonly string Tool = Path.Combine(AppContext.BaseDirectory, "Lib", "9.0.2", "ffmpeg");
+
+    static string Probe(string path)
+    {
+        using var probe = Process.Start(new ProcessStartInfo(Tool, $"-hide_banner -i \"{path}\"") { RedirectStandardError = true })!;
+        var text = probe.StandardError.ReadToEnd();
+        probe.WaitForExit();
+        return text;
+    }
+
+    static byte[] Frame(string path, string at)
+    {
+        using var decode = Process.Start(new ProcessStartInfo(Tool, $"-hide_banner -loglevel error -ss {at} -i \"{path}\" -frames:v 1 -f image2pipe -c:v png -")
+            { RedirectStandardOutput = true })!;
+        using var frame = new MemoryStream();
+        decode.StandardOutput.BaseStream.CopyTo(frame);
+        decode.WaitForExit();
+        return frame.ToArray();
+    }
+}
+
+/// <summary>Finding and clicking the app's windows and buttons, and opening a video as the gallery does.</summary>
+static class ExportUi
+{
+    public static MainWindow Main => (MainWindow)App.MainWindow;
+
+    public static T Find<T>() where T : Control =>
+        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows
+            .Select(window => window as T ?? window.Content as T).FirstOrDefault(found => found != null);
+
+    public static void Click(Control root, string content) =>
+        Click(root.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, content)));
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The main window shown and loaded (its Loaded handler hands the view model the overlay grid).</summary>
+    public static async Task Ready()
+    {
+        if (!ExportUi.Main.IsVisible) ExportUi.Main.Show();
+        Assert.True(await AppFixture.Until(() => ExportUi.Main.IsLoaded && App.ViewModel.OpacityGrid != null));
+    }
+
+    /// <summary>As NewProject_Click: a new project, the video imported into it and opened.</summary>
+    public static async Task OpenVideo(string path)
+    {
+        await Ready();
+        await App.ViewModel.CreateWorkspaceAsync(Path.GetFileNameWithoutExtension(path));
+        await App.ViewModel._ImportHelper.Import(path);
+        await ExportUi.Main.galleryView.OpenProjectAsync(App.ViewModel.GalleryItems.First(item => item.VideoFilePath == path));
+        Assert.True(await AppFixture.Until(() => App.ViewModel.TL?.ViewModel?.SourcePath == path && App.ViewModel.MediaElement.IsOpen));
+    }
+}
