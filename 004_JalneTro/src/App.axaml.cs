@@ -128,6 +128,7 @@ public class App : Avalonia.Application
             try
             {
                 await Library.LoadFFmpegAsync();
+                Log.Info("Video engine started: FFmpeg " + global::FFmpeg.AutoGen.ffmpeg.av_version_info());
                 nativeReady.TrySetResult(true);
             }
             catch (Exception ex)
