@@ -168,7 +168,7 @@ public partial class GpsSyncWindow : Window
         var offset = draft.Offset;
         try
         {
-            var suggestion = await Task.Run(() => JalneTro.Helpers.VideoGpsSync.Suggest(sourcePath, duration, samples, offset, analysis.Token));
+            var suggestion = await Task.Run(() => JalneTro.Helpers.VideoGpsSync.Suggest(sourcePath, duration, samples.Select(sample => (sample.Seconds, sample.Speed / 3.6)).ToArray(), offset, analysis.Token));
             // Drops the result if the user changed the offset or closed the window meanwhile.
             if (closed || analysis.IsCancellationRequested) return;
             if (suggestion is double value)
