@@ -50,18 +50,14 @@ public class TelemetryTests : IDisposable
     }
 
     [Fact]
-    public async Task ShortSpeedGapsAreInVideoSecondsWithAStraightSchedule()
+    public async Task AcceptedSpeedEstimatesFillTheGapDuringPlayback()
     {
         // One point a second, 5 m/s (18 km/h) until 3 s, then nothing until 10 m/s at 6 s; the track runs 1 s ahead.
         var points = string.Concat(new[] { 0, 1, 2, 3, 6, 7, 8, 9 }.Select(second =>
             $"<trkpt lat=\"47.{second:000}\" lon=\"8\"><time>2024-05-01T10:00:0{second}Z</time><speed>{(second < 6 ? 5 : 10)}</speed></trkpt>"));
         var telemetry = await Load(Mp4Builder.File(), "{\"TelemetryOrigin\":\"Gpx\",\"TelemetryOffsetSeconds\":1}",
             (_, gpx) => File.WriteAllText(gpx, $"<gpx><trk><trkseg>{points}</trkseg></trk></gpx>"));
-
-        var gap = Assert.Single(Telemetry.FindShortSpeedGaps(telemetry.TelemetryData, TimeSpan.FromSeconds(10)));
-        Assert.Equal((2.0, 5.0), (gap.Start, gap.End));
-        Assert.Equal([18.0, 21, 24, 27, 30, 33, 36], gap.Speeds.Select(speed => Math.Round(speed, 9)));
-        Assert.Empty(Telemetry.FindShortSpeedGaps(telemetry.TelemetryData, TimeSpan.FromSeconds(4)));
+        var gap = new EstimatedSpeedGap(2, 5, [18.0, 21, 24, 27, 30, 33, 36]);
 
         // Accepting the suggestion fills the gap during playback.
         Assert.True(telemetry.SetSpeedEstimates(telemetry.GetSpeedEnhancementSource(), [gap]));

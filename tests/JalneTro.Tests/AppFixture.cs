@@ -78,9 +78,9 @@ public sealed class AppFixture : IDisposable
 
     /// <summary>
     /// Makes a video with the FFmpeg tool: h264/aac mp4 of the given length and size, 25 fps,
-    /// a moving test pattern drawn by Skia and a 440 Hz tone.
+    /// a changing colour (or what draw paints on frame n) and a 440 Hz tone.
     /// </summary>
-    public static string MakeVideo(string path, double seconds = 2, int width = 320, int height = 240)
+    public static string MakeVideo(string path, double seconds = 2, int width = 320, int height = 240, Action<SkiaSharp.SKBitmap, int> draw = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tool = Path.Combine(AppContext.BaseDirectory, "Lib", "9.0.2", "ffmpeg");
@@ -93,7 +93,8 @@ public sealed class AppFixture : IDisposable
             for (var frame = 0; frame < seconds * 25; frame++)
             {
                 using var bitmap = new SkiaSharp.SKBitmap(width, height);
-                bitmap.Erase(new SkiaSharp.SKColor((byte)(frame * 5), 80, (byte)(255 - frame * 5)));
+                if (draw is null) bitmap.Erase(new SkiaSharp.SKColor((byte)(frame * 5), 80, (byte)(255 - frame * 5)));
+                else draw(bitmap, frame);
                 bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).SaveTo(input);
             }
         encoder.WaitForExit();

@@ -24,11 +24,11 @@ static class Ride
     }
 
     /// <summary>New project → import a fresh recording → open it in the editor, as NewProject_Click does.</summary>
-    public static async Task<GalleryItem> Open(double seconds = 2)
+    public static async Task<GalleryItem> Open(double seconds = 2, Action<SkiaSharp.SKBitmap, int> draw = null)
     {
         var window = await Window();
         var vm = App.ViewModel;
-        var video = AppFixture.MakeVideo(Path.Combine(AppFixture.Home, "rides", $"ride{++count}.mp4"), seconds);
+        var video = AppFixture.MakeVideo(Path.Combine(AppFixture.Home, "rides", $"ride{++count}.mp4"), seconds, draw: draw);
         RidePicker.Use(window, video);
         Click(window, "NewProject_Click");
         Assert.True(await AppFixture.Until(() => vm.SelectedGalleryItem?.VideoFilePath == video
@@ -217,7 +217,8 @@ public sealed class TelemetryTests(AppFixture app)
     [Fact]
     public Task Short_gps_gaps_are_filled_with_estimates_and_removed_again() => app.Run(async () =>
     {
-        var item = await Ride.Open(12);
+        // The camera travels forward all along (a steady zoom), so the video's motion vouches for the gap.
+        var item = await Ride.Open(12, Forward);
         await Ride.ImportGps(item, Ride.Gpx("gaps.gpx", 12, 10, true, 4, 5, 6));
         Assert.True(await AppFixture.Until(() => Main.SpeedEnhancementSuggestion.IsVisible));
         Assert.Equal("Fill 1 GPS gap", Main.SpeedEnhancementLabel.Text);
@@ -229,6 +230,21 @@ public sealed class TelemetryTests(AppFixture app)
         Assert.Equal(0, Telemetry.Instance.EstimatedSpeedGapCount);
         Assert.False(File.Exists(cache));
     });
+
+    /// <summary>Frame n of a steady zoom into a pattern that repeats in log-radius: rings and sectors flowing outwards.</summary>
+    private static void Forward(SkiaSharp.SKBitmap bitmap, int frame)
+    {
+        var (width, height) = (bitmap.Width, bitmap.Height);
+        var pixels = new SkiaSharp.SKColor[width * height];
+        for (var index = 0; index < pixels.Length; index++)
+        {
+            double dx = index % width - width / 2.0, dy = index / width - height / 2.0;
+            var ring = Math.Sin(2 * Math.PI * (Math.Log(Math.Max(1, Math.Sqrt(dx * dx + dy * dy))) - frame * 0.012) / 0.3);
+            var level = (byte)(128 + 110 * ring * Math.Sign(Math.Sin(8 * Math.Atan2(dy, dx))));
+            pixels[index] = new SkiaSharp.SKColor(level, level, level);
+        }
+        bitmap.Pixels = pixels;
+    }
 
     [Fact]
     public Task Opening_a_recording_with_a_track_loads_highlight_markers_shown_only_with_the_plan() => app.Run(async () =>

@@ -241,8 +241,9 @@ public partial class MainWindow : Window
             }
 
             if (points is null) return;
-            var gaps = await Task.Run(() => Telemetry.FindShortSpeedGaps(
-                points, TimeSpan.FromSeconds(input.DurationSeconds)));
+            var offset = Telemetry.Instance.EffectiveSyncOffset.TotalSeconds;
+            var gaps = await Task.Run(() => VideoSpeedGapEstimator.Estimate(input.Path, input.DurationSeconds,
+                VideoSpeedGapEstimator.FindGaps(points, offset, input.DurationSeconds), operation.Token));
             if (gaps.Length == 0 || !IsCurrentSpeedSuggestion(input)) return;
             suggestedSpeedGaps = gaps;
             ShowTelemetrySuggestion(gaps.Length == 1 ? "Fill 1 GPS gap" : $"Fill {gaps.Length} GPS gaps",

@@ -579,44 +579,6 @@ public sealed class Telemetry
         }
     }
 
-    /// <summary>
-    /// Short GPS outages (1 to 5 s, both ends at 5 km/h or more, inside the video) with a
-    /// straight-line speed schedule in half-second steps. Times are video seconds, as playback
-    /// maps the points (<see cref="GetVideoTime(KLV)"/>); points are the loaded track's.
-    /// </summary>
-    public static EstimatedSpeedGap[] FindShortSpeedGaps(IReadOnlyList<KLV> points, TimeSpan duration)
-    {
-        var seconds = points.Select(point => Instance.GetVideoTime(point).TotalSeconds).ToArray();
-        var cadences = seconds.Zip(seconds.Skip(1), (left, right) => right - left)
-            .Where(cadence => cadence is > 0 and <= 5).Order().ToArray();
-        if (points.Count < 6 || cadences.Length < 5) return [];
-        // A gap is a skipped point or at least 2.5 median cadences (1.25 s at least) without a fix.
-        var minimumMissing = Math.Max(1.25, cadences[cadences.Length / 2] * 2.5);
-        var gaps = new List<EstimatedSpeedGap>();
-        var lastFix = -1;
-        for (var index = 0; index < points.Count; index++)
-        {
-            var point = points[index];
-            if (point.StartsGpsSegment) lastFix = -1;
-            if (point.GPSFix is not (null or "" or "2d" or "3d" or "dgps" or "pps") || point.HDOP > 500
-                || !double.IsFinite(point.GroundSpeed) || point.GroundSpeed is < 0 or > 400)
-                continue;
-            if (lastFix >= 0)
-            {
-                var (start, end, before) = (seconds[lastFix], seconds[index], points[lastFix].GroundSpeed);
-                if (start >= 0 && end <= duration.TotalSeconds && end - start is >= 1 and <= EstimatedSpeedGap.MaximumSeconds
-                    && (index > lastFix + 1 || end - start >= minimumMissing) && before >= 5 && point.GroundSpeed >= 5)
-                {
-                    var steps = (int)Math.Ceiling((end - start) * 2);
-                    gaps.Add(new EstimatedSpeedGap(start, end,
-                        [.. Enumerable.Range(0, steps + 1).Select(step => before + (point.GroundSpeed - before) * step / steps)]));
-                }
-            }
-            lastFix = index;
-        }
-        return [.. gaps];
-    }
-
     private static readonly object instancelock = new object();
     private static Telemetry instance = null;
 
