@@ -71,6 +71,8 @@ public sealed class AppFixture : IDisposable
         {
             if (watch.Elapsed.TotalSeconds > seconds) return false;
             Dispatcher.UIThread.RunJobs();
+            // Layout and rendering run on the render timer, which the headless platform ticks only when asked.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             await Task.Delay(25);
         }
         return true;
