@@ -70,8 +70,7 @@ public sealed class WidgetTests(AppFixture app)
         Main.OverlayTextInput.Text = "Hello ride";
         Main.OverlayTextDone.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var view = Main.WidgetsContainer.Children.OfType<WidgetView>().Single(v => v.Type == "Text");
-        Assert.True(await AppFixture.Until(() => view.Content is TextWidget && view.Bounds.Width > 0));
-        Assert.True(Ink(view) > 100);
+        Assert.True(await AppFixture.Until(() => view.Content is TextWidget && view.Bounds.Width > 0 && Ink(view) > 100));
         var config = Vm.WidgetConfigs[view.ID];
         Assert.Contains(Vm.TL.ViewModel.Tracks.SelectMany(t => t.Clips), c => c.WidgetId == config.TimelineId);
         Assert.True(await AppFixture.Until(() => File.Exists(ProjectRepository.GetWidgetPath(Vm.ResxDir, item)) && Saved(item).Contains("Hello ride")));
@@ -134,8 +133,7 @@ public sealed class WidgetTests(AppFixture app)
         await Ride.ImportGps(item, Ride.Gpx("gauge.gpx", 30));
         var view = await Drop(card);
         Assert.IsType(kind, view.Content);
-        Assert.True(await AppFixture.Until(() => view.Bounds.Width > 0));
-        Assert.True(Ink(view) > 50);
+        Assert.True(await AppFixture.Until(() => view.Bounds.Width > 0 && Ink(view) > 50));
     });
 
     [Fact]
@@ -146,8 +144,7 @@ public sealed class WidgetTests(AppFixture app)
         Assert.IsType<ImageWidget>(view.Content);
         var clip = Vm.TL.ViewModel.Tracks.SelectMany(t => t.Clips).Single(c => c.WidgetId == Vm.WidgetConfigs[view.ID].TimelineId);
         Assert.Equal((TimeSpan.Zero, TimeSpan.FromSeconds(3)), (clip.Start, clip.Duration));
-        Assert.True(await AppFixture.Until(() => view.Bounds.Width > 0));
-        Assert.True(Ink(view) > 50);
+        Assert.True(await AppFixture.Until(() => view.Bounds.Width > 0 && Ink(view) > 50));
     });
 
     [Fact]
@@ -184,8 +181,7 @@ public sealed class WidgetTests(AppFixture app)
         var style = Main.WidgetProps.GetVisualDescendants().OfType<ComboBox>().First(c => c.Items.OfType<ComboBoxItem>().Any(i => Equals(i.Content, "Circle")));
         style.SelectedIndex = 2;
         var capture = typeof(GPSPath).GetField("_circleCapture", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
-        Assert.True(await AppFixture.Until(() => (view.Content as Control)?.Bounds.Width > 0 && Ink(view) > 0 && capture.GetValue(view.Content) is Task { IsCompleted: true }, 30));
-        Assert.True(Ink(view) > 50);
+        Assert.True(await AppFixture.Until(() => (view.Content as Control)?.Bounds.Width > 0 && capture.GetValue(view.Content) is Task { IsCompleted: true } && Ink(view) > 50, 30));
     });
 
     [Fact]
@@ -202,7 +198,6 @@ public sealed class WidgetTests(AppFixture app)
         RidePicker.Use(Main, png);
         Main.WidgetProps.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "↻  Replace")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var config = Vm.WidgetConfigs[view.ID];
-        Assert.True(await AppFixture.Until(() => config.PropValue[config.PropName.IndexOf("Image")] == png && Saved(item).Contains("logo.png")));
-        Assert.True(Ink(view) > 50);
+        Assert.True(await AppFixture.Until(() => config.PropValue[config.PropName.IndexOf("Image")] == png && Saved(item).Contains("logo.png") && Ink(view) > 50));
     });
 }
