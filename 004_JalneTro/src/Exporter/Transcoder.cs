@@ -432,9 +432,7 @@ partial class Transcoder
         {
             ffmpeg.av_dict_set(options, "preset", "fast", 0);
             ffmpeg.av_dict_set(options, "crf", "18", 0);
-            // The generic profile option takes the number (FFmpeg 7.1 no longer names it "high");
-            // libx264 maps AV_PROFILE_H264_HIGH to its High profile.
-            ffmpeg.av_dict_set(options, "profile", ffmpeg.AV_PROFILE_H264_HIGH.ToString(), 0);
+            ffmpeg.av_dict_set(options, "profile", "high", 0);
             ffmpeg.av_dict_set(options, "x264-params", "log=none", 0);
         }
     }
