@@ -5,7 +5,7 @@
 # comes from this machine's own apt sources, with x264, libvpx and vid.stab. The build is kept in a
 # cache outside the clone ($HOME/.cache/jalnetro-ffmpeg/<version>-<arch>) and laid from there.
 # Nothing of it is committed: the default folder, artifacts/ffmpeg/<arch>, is ignored by git.
-# Needs: build-essential nasm pkg-config libx264-dev libvpx-dev libvidstab-dev.
+# Needs: build-essential nasm pkg-config patchelf libx264-dev libvpx-dev libvidstab-dev.
 # Usage: build/fetch-ffmpeg.sh [target-folder]
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
@@ -37,13 +37,14 @@ if [ ! -e "$cache/bin/ffmpeg" ]; then
   tar xf "$(ls "$work"/src/ffmpeg_*.orig.tar.* | grep -v "\.asc$" | head -n1)" -C "$work/src"
   source_dir="$(find "$work/src" -mindepth 1 -maxdepth 1 -type d -name 'ffmpeg*' | head -n1)"
   (cd "$source_dir" && ./configure --prefix="$work/prefix" --enable-shared --disable-static --enable-gpl \
-      --enable-libx264 --enable-libvpx --enable-libvidstab --disable-doc --disable-debug \
-      --extra-ldflags="-Wl,-rpath,'\$\$ORIGIN'" >"$work/configure.log" \
+      --enable-libx264 --enable-libvpx --enable-libvidstab --disable-doc --disable-debug >"$work/configure.log" \
     && make -j"$(nproc)" >"$work/make.log" 2>&1 && make install >/dev/null) \
     || { tail -n 40 "$work"/*.log >&2; exit 1; }
   rm -rf "$cache.new" && mkdir -p "$cache.new/bin"
   cp "$work/prefix/bin/ffmpeg" "$cache.new/bin/"
   for library in $libraries; do cp -L "$work/prefix/lib/$library" "$cache.new/"; done
+  # The libraries and the tool find each other in their own folder.
+  patchelf --set-rpath '$ORIGIN' "$cache.new"/lib*.so.* "$cache.new/bin/ffmpeg"
   rm -rf "$cache" && mv "$cache.new" "$cache"
 fi
 mkdir -p "$target"

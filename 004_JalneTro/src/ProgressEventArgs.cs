@@ -10,4 +10,6 @@ public class ProgressEventArgs
     public int Percentage { get;  set; }
 
     public JalneTro.Helpers.ExportStatus ProgressState { get; set; }
+
+    public string? Message { get; set; }
 }

@@ -96,7 +96,8 @@ namespace JalneTro.Exporter
                 {
                     Id = id,
                     Percentage = 0,
-                    ProgressState = Helpers.ExportStatus.Fail
+                    ProgressState = Helpers.ExportStatus.Fail,
+                    Message = ex.Message
                 });
             }
             finally

@@ -77,6 +77,7 @@ namespace JalneTro.Exporter
             export.ExportNewFile = Path.Combine(export.ExportFolder, Path.GetFileNameWithoutExtension(export.ExportOriginalFile) + "_stab" + Path.GetExtension(export.ExportOriginalFile));
 
             id = this.Id;
+            export.ProgressChanged += Export_ProgressChanged;
 
             token.ThrowIfCancellationRequested();
             export.Run(this.Id, token, false);

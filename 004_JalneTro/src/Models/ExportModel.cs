@@ -19,6 +19,7 @@ namespace JalneTro.Models
 
         private double _percentage;
         private ExportStatus _status;
+        private string _statusMessage;
         private FileLauncherService launcherService = new FileLauncherService();
 
         public ExportModel()
@@ -100,6 +101,19 @@ namespace JalneTro.Models
         /// </summary>
         public string StatusColor => GetStatusColor(Status);
         
+        /// <summary>
+        /// Why the export failed, shown once it is no longer in progress
+        /// </summary>
+        public string StatusMessage
+        {
+            get => _statusMessage;
+            set
+            {
+                _statusMessage = value;
+                NotifyPropertyChanged(nameof(StatusMessage));
+            }
+        }
+
         /// <summary>
         /// Export display name
         /// </summary>

@@ -613,7 +613,7 @@ public partial class ExportDialog : UserControl
             App.Log.Error($"Error starting the Export process: {ex.Message}");
             DesktopInsights.RecordError(ex);
             insights?.Track("export_failed", sw.Elapsed.TotalSeconds);
-            UpdateStatus(id, ExportStatus.Fail);
+            UpdateStatus(id, ExportStatus.Fail, message: ex.Message);
         }
         finally
         {
@@ -667,6 +667,7 @@ public partial class ExportDialog : UserControl
             ChromaColor = chromaColor
         };
         ExportStatus finalStatus = ExportStatus.InProgress;
+        string? failure = null;
         // Progress for a pass is mapped into its share of the bar. For example, the matte pass at
         // 40% gives 50 + 50*40/100 = 70.
         EventHandler<ProgressEventArgs> progressHandler = (_, e) =>
@@ -678,6 +679,7 @@ public partial class ExportDialog : UserControl
                 ExportStatus.Cancelled)
             {
                 finalStatus = e.ProgressState;
+                failure ??= e.Message;
                 UpdateStatus(id, e.ProgressState,
                     progressStart + progressSpan * e.Percentage / 100.0);
                 return;
@@ -700,7 +702,7 @@ public partial class ExportDialog : UserControl
         token.ThrowIfCancellationRequested();
         if (finalStatus != ExportStatus.Finished)
             throw new InvalidOperationException(
-                $"{outputKind} export failed.");
+                failure ?? $"{outputKind} export failed.");
     }
 
     private sealed record ExportDestination(
@@ -772,7 +774,7 @@ public partial class ExportDialog : UserControl
         }
     }
 
-    private void UpdateStatus(Guid id, ExportStatus status, double pct = -1)
+    private void UpdateStatus(Guid id, ExportStatus status, double pct = -1, string? message = null)
     {
         // Progress callbacks arrive from worker threads, so the collection is only touched on the
         // UI thread. A pct of -1 keeps the current percentage.
@@ -787,6 +789,8 @@ public partial class ExportDialog : UserControl
                 }
 
                 export.Status = status;
+                if (message != null)
+                    export.StatusMessage = message;
 
                 App.ViewModel.IsExporting = App.ViewModel.ExportingFiles
                     .Any(x => x.Status == ExportStatus.InProgress);
@@ -836,10 +840,8 @@ public partial class ExportDialog : UserControl
     /// <param name="onCompleted"></param>
     public static void CreateStabVideo(Action<bool> onCompleted)
     {
-        string? currentPath = Environment.ProcessPath;
-        var currentFileInfo = new FileInfo(Environment.ProcessPath);
-
-        string appPath = System.IO.Path.Combine(currentFileInfo.DirectoryName?.Trim(), "Exporter.exe");
+        // The app's own folder, also when the dotnet host runs it.
+        string appPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Exporter.exe");
 
         string videoPath = App.ViewModel.SelectedGalleryItem.VideoFilePath;
         var id = Guid.NewGuid();

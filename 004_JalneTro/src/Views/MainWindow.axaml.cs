@@ -84,6 +84,7 @@ public partial class MainWindow : Window
         canvasSizePicker.ItemsSource = VideoFraming.Ratios;
         DataContext = App.ViewModel;
         InitializeMediaEvents();
+        AddStabilizeButton();
         InitializeSpeedEnhancementSuggestion();
 
         //Events
