@@ -47,6 +47,45 @@ namespace JalneTro.Installer
             using (var output = File.Create(zipPath)) await raw.CopyToAsync(output, ct);
             var extracted = SafePath.Child(staging, "payload");
             Directory.CreateDirectory(extracted);
+            await ExtractAsync(zipPath, extracted, progress, ct);
+            // Everything is verified while still in staging, so a failed check leaves the install
+            // folder untouched.
+            var manifest = ReleaseSecurity.Verify(File.ReadAllText(SafePath.Child(extracted, "release.json")), null);
+            if (manifest.Runtime != ReleaseSecurity.Runtime) throw new InvalidDataException("Wrong installer architecture.");
+            var extractedVersion = SafePath.Child(extracted, "versions/" + manifest.Version);
+            ReleasePackage.VerifyDirectory(extractedVersion, manifest);
+            var launcher = manifest.Files.Single(file => file.Path.Equals("Launcher.exe", StringComparison.OrdinalIgnoreCase));
+            var extractedLauncher = SafePath.Child(extracted, "Launcher.exe");
+            // The launcher lives outside the version folder, so its size and hash are checked
+            // against the manifest separately.
+            if (new FileInfo(extractedLauncher).Length != launcher.Size || !ReleaseSecurity.HashFile(extractedLauncher).Equals(launcher.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Installer launcher failed verification.");
+            var destinationVersion = layout.VersionDirectory(manifest.Version);
+            if (Directory.Exists(destinationVersion)) throw new IOException("Version already exists; refusing to overwrite it.");
+            Directory.CreateDirectory(Path.GetDirectoryName(destinationVersion)!);
+            // Last cancellation point; once files start moving, the install runs to the end.
+            ct.ThrowIfCancellationRequested();
+            Directory.Move(extractedVersion, destinationVersion);
+            ReplaceFile(extractedLauncher, SafePath.Child(layout.Root, "Launcher.exe"));
+            foreach (var file in new[] { "Uninstall.exe", "logo.ico" })
+            {
+                var source = SafePath.Child(extracted, file);
+                if (!File.Exists(source)) throw new InvalidDataException("Installer is missing " + file);
+                ReplaceFile(source, SafePath.Child(layout.Root, file));
+            }
+            // Current is set only after all files are in place, and its existence later blocks a
+            // second install.
+            layout.SetCurrent(manifest.Version);
+            progress.Report(80);
+            return staging;
+        }
+
+        /// <summary>
+        /// Unpacks the zip into the folder, refusing links, unsafe or repeated names and an oversized
+        /// inventory; Updater unpacks a release package with it too.
+        /// </summary>
+        internal static async Task ExtractAsync(string zipPath, string extracted, IProgress<int> progress, CancellationToken ct)
+        {
             using (var zip = ZipFile.OpenRead(zipPath))
             {
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -82,36 +121,6 @@ namespace JalneTro.Installer
                     }
                 }
             }
-            // Everything is verified while still in staging, so a failed check leaves the install
-            // folder untouched.
-            var manifest = ReleaseSecurity.Verify(File.ReadAllText(SafePath.Child(extracted, "release.json")), null);
-            if (manifest.Runtime != ReleaseSecurity.Runtime) throw new InvalidDataException("Wrong installer architecture.");
-            var extractedVersion = SafePath.Child(extracted, "versions/" + manifest.Version);
-            ReleasePackage.VerifyDirectory(extractedVersion, manifest);
-            var launcher = manifest.Files.Single(file => file.Path.Equals("Launcher.exe", StringComparison.OrdinalIgnoreCase));
-            var extractedLauncher = SafePath.Child(extracted, "Launcher.exe");
-            // The launcher lives outside the version folder, so its size and hash are checked
-            // against the manifest separately.
-            if (new FileInfo(extractedLauncher).Length != launcher.Size || !ReleaseSecurity.HashFile(extractedLauncher).Equals(launcher.Sha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Installer launcher failed verification.");
-            var destinationVersion = layout.VersionDirectory(manifest.Version);
-            if (Directory.Exists(destinationVersion)) throw new IOException("Version already exists; refusing to overwrite it.");
-            Directory.CreateDirectory(Path.GetDirectoryName(destinationVersion)!);
-            // Last cancellation point; once files start moving, the install runs to the end.
-            ct.ThrowIfCancellationRequested();
-            Directory.Move(extractedVersion, destinationVersion);
-            ReplaceFile(extractedLauncher, SafePath.Child(layout.Root, "Launcher.exe"));
-            foreach (var file in new[] { "Uninstall.exe", "logo.ico" })
-            {
-                var source = SafePath.Child(extracted, file);
-                if (!File.Exists(source)) throw new InvalidDataException("Installer is missing " + file);
-                ReplaceFile(source, SafePath.Child(layout.Root, file));
-            }
-            // Current is set only after all files are in place, and its existence later blocks a
-            // second install.
-            layout.SetCurrent(manifest.Version);
-            progress.Report(80);
-            return staging;
         }
 
         /// <summary>

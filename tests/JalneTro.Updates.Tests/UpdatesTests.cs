@@ -17,17 +17,17 @@ sealed class Feed : HttpMessageHandler
 
 public sealed class UpdatesTests : IDisposable
 {
-    static readonly RSA Key = RSA.Create(2048);
-    static readonly string PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
+    internal static readonly RSA Key = RSA.Create(2048);
+    internal static readonly string PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
     // This build carries no release key, so the runtime setting supplies the test's own.
     static UpdatesTests() => AppContext.SetData("JalneTro.ReleasePublicKey", PublicKey);
     readonly string root = Directory.CreateTempSubdirectory("updates").FullName;
     public void Dispose() => Directory.Delete(root, true);
 
     static string Hash(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
-    static ReleaseManifest Manifest(string version, byte[] package, params (string Path, byte[] Data)[] files) =>
+    internal static ReleaseManifest Manifest(string version, byte[] package, params (string Path, byte[] Data)[] files) =>
         new(1, version, ReleaseSecurity.Runtime, "JalneTro-" + version + ".zip", package.Length, Hash(package), [.. files.Select(f => new ReleaseFile(f.Path, f.Data.Length, Hash(f.Data)))]);
-    static string Sign(ReleaseManifest manifest, RSA key, ReleaseManifest? claimed = null)
+    internal static string Sign(ReleaseManifest manifest, RSA key, ReleaseManifest? claimed = null)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(manifest);
         var signature = key.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
