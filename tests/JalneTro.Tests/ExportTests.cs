@@ -14,8 +14,8 @@ using JalneTro.Views;
 
 namespace JalneTro.Tests;
 
-// Jobs 47-51. The Export dialog's video plans end in pad/setsar, which this FFmpeg build lacks, so
-// its MP4 and overlay renders are checked through the Exporter it hands them to, with a scale-only filter.
+// Jobs 47-51: the Export dialog's MP4 through the whole chain; the other output kinds through the
+// Exporter it hands them to, with a scale-only filter.
 [Collection("app")]
 public sealed class ExportTests(AppFixture app)
 {
@@ -50,6 +50,70 @@ public sealed class ExportTests(AppFixture app)
         Assert.True(await AppFixture.Until(() => close.IsVisible));
         ExportUi.Click(close);
         Assert.True(await AppFixture.Until(() => ExportUi.Find<ExportStatusDialog>() == null));
+    });
+
+    [Fact]
+    public Task Dialog_exports_an_mp4_with_its_widget_and_the_free_watermark() => app.Run(async () =>
+    {
+        // A plain grey ride: anything else in a frame is drawn by the export.
+        var item = await Ride.Open(draw: (bitmap, _) => bitmap.Erase(new SkiaSharp.SKColor(90, 90, 90)));
+        await Ride.ImportGps(item, Ride.Gpx("export.gpx", 30));
+        await WidgetTests.Drop("Digital Speed");
+        var dialog = await ExportUi.Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        model.SelectedOutput = model.OutputTypes.Single(option => option.Kind == ExportOutputKind.VideoWithWidgets);
+        (model.NewFileName, model.SelectedFolder) = ("ride", Dir);
+        ExportUi.Click(dialog, "Export");
+
+        var output = Path.Combine(Dir, "ride.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "1"));
+        bool Drawn(int x, int y) => Math.Abs(frame.GetPixel(x, y).Red - 90) > 40;
+        int Ink(int left, int top, int right, int bottom) =>
+            Enumerable.Range(left, right - left).Sum(x => Enumerable.Range(top, bottom - top).Count(y => Drawn(x, y)));
+        // The Free badge in the top-right corner, and the gauge where it was dropped (top left).
+        Assert.True(Ink(frame.Width * 3 / 4, 0, frame.Width, frame.Height / 8) > 20);
+        Assert.True(Ink(0, 0, frame.Width / 2, frame.Height / 3) > 500);
+    });
+
+    [Fact]
+    public Task Dialog_says_why_an_export_did_not_start_or_failed() => app.Run(async () =>
+    {
+        await ExportUi.OpenVideo(Source.Value);
+        var dialog = await ExportUi.Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        ExportUi.Click(dialog, "Export");
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "Export Video Name cannot be empty.");
+        // A folder that is a file: FFmpeg can't open the output, and the Exports window says so.
+        var folder = Path.Combine(Dir, "not-a-folder");
+        File.WriteAllText(folder, "");
+        (model.NewFileName, model.SelectedFolder) = ("broken", folder);
+        ExportUi.Click(dialog, "Export");
+        ExportModel job = null;
+        Assert.True(await AppFixture.Until(() => (job = App.ViewModel.ExportingFiles.FirstOrDefault(j => j.OutputPath.StartsWith(folder))) is { IsFailed: true }, 60));
+        Assert.Contains("Not a directory", job.StatusMessage);
+        var status = ExportUi.Find<ExportStatusDialog>();
+        Assert.Contains(status.GetLogicalDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == job.StatusMessage);
+        ExportUi.Click(status.FindControl<Button>("bntClose"));
+        ExportUi.Click(dialog, "Cancel");
+        Assert.True(await AppFixture.Until(() => ExportUi.Find<ExportStatusDialog>() == null && ExportUi.Find<ExportDialog>() == null));
+    });
+
+    [Fact]
+    public Task Stabilize_button_writes_the_stab_copy_and_opens_it() => app.Run(async () =>
+    {
+        // A frame that shakes from side to side.
+        var item = await Ride.Open(draw: (bitmap, n) =>
+        {
+            bitmap.Erase(SkiaSharp.SKColors.Black);
+            using var canvas = new SkiaSharp.SKCanvas(bitmap);
+            canvas.DrawRect(100 + n % 3 * 8, 80, 120, 80, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.White });
+        });
+        var source = item.VideoFilePath;
+        ExportUi.Click(ExportUi.Main.WidgetsContainer.Children.OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Stabilize the video"));
+        var stabilized = Path.Combine(Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + "_stab.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.MediaElement.Source?.LocalPath == stabilized && item.IsStabilized, 60));
+        Assert.Contains("Video: h264", Probe(stabilized));
     });
 
     [Theory]
@@ -168,6 +232,15 @@ static class ExportUi
         Click(root.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, content)));
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The export dialog, opened as the toolbar's Export does.</summary>
+    public static async Task<ExportDialog> Dialog()
+    {
+        App.ViewModel.DisplayExportWindow();
+        ExportDialog dialog = null;
+        Assert.True(await AppFixture.Until(() => (dialog = Find<ExportDialog>()) != null));
+        return dialog;
+    }
 
     /// <summary>The main window shown and loaded (its Loaded handler hands the view model the overlay grid).</summary>
     public static async Task Ready()

@@ -25,14 +25,15 @@ public sealed class WidgetTests(AppFixture app)
         Main.menuList.SelectedItem = Main.menuList.Items.OfType<ListBoxItem>().First(i => Equals(i.Tag, tag));
 
     /// <summary>Drags a catalog card's name onto the overlay canvas, as Widget_PointerPressed does.</summary>
-    static async Task<WidgetView> Drop(string name)
+    internal static async Task<WidgetView> Drop(string name)
     {
         Panel("Stickers");
         Assert.True(await AppFixture.Until(() => Vm.WidgetCards.Count > 0));
         var before = Main.WidgetsContainer.Children.OfType<WidgetView>().Count();
         var data = new DataTransfer();
         data.Add(DataTransferItem.CreateText(name));
-        var at = Main.WidgetsContainer.TranslatePoint(new Point(20, 20), Main)!.Value;
+        // Beside the Stabilize button in the corner (a drop over it is not on the canvas).
+        var at = Main.WidgetsContainer.TranslatePoint(new Point(60, 20), Main)!.Value;
         // Dropped again while the editor is still settling (e.g. the video-switch cover over the canvas).
         Assert.True(await AppFixture.Until(() =>
         {

@@ -73,7 +73,8 @@ namespace JalneTro.Exporter
                     {
                         Id = id,
                         Percentage = 0,
-                        ProgressState = Helpers.ExportStatus.Error
+                        ProgressState = Helpers.ExportStatus.Error,
+                        Message = result < 0 ? $"{transcoder.LastErrorStage}: {transcoder.GetErrorMessage(result)}" : null
                     });
                 }
             }

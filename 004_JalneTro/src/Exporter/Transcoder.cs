@@ -338,7 +338,7 @@ partial class Transcoder
         return 0;
     }
 
-    private unsafe string? GetErrorMessage(int error)
+    internal unsafe string? GetErrorMessage(int error)
     {
         var buffer_size = 1024;
         byte* buffer = stackalloc byte[buffer_size];

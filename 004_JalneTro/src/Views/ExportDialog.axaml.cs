@@ -674,12 +674,12 @@ public partial class ExportDialog : UserControl
         {
             // Events carrying another export's Id are ignored.
             if (e.Id != id) return;
+            failure ??= e.Message;
             if (e.ProgressState is
                 ExportStatus.Fail or
                 ExportStatus.Cancelled)
             {
                 finalStatus = e.ProgressState;
-                failure ??= e.Message;
                 UpdateStatus(id, e.ProgressState,
                     progressStart + progressSpan * e.Percentage / 100.0);
                 return;

@@ -420,6 +420,7 @@ namespace JalneTro.Views
                 canvas!.Children.Clear();
                 layer?.Children.Clear();
                 (App.MainWindow as MainWindow)?.SelectOverlay(null);
+                (App.MainWindow as MainWindow)?.AddStabilizeButton();
 
                 // Telemetry box: only when this recording has GPX telemetry
                 var telemetry = Telemetry.Instance;

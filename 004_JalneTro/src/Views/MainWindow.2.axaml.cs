@@ -296,7 +296,7 @@ namespace JalneTro.Views
             e.Handled = true;
         }
 
-        private void AddStabilizeButton()
+        internal void AddStabilizeButton()
         {
             var canvas = this.FindControl<Canvas>("WidgetsContainer");
             if (canvas is null)

@@ -84,7 +84,6 @@ public partial class MainWindow : Window
         canvasSizePicker.ItemsSource = VideoFraming.Ratios;
         DataContext = App.ViewModel;
         InitializeMediaEvents();
-        AddStabilizeButton();
         InitializeSpeedEnhancementSuggestion();
 
         //Events
