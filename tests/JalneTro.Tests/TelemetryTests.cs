@@ -154,6 +154,15 @@ public sealed class TelemetryTests(AppFixture app)
         Assert.Equal(20, new Alvilix.MP4Reader.GpxParser(Path.Combine(App.ViewModel.ResxDir, item.Title + ".gpx")).GetTelemetryData().Count);
     });
 
+    [Fact]
+    public Task Sync_offset_of_a_fit_track_shifts_its_values_by_that_much() => app.Run(async () =>
+    {
+        var item = await Ride.Open();
+        await Ride.ImportGps(item, Fit(20));
+        await Model.ApplySyncOffsetAsync(5);
+        Assert.Equal(-5, Telemetry.Instance.GetVideoTime(Telemetry.Instance.TelemetryData[0]).TotalSeconds, 3);
+    });
+
     static MainWindow Main => (MainWindow)App.MainWindow;
     static TelemetryViewModel Model => (TelemetryViewModel)Main.importGPX.DataContext!;
     static string Settings(GalleryItem item) => File.ReadAllText(Path.Combine(App.ViewModel.ResxDir, item.Title));

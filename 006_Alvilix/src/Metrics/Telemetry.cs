@@ -21,10 +21,12 @@ public sealed class Telemetry
     public TelemetryOrigin Origin { get; set; }
     public TimeSpan SyncOffset { get; private set; }
     /// <summary>
-    /// The offset applies only to these origins. Embedded and None always use zero.
+    /// The offset applies only to these origins, the imported tracks (GPX, FIT, Strava) among them.
+    /// Embedded and None always use zero.
     /// </summary>
     public TimeSpan EffectiveSyncOffset => Origin is TelemetryOrigin.GoPro
         or TelemetryOrigin.Dji or TelemetryOrigin.DjiEnhanced or TelemetryOrigin.Gpx
+        or TelemetryOrigin.Fit or TelemetryOrigin.Strava
         ? SyncOffset
         : TimeSpan.Zero;
 
