@@ -266,6 +266,21 @@ public sealed class TelemetryTests(AppFixture app)
         Assert.False(App.ViewModel.TL.ViewModel.ShowHighlightMarkers);
     });
 
+    [Fact]
+    public Task Speed_effects_count_the_zones_of_a_track_right_after_it_is_added() => app.Run(async () =>
+    {
+        var item = await Ride.Open(10);
+        // 10 m/s for five seconds, then braking to 2 m/s (speeds as the GPX records them).
+        var gpx = Ride.Gpx("braking.gpx", 10);
+        var point = 0;
+        File.WriteAllText(gpx, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(gpx), "</trkpt>", _ => $"<speed>{(point++ < 5 ? 10 : 2)}</speed></trkpt>"));
+        await Ride.ImportGps(item, gpx);
+        Ride.Click(Main, "OnTelemetrySpeedClick");
+        var speed = await Ride.Dialog<TelemetrySpeedWindow>();
+        Assert.StartsWith("1 slow-motion zone ·", speed.SummaryText.Text);
+        speed.Close(false);
+    });
+
     static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -233,6 +233,7 @@ internal class TelemetryViewModel : ViewModelBase
         // Reset comes before setup so that data from the previous track does not carry over.
         Telemetry.Instance.Reset();
         await Telemetry.Instance.SetupTelemetryAsync(resourcesDirectory, App.ViewModel.SelectedGalleryItem.VideoFilePath);
+        App.ViewModel.TL?.ViewModel?.LoadSmartHighlights(Telemetry.Instance.TelemetryData);
         SourceChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -261,6 +262,7 @@ internal class TelemetryViewModel : ViewModelBase
             item.TelemetryOrigin = source.Origin; item.TelemetryOffsetSeconds = 0; item.HasTelemetry = true;
             Telemetry.Instance.Reset();
             await Telemetry.Instance.SetupTelemetryAsync(resources, item.VideoFilePath);
+            App.ViewModel.TL?.ViewModel?.LoadSmartHighlights(Telemetry.Instance.TelemetryData);
             SourceChanged?.Invoke(this, EventArgs.Empty);
         }
         finally
