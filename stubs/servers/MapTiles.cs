@@ -1,5 +1,6 @@
 // Stands in for the OpenStreetMap tile server (tile.openstreetmap.org/{z}/{x}/{y}.png, used by the
-// ZenvaTia route previews): every valid tile is a blank 256×256 PNG in the preview's map colour.
+// ZenvaTia route previews and the circle map): every valid tile is a blank 256×256 PNG in the preview's
+// map colour, sent with Access-Control-Allow-Origin (the circle map loads tiles with crossOrigin='anonymous').
 using System.IO.Compression;
 
 namespace JalneTro.StandIns;
@@ -9,8 +10,11 @@ static class MapTiles
     static readonly byte[] Blank = Png(256, 256, 0x12, 0x21, 0x37);
 
     public static void Map(WebApplication app) =>
-        app.MapGet("/{z:int}/{x:int}/{y:int}.png", (int z, int x, int y) =>
-            z is < 0 or > 19 || x < 0 || y < 0 || x >= 1 << z || y >= 1 << z ? Results.NotFound() : Results.File(Blank, "image/png"));
+        app.MapGet("/{z:int}/{x:int}/{y:int}.png", (int z, int x, int y, HttpResponse response) =>
+        {
+            response.Headers.AccessControlAllowOrigin = "*";
+            return z is < 0 or > 19 || x < 0 || y < 0 || x >= 1 << z || y >= 1 << z ? Results.NotFound() : Results.File(Blank, "image/png");
+        });
 
     /// <summary>An 8-bit RGB PNG of one colour.</summary>
     static byte[] Png(int width, int height, byte r, byte g, byte b)
