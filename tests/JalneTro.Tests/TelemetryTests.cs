@@ -154,6 +154,15 @@ public sealed class TelemetryTests(AppFixture app)
         Assert.Equal(20, new Alvilix.MP4Reader.GpxParser(Path.Combine(App.ViewModel.ResxDir, item.Title + ".gpx")).GetTelemetryData().Count);
     });
 
+    [Fact]
+    public Task Sync_offset_of_a_fit_track_shifts_its_values_by_that_much() => app.Run(async () =>
+    {
+        var item = await Ride.Open();
+        await Ride.ImportGps(item, Fit(20));
+        await Model.ApplySyncOffsetAsync(5);
+        Assert.Equal(-5, Telemetry.Instance.GetVideoTime(Telemetry.Instance.TelemetryData[0]).TotalSeconds, 3);
+    });
+
     static MainWindow Main => (MainWindow)App.MainWindow;
     static TelemetryViewModel Model => (TelemetryViewModel)Main.importGPX.DataContext!;
     static string Settings(GalleryItem item) => File.ReadAllText(Path.Combine(App.ViewModel.ResxDir, item.Title));
@@ -255,6 +264,21 @@ public sealed class TelemetryTests(AppFixture app)
         Assert.True(await AppFixture.Until(() => App.ViewModel.TL.ViewModel.HighlightMarkers.Count > 0));
         App.ViewModel.TL.ViewModel.ShowHighlightMarkers = true;
         Assert.False(App.ViewModel.TL.ViewModel.ShowHighlightMarkers);
+    });
+
+    [Fact]
+    public Task Speed_effects_count_the_zones_of_a_track_right_after_it_is_added() => app.Run(async () =>
+    {
+        var item = await Ride.Open(10);
+        // 10 m/s for five seconds, then braking to 2 m/s (speeds as the GPX records them).
+        var gpx = Ride.Gpx("braking.gpx", 10);
+        var point = 0;
+        File.WriteAllText(gpx, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(gpx), "</trkpt>", _ => $"<speed>{(point++ < 5 ? 10 : 2)}</speed></trkpt>"));
+        await Ride.ImportGps(item, gpx);
+        Ride.Click(Main, "OnTelemetrySpeedClick");
+        var speed = await Ride.Dialog<TelemetrySpeedWindow>();
+        Assert.StartsWith("1 slow-motion zone ·", speed.SummaryText.Text);
+        speed.Close(false);
     });
 
     static int FreePort()
