@@ -41,4 +41,34 @@ public sealed class PlayerTests(AppFixture app)
         Editor.Click(Menu("Reset rotation"));
         Assert.True(await AppFixture.Until(() => item.VideoRotationDegrees == 0, 10));
     });
+
+    [Fact]
+    public Task Flip_and_a_square_canvas_reframe_the_preview() => app.Run(async () =>
+    {
+        // Red on the left, blue on the right.
+        var item = await Ride.Open(draw: (bitmap, _) =>
+        {
+            bitmap.Erase(SkiaSharp.SKColors.Blue);
+            using var canvas = new SkiaSharp.SKCanvas(bitmap);
+            canvas.DrawRect(0, 0, bitmap.Width / 2, bitmap.Height, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Red });
+        });
+        var media = App.ViewModel.MediaElement;
+        Editor.Click(Editor.Tool(Editor.Window, "Flip horizontally"));
+        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && Editor.Window.framingToolbar.IsEnabled, 10));
+        Editor.Window.canvasSizePicker.SelectedItem = "1:1";
+        Assert.True(await AppFixture.Until(() => item.Framing.Ratio == "1:1" && Editor.Window.framingToolbar.IsEnabled, 10));
+        Editor.Click(Editor.Window.frameFillButton);
+        Assert.True(await AppFixture.Until(() => item.Framing.Fill && media.NaturalVideoWidth == media.NaturalVideoHeight, 10), $"{item.Framing} {media.NaturalVideoWidth}x{media.NaturalVideoHeight}");
+        // The preview as drawn: its first picture column on the left is now blue.
+        SkiaSharp.SKColor Left()
+        {
+            using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)media.Bounds.Width, (int)media.Bounds.Height));
+            bitmap.Render(media);
+            using var png = new MemoryStream();
+            bitmap.Save(png);
+            using var pixels = SkiaSharp.SKBitmap.Decode(png.ToArray());
+            return Enumerable.Range(0, pixels.Width).Select(x => pixels.GetPixel(x, pixels.Height / 2)).FirstOrDefault(p => p.Red + p.Blue > 200);
+        }
+        Assert.True(await AppFixture.Until(() => Left() is { Blue: > 150, Red: < 100 }, 10));
+    });
 }
