@@ -41,6 +41,10 @@ public partial class ExportStatusDialog : UserControl
             foreach (ExportModel item in items)
                 item.PropertyChanged -= ExportPropertyChanged;
             completedExports.Clear();
+            // However the window was closed, the editor is no longer dimmed, so the export
+            // progress view in its top bar can open this window again.
+            App.ViewModel.IsModalOpen = false;
+            App.ViewModel.OpacityGrid.IsVisible = false;
         };
 
         Dispatcher.UIThread.InvokeAsync(() =>
