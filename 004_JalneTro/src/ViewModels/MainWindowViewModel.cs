@@ -198,7 +198,12 @@ public class MainWindowViewModel : ViewModelBase
             new GalleryItemSelectedEventArgs(item));
     }
 
-    public JalneTroWorkspace CurrentProject { get; private set; }
+    private JalneTroWorkspace _currentProject;
+    public JalneTroWorkspace CurrentProject
+    {
+        get => _currentProject;
+        private set => SetProperty(ref _currentProject, value);
+    }
 
     public bool IsProjectListEmpty => Projects.Count == 0;
 
