@@ -91,14 +91,13 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
     });
 
     [Fact]
-    public Task Combine_window_joins_chosen_recordings_into_a_new_video() => Run(async () =>
+    public Task Combine_from_the_editor_joins_chosen_recordings_into_a_new_video() => Run(async () =>
     {
         await Project("Combine", Video("combine-a.mp4"), Video("combine-b.mp4"));
-        var window = new CombineVideosWindow(Vm.GalleryItems);
+        Press(Window, "Combine");
+        var window = Assert.IsType<CombineVideosWindow>(await Dialog());
         var output = Path.Combine(Dir, "combined.mp4");
         HubPicker.Into(window, [output]);
-        _ = window.ShowDialog(Window);
-        Assert.True(await AppFixture.Until(() => window.IsLoaded));
         foreach (var check in window.GetVisualDescendants().OfType<CheckBox>()) check.IsChecked = true;
         Press(window, "Combine videos");
         Assert.True(await AppFixture.Until(() => !window.IsVisible, 60));

@@ -44,6 +44,17 @@ namespace JalneTro.Views
             finally { model.IsModalOpen = false; model.OpacityGrid.IsVisible = false; }
         }
 
+        async void OnCombineVideosClick(object sender, RoutedEventArgs e)
+        {
+            var model = App.ViewModel;
+            if (model is null) return;
+
+            // The dialog offers the open project's recordings; a combined one joins the gallery.
+            model.IsModalOpen = true; model.OpacityGrid.IsVisible = true;
+            try { await new CombineVideosWindow(model.GalleryItems).ShowDialog(this); }
+            finally { model.IsModalOpen = false; model.OpacityGrid.IsVisible = false; }
+        }
+
         internal void SelectVideoEffect(ClipViewModel clip)
         {
             var effect = clip.VideoEffect;
