@@ -118,6 +118,19 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
     });
 
     [Fact]
+    public Task Info_panel_shows_the_open_video() => Run(async () =>
+    {
+        await Project("Info", Video("info.mp4"));
+        await Window.galleryView.OpenProjectAsync(Vm.GalleryItems.Single());
+        Window.menuList.SelectedItem = Window.menuList.Items.OfType<ListBoxItem>().First(item => "Info".Equals(item.Tag));
+        var info = Assert.IsType<VideoInfo>(Window.sidePanelHost.Children.Single(panel => panel.IsVisible));
+        string[] Texts() => [.. info.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text)];
+        Assert.True(await AppFixture.Until(() => Texts().Contains("info")));
+        Assert.Contains("320 x 240", Texts());
+        Window.menuList.SelectedIndex = 0;
+    });
+
+    [Fact]
     public Task Gallery_video_dropped_on_the_timeline_is_inserted_into_it() => Run(async () =>
     {
         await Project("Insert", Video("base.mp4"), Video("dropped.mp4"));

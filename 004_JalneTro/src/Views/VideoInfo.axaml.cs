@@ -39,6 +39,9 @@ public partial class VideoInfo : UserControl
         // selections one open runs N handlers, each replacing DataContext.
         mediaElement.MediaOpened += (s, args) =>
         {
+            // A selection cleared while the video was opening (a new project, a removed item)
+            // leaves no recording to describe.
+            if (App.ViewModel.SelectedGalleryItem is null) return;
             DataContext = new VideoInfoViewModel();
 
             if (DataContext is VideoInfoViewModel vm)
