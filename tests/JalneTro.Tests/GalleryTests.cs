@@ -131,18 +131,26 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
     });
 
     [Fact]
-    public Task Gallery_video_dropped_on_the_timeline_is_inserted_into_it() => Run(async () =>
+    public Task Gallery_thumbnail_dragged_onto_the_timeline_is_inserted_into_it() => Run(async () =>
     {
         await Project("Insert", Video("base.mp4"), Video("dropped.mp4"));
         var baseItem = Vm.GalleryItems.Single(item => item.Title == "base");
         var dropped = Vm.GalleryItems.Single(item => item.Title == "dropped");
         await Window.galleryView.OpenProjectAsync(baseItem);
-        Assert.True(await AppFixture.Until(() => Window.TimelineHolder.Children.OfType<Timeline>().Any(t => t.ViewModel is not null)));
-        var data = new DataTransfer();
-        data.Add(DataTransferItem.Create(GalleryView.VideoDragFormat, dropped.ProjectId));
-        var at = Window.TimelineHolder.TranslatePoint(new Point(5, 5), Window)!.Value;
-        Window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
-        Window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+        Window.menuList.SelectedIndex = 0;
+        Assert.True(await AppFixture.Until(() => Window.TimelineHolder.Children.OfType<Timeline>().Any(t => t.ViewModel is not null) && Window.galleryView.IsEffectivelyVisible));
+        // The headless platform has no drag source: Avalonia's in-process one (X11's) carries the drag.
+        var source = typeof(Window).Assembly.GetType("Avalonia.Platform.InProcessDragSource")!;
+        var bind = typeof(AvaloniaLocator).GetMethod("Bind")!.MakeGenericMethod(source.GetInterfaces().Single(type => type.Name == "IPlatformDragSource"))
+            .Invoke(typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null), null)!;
+        bind.GetType().GetMethod("ToTransient")!.MakeGenericMethod(source).Invoke(bind, null);
+        var thumbnail = Window.galleryView.GetVisualDescendants().OfType<ListBoxItem>().Single(item => item.DataContext == dropped).GetVisualDescendants().OfType<Button>().First();
+        var from = thumbnail.TranslatePoint(new Point(thumbnail.Bounds.Width / 2, 30), Window)!.Value;
+        var to = Window.TimelineHolder.TranslatePoint(new Point(5, 5), Window)!.Value;
+        Window.MouseDown(from, MouseButton.Left);
+        Window.MouseMove(from + new Point(10, 10), RawInputModifiers.LeftMouseButton);
+        Window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        Window.MouseUp(to, MouseButton.Left);
         Assert.True(await AppFixture.Until(() => Vm.SelectedGalleryItem?.Title == "base + dropped", 60));
         var result = Vm.SelectedGalleryItem;
         Assert.StartsWith(Path.Combine(Cache, "Recordings", "Timeline-"), result.VideoFilePath);

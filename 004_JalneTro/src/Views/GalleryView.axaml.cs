@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Alvilix.ME;
 using Alvilix.Metrics;
 using Alvilix.Models;
@@ -554,9 +555,9 @@ namespace JalneTro.Views
             // Each press starts fresh, so a click after a finished drag opens the recording again.
             _suppressVideoClick = false;
             _videoDragPress = e;
-            // DataContext is inherited from the item template, so any element inside a thumbnail
-            // yields its GalleryItem.
-            _videoDragItem = (e.Source as Control)?.DataContext as GalleryItem;
+            // The item comes from the pressed element's ListBoxItem: over the thumbnail the source
+            // is the Button's empty content presenter, whose DataContext is null.
+            _videoDragItem = (e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(true)?.DataContext as GalleryItem;
             // Only a left-button press can start a drag.
             _videoDragOrigin = e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
                 ? e.GetPosition(this)
