@@ -54,11 +54,11 @@ public sealed class PlayerTests(AppFixture app)
         });
         var media = App.ViewModel.MediaElement;
         Editor.Click(Editor.Tool(Editor.Window, "Flip horizontally"));
-        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && Editor.Window.framingToolbar.IsEnabled, 10));
+        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && Editor.Window.framingToolbar.IsEnabled));
         Editor.Window.canvasSizePicker.SelectedItem = "1:1";
-        Assert.True(await AppFixture.Until(() => item.Framing.Ratio == "1:1" && Editor.Window.framingToolbar.IsEnabled, 10));
+        Assert.True(await AppFixture.Until(() => item.Framing.Ratio == "1:1" && Editor.Window.framingToolbar.IsEnabled));
         Editor.Click(Editor.Window.frameFillButton);
-        Assert.True(await AppFixture.Until(() => item.Framing.Fill && media.NaturalVideoWidth == media.NaturalVideoHeight, 10), $"{item.Framing} {media.NaturalVideoWidth}x{media.NaturalVideoHeight}");
+        Assert.True(await AppFixture.Until(() => item.Framing.Fill && media.NaturalVideoWidth == media.NaturalVideoHeight), $"{item.Framing} {media.NaturalVideoWidth}x{media.NaturalVideoHeight}");
         // The preview as drawn: its first picture column on the left is now blue.
         SkiaSharp.SKColor Left()
         {
@@ -69,6 +69,6 @@ public sealed class PlayerTests(AppFixture app)
             using var pixels = SkiaSharp.SKBitmap.Decode(png.ToArray());
             return Enumerable.Range(0, pixels.Width).Select(x => pixels.GetPixel(x, pixels.Height / 2)).FirstOrDefault(p => p.Red + p.Blue > 200);
         }
-        Assert.True(await AppFixture.Until(() => Left() is { Blue: > 150, Red: < 100 }, 10));
+        Assert.True(await AppFixture.Until(() => Left() is { Blue: > 150, Red: < 100 }));
     });
 }
