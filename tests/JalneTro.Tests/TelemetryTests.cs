@@ -32,7 +32,7 @@ static class Ride
         RidePicker.Use(window, video);
         Click(window, "NewProject_Click");
         Assert.True(await AppFixture.Until(() => vm.SelectedGalleryItem?.VideoFilePath == video
-            && vm.TL?.ViewModel != null && vm.MediaElement.NaturalVideoWidth > 0, 30));
+            && vm.TL?.ViewModel?.SourcePath == video && vm.MediaElement.NaturalVideoWidth > 0, 30));
         return vm.SelectedGalleryItem;
     }
 

@@ -74,6 +74,13 @@ public sealed class WidgetTests(AppFixture app)
         var config = Vm.WidgetConfigs[view.ID];
         Assert.Contains(Vm.TL.ViewModel.Tracks.SelectMany(t => t.Clips), c => c.WidgetId == config.TimelineId);
         Assert.True(await AppFixture.Until(() => File.Exists(ProjectRepository.GetWidgetPath(Vm.ResxDir, item)) && Saved(item).Contains("Hello ride")));
+        // Clicked again later, it hands its text to the Text panel, where it is edited.
+        Main.SelectOverlay(null);
+        Assert.Null(Main.OverlayTextInput.Text);
+        Drag(At(view, 20, 20), default);
+        Assert.Equal("Hello ride", Main.OverlayTextInput.Text);
+        Main.OverlayTextInput.Text = "Hello hill";
+        Assert.True(await AppFixture.Until(() => Saved(item).Contains("Hello hill")));
     });
 
     [Fact]
@@ -86,23 +93,45 @@ public sealed class WidgetTests(AppFixture app)
         Assert.True(await AppFixture.Until(() => File.Exists(ProjectRepository.GetWidgetPath(Vm.ResxDir, item)) && Saved(item).Contains("Speedometer")));
     });
 
+    /// <summary>Presses at a point in the window, drags by a vector in two moves and lets go, as a mouse does.</summary>
+    static void Drag(Point from, Vector by)
+    {
+        Main.MouseDown(from, MouseButton.Left);
+        Main.MouseMove(from + by / 2, RawInputModifiers.LeftMouseButton);
+        Main.MouseMove(from + by, RawInputModifiers.LeftMouseButton);
+        Main.MouseUp(from + by, MouseButton.Left);
+    }
+
+    static Point At(Control control, double x, double y) => control.TranslatePoint(new Point(x, y), Main)!.Value;
+
     [Fact]
-    public Task Overlay_moves_rotates_and_deletes_through_its_adorner() => app.Run(async () =>
+    public Task Overlay_is_selected_moved_resized_and_rotated_with_the_pointer_and_deleted() => app.Run(async () =>
     {
         var item = await Ride.Open();
         var view = await Drop("Digital Speed");
         var config = Vm.WidgetConfigs[view.ID];
         var adorner = AdornerOf(view);
-        Assert.True(await AppFixture.Until(() => adorner.GetVisualDescendants().Any(c => c.Name == "PART_Drag")));
-        var x = config.X;
-        Part<Avalonia.Controls.Primitives.Thumb>(adorner, "PART_Drag").RaiseEvent(
-            new VectorEventArgs { RoutedEvent = Avalonia.Controls.Primitives.Thumb.DragDeltaEvent, Vector = new Vector(15, 10) });
-        Assert.True(config.X > x);
-        Part<Border>(adorner, "PART_Rotate").RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Right, KeyModifiers = KeyModifiers.Shift });
-        Assert.Equal(15, config.Rotation);
+        var corner = Part<Avalonia.Controls.Primitives.Thumb>(adorner, "PART_BottomRight");
+        Main.SelectOverlay(null);
+        Assert.True(await AppFixture.Until(() => !corner.IsEffectivelyVisible));
+        var (x, width) = (config.X, view.Width);
+        Drag(At(view, view.Bounds.Width / 2, view.Bounds.Height / 2), new Vector(15, 10));
+        Assert.True(corner.IsEffectivelyVisible && config.X > x);
+        Assert.True(await AppFixture.Until(() => corner.Bounds.Width > 0));
+        Drag(At(corner, 5, 5), new Vector(20, 10));
+        Assert.True(view.Width > width);
+        var rotate = Part<Border>(adorner, "PART_Rotate");
+        Assert.True(await AppFixture.Until(() => rotate.Bounds.Width > 0));
+        // From the handle below the centre round to the right of it: a quarter turn back.
+        var from = At(rotate, 8, 8);
+        Drag(from, At(view, view.Bounds.Width / 2 + 200, view.Bounds.Height / 2) - from);
+        Assert.Equal(-90, config.Rotation);
+        Assert.Equal(-90, Assert.IsType<Avalonia.Media.RotateTransform>(view.RenderTransform).Angle);
+        Assert.True(await AppFixture.Until(() => Saved(item).Contains("\"Rotation\":-90.0")));
         ((MenuItem)adorner.ContextMenu!.Items[0]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.DoesNotContain(Vm.TL.ViewModel.Tracks.SelectMany(t => t.Clips), c => c.WidgetId == config.TimelineId);
-        Assert.True(await AppFixture.Until(() => config.IsDeleted && !Saved(item).Contains("Speed_Digital")));
+        // Saved flagged deleted (widgets.json keeps its entries, as the IDs index it).
+        Assert.True(await AppFixture.Until(() => config.IsDeleted && Saved(item).Contains("\"IsDeleted\":true")));
     });
 
     [Fact]

@@ -341,6 +341,7 @@ public class Adorner : TemplatedControl
         // gives 5, and 170+15 gives -175. An absolute angle is stored unwrapped.
         config.Rotation = absolute ? angle : Math.IEEERemainder(config.Rotation + angle, 360);
         view.widget?.RefreshAnimation();
+        view.SetRotation(config.Rotation);
         UpdateRotation(config.Rotation, GetRect());
     }
 

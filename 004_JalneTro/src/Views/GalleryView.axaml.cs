@@ -500,9 +500,12 @@ namespace JalneTro.Views
                     if (widgetTop < canvasBounds.Y) widgetTop = canvasBounds.Y;
                     Canvas.SetTop(widget, widgetTop);
                     Canvas.SetLeft(widget, widgetLeft);
+                    widget.SetRotation(restoredWidgets[i].Rotation);
 
                     widget.IsVisible = !restoredWidgets[i].IsDeleted;
                     canvas.Children.Add(widget);
+                    // Its frame and handles come once its widget is built, so that a click on it selects it.
+                    widget.PanelCreated += (_, _) => (App.MainWindow as MainWindow)?.EnsureTimedWidgetAdorner(widget, true);
 
                 }
             }

@@ -335,7 +335,9 @@ namespace JalneTro.Views
             Canvas.SetTop(timedWidget, y);
             canvas.Children.Add(timedWidget);
             AddAddorner(timedWidget, WidgetsContainer);
-            SelectOverlay(timedWidget);
+            // Selected once its widget is built: SetProps reads the widget, and only a built text
+            // widget hands its text to the Text panel.
+            timedWidget.PanelCreated += (_, _) => SelectOverlay(timedWidget);
             DesktopInsights.Client?.Track("widget_added");
             WidgetHelper.ConfigSave(vm.WidgetConfigs, true);
             return true;
