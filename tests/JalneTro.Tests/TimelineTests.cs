@@ -1,7 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using JalneTro.ViewModels;
 using JalneTro.Views;
 
@@ -164,6 +167,16 @@ public sealed class TimelineTests(AppFixture app)
         // Half of min(2 s asked, 1.5 s cap, shorter clip 2 s); a null kind removes it again.
         vm.SetCutTransition(vm.CutBoundaries[0], null, 0);
         Assert.True(await AppFixture.Until(() => vm.ActiveCutTransitions.Length == 0, 2));
+        // A click on the marker row by the cut (the playhead's line is on it) opens its menu.
+        var markers = App.ViewModel.TL.FindControl<Canvas>("TransitionMarkers");
+        Assert.True(await AppFixture.Until(() => markers.IsEffectivelyVisible && markers.Bounds.Width > 0, 2));
+        var at = markers.TranslatePoint(new Point(2 * vm.PixelsPerSecond + 5, 11), Editor.Window).Value;
+        Editor.Window.MouseDown(at, MouseButton.Left);
+        Editor.Window.MouseUp(at, MouseButton.Left);
+        MenuItem dip = null;
+        Assert.True(await AppFixture.Until(() => (dip = Editor.Window.GetVisualDescendants().OfType<MenuItem>().FirstOrDefault(m => m.Header as string == "Dip to Black")) != null, 2));
+        Editor.Click(dip);
+        Assert.Equal(JalneTro.Models.CutTransitionKind.DipToBlack, vm.CutBoundaries[0].Transition?.Kind);
     });
 
     [Fact]

@@ -103,7 +103,11 @@ namespace JalneTro.Views
                 // The caption shows while hovered, while the menu is open or while focused, so it
                 // stays visible after the pointer moves onto the flyout and appears for keyboard
                 // users.
-                marker.Content = pointerOver || menuOpen || marker.IsFocused ? caption : null;
+                var expanded = pointerOver || menuOpen || marker.IsFocused;
+                marker.Content = expanded ? caption : null;
+                // Centred on its cut and kept on the track; it widens while its caption shows.
+                marker.Width = expanded ? 98 : 16;
+                Canvas.SetLeft(marker, Math.Clamp(x - marker.Width / 2, 0, Math.Max(0, trackWidth - marker.Width)));
             }
         }
 
