@@ -41,4 +41,18 @@ public sealed class PlayerTests(AppFixture app)
         Editor.Click(Menu("Reset rotation"));
         Assert.True(await AppFixture.Until(() => item.VideoRotationDegrees == 0, 10));
     });
+
+    [Fact]
+    public Task Framing_is_applied_and_kept_with_the_project() => app.Run(async () =>
+    {
+        await Editor.Open(app, "pl-framing");
+        var item = App.ViewModel.SelectedGalleryItem;
+        Editor.Click(Editor.Tool(Editor.Window, "Flip horizontally"));
+        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && Editor.Window.framingToolbar.IsEnabled, 10));
+        Editor.Window.canvasSizePicker.SelectedItem = "1:1";
+        Assert.True(await AppFixture.Until(() => item.Framing?.Ratio == "1:1" && App.ViewModel.MediaElement.NaturalVideoWidth == App.ViewModel.MediaElement.NaturalVideoHeight
+            && Editor.Window.framingToolbar.IsEnabled, 10));
+        var saved = (await ProjectRepository.LoadAndMigrateAsync(App.ViewModel.ResxDir)).First(i => i.ProjectId == item.ProjectId);
+        Assert.Equal(item.Framing, saved.Framing);
+    });
 }

@@ -73,10 +73,7 @@ namespace JalneTro.ViewModels
                 videoRotationDegrees =VideoOrientation.Normalize(value);
             }
         }
-        /// <summary>
-        /// Has no DataMember. Under DataContract opt-in serialization it is not persisted with the
-        /// project.
-        /// </summary>
+        [DataMember]
         public VideoFraming Framing { get; set; }
         [DataMember]
         public bool IsStabilized { get; set; } = false;
