@@ -52,6 +52,42 @@ public sealed class ExportTests(AppFixture app)
         Assert.True(await AppFixture.Until(() => ExportUi.Find<ExportStatusDialog>() == null));
     });
 
+    [Fact]
+    public Task Dialog_exports_the_source_framing_a_flip_and_a_square_canvas() => app.Run(async () =>
+    {
+        // Red on the left half, blue on the right.
+        var path = AppFixture.MakeVideo(Path.Combine(Dir, "halves.mp4"), 1, 160, 120, (bitmap, _) =>
+        {
+            using var canvas = new SkiaSharp.SKCanvas(bitmap);
+            canvas.Clear(SkiaSharp.SKColors.Red);
+            canvas.DrawRect(80, 0, 80, 120, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Blue });
+        });
+        await ExportUi.OpenVideo(path);
+        var item = App.ViewModel.SelectedGalleryItem;
+        ExportUi.Click(ExportUi.Main.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Flip horizontally"));
+        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && ExportUi.Main.framingToolbar.IsEnabled));
+        ExportUi.Main.canvasSizePicker.SelectedItem = "1:1";
+        Assert.True(await AppFixture.Until(() => item.Framing?.Ratio == "1:1" && ExportUi.Main.framingToolbar.IsEnabled));
+        App.ViewModel.DisplayExportWindow();
+        ExportDialog dialog = null;
+        Assert.True(await AppFixture.Until(() => (dialog = ExportUi.Find<ExportDialog>()) != null));
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        (model.NewFileName, model.SelectedFolder) = ("framed", Dir);
+        ExportUi.Click(dialog, "Export");
+        var output = Path.Combine(Dir, "framed.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60));
+        // 160x120 at 1:1 fits as 120x120; mirrored, blue is on the left.
+        Assert.Contains("120x120", Probe(output));
+        using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "0.5"));
+        Assert.True(frame.GetPixel(10, 60).Blue > 200 && frame.GetPixel(110, 60).Red > 200);
+        // Done on the share window it offers, then Close on the progress window.
+        ShareVideoWindow share = null;
+        Assert.True(await AppFixture.Until(() => (share = ExportUi.Find<ShareVideoWindow>()) != null));
+        ExportUi.Click(share, "Done");
+        ExportUi.Click(ExportUi.Find<ExportStatusDialog>().FindControl<Button>("bntClose"));
+        Assert.True(await AppFixture.Until(() => ExportUi.Find<ExportStatusDialog>() == null && ExportUi.Find<ShareVideoWindow>() == null));
+    });
+
     [Theory]
     [InlineData(ExportOutputKind.VideoWithWidgets, "v.mp4", "Audio: aac", true)]
     [InlineData(ExportOutputKind.VideoWithWidgets, "v.mp4", "Video: h264", false)]

@@ -327,7 +327,8 @@ public partial class ExportDialog : UserControl
                     var cropAspect = App.ViewModel?.TL?.ViewModel?.ActiveStoryPlan?.Treatment.AspectRatio
                         ?? StoryAspectRatio.Source;
                     var exportPlan = BuildExportVideoPlan($"{(int)exportResolution.Width}:{(int)exportResolution.Height}",
-                        ResizeMode.Contain, cropAspect, 0);
+                        ResizeMode.Contain, cropAspect, App.ViewModel?.SelectedGalleryItem?.VideoRotationDegrees ?? 0,
+                        App.ViewModel?.SelectedGalleryItem?.Framing);
                     // This checks the size after aspect cropping, not the raw combo item. For
                     // example, a 1920x1080 item with a 9:16 story becomes 1080x1920.
                     if (!ExportAccess.CanExportResolution((int)exportPlan.VideoSize.Width,
@@ -399,11 +400,26 @@ public partial class ExportDialog : UserControl
         string selectedScale,
         ResizeMode resizeMode = ResizeMode.Contain,
         StoryAspectRatio aspectRatio = StoryAspectRatio.Source,
-        int rotationDegrees = 0)
+        int rotationDegrees = 0,
+        VideoFraming? framing = null)
     {
         var outputSize = ParseVideoSizeFromScale(selectedScale);
         int width = MakeEven((int)outputSize.Width);
         int height = MakeEven((int)outputSize.Height);
+        // The source framing goes as the player applies it: its canvas, at the turned size, fitted
+        // within the chosen resolution, then its crop, flips, fit or fill and transform.
+        if (framing != null && framing != VideoFraming.Default)
+        {
+            var (boxWidth, boxHeight) = VideoOrientation.Normalize(rotationDegrees) % 180 == 0 ? (width, height) : (height, width);
+            var (canvasWidth, canvasHeight) = framing.Canvas(boxWidth, boxHeight);
+            var fit = Math.Min(1, Math.Min((double)boxWidth / canvasWidth, (double)boxHeight / canvasHeight));
+            (width, height) = (MakeEven((int)(canvasWidth * fit)), MakeEven((int)(canvasHeight * fit)));
+            return new ExportVideoPlan
+            {
+                VideoSize = new Avalonia.Size(width, height),
+                VideoFilter = framing.Filter(width, height, rotationDegrees)
+            };
+        }
         if (aspectRatio is StoryAspectRatio.Square1x1
             or StoryAspectRatio.Portrait4x5
             or StoryAspectRatio.Vertical9x16)
@@ -507,7 +523,8 @@ public partial class ExportDialog : UserControl
                 ResizeMode.Contain,
                 App.ViewModel?.TL?.ViewModel?.ActiveStoryPlan?.Treatment.AspectRatio
                     ?? StoryAspectRatio.Source,
-                App.ViewModel?.SelectedGalleryItem?.VideoRotationDegrees ?? 0);
+                App.ViewModel?.SelectedGalleryItem?.VideoRotationDegrees ?? 0,
+                App.ViewModel?.SelectedGalleryItem?.Framing);
             // The JSON round-trip gives the export its own copy of the widget configs, so edits
             // made while the export runs in the background don't reach it.
             var widgetConfig = JsonConvert
