@@ -74,6 +74,7 @@ public sealed class ExportTests(AppFixture app)
         // The Free badge in the top-right corner, and the gauge where it was dropped (top left).
         Assert.True(Ink(frame.Width * 3 / 4, 0, frame.Width, frame.Height / 8) > 20);
         Assert.True(Ink(0, 0, frame.Width / 2, frame.Height / 3) > 500);
+        await ExportUi.CloseShareAndProgress();
     });
 
     [Fact]
@@ -114,6 +115,35 @@ public sealed class ExportTests(AppFixture app)
         var stabilized = Path.Combine(Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + "_stab.mp4");
         Assert.True(await AppFixture.Until(() => App.ViewModel.MediaElement.Source?.LocalPath == stabilized && item.IsStabilized, 60));
         Assert.Contains("Video: h264", Probe(stabilized));
+    });
+
+    [Fact]
+    public Task Dialog_exports_the_source_framing_a_flip_and_a_square_canvas() => app.Run(async () =>
+    {
+        // Red on the left half, blue on the right.
+        var path = AppFixture.MakeVideo(Path.Combine(Dir, "halves.mp4"), 1, 160, 120, (bitmap, _) =>
+        {
+            using var canvas = new SkiaSharp.SKCanvas(bitmap);
+            canvas.Clear(SkiaSharp.SKColors.Red);
+            canvas.DrawRect(80, 0, 80, 120, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Blue });
+        });
+        await ExportUi.OpenVideo(path);
+        var item = App.ViewModel.SelectedGalleryItem;
+        ExportUi.Click(ExportUi.Main.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Flip horizontally"));
+        Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && ExportUi.Main.framingToolbar.IsEnabled));
+        ExportUi.Main.canvasSizePicker.SelectedItem = "1:1";
+        Assert.True(await AppFixture.Until(() => item.Framing?.Ratio == "1:1" && ExportUi.Main.framingToolbar.IsEnabled));
+        var dialog = await ExportUi.Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        (model.NewFileName, model.SelectedFolder) = ("framed", Dir);
+        ExportUi.Click(dialog, "Export");
+        var output = Path.Combine(Dir, "framed.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60));
+        // 160x120 at 1:1 fits as 120x120; mirrored, blue is on the left.
+        Assert.Contains("120x120", Probe(output));
+        using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "0.5"));
+        Assert.True(frame.GetPixel(10, 60).Blue > 200 && frame.GetPixel(110, 60).Red > 200);
+        await ExportUi.CloseShareAndProgress();
     });
 
     [Theory]
@@ -240,6 +270,16 @@ static class ExportUi
         ExportDialog dialog = null;
         Assert.True(await AppFixture.Until(() => (dialog = Find<ExportDialog>()) != null));
         return dialog;
+    }
+
+    /// <summary>Done on the share window a finished MP4 offers, then Close on the progress window.</summary>
+    public static async Task CloseShareAndProgress()
+    {
+        ShareVideoWindow share = null;
+        Assert.True(await AppFixture.Until(() => (share = Find<ShareVideoWindow>()) != null));
+        Click(share, "Done");
+        Click(Find<ExportStatusDialog>().FindControl<Button>("bntClose"));
+        Assert.True(await AppFixture.Until(() => Find<ExportStatusDialog>() == null && Find<ShareVideoWindow>() == null));
     }
 
     /// <summary>The main window shown and loaded (its Loaded handler hands the view model the overlay grid).</summary>

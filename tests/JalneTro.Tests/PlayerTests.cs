@@ -43,7 +43,7 @@ public sealed class PlayerTests(AppFixture app)
     });
 
     [Fact]
-    public Task Flip_and_a_square_canvas_reframe_the_preview() => app.Run(async () =>
+    public Task Flip_and_a_square_canvas_reframe_the_preview_and_are_kept_with_the_project() => app.Run(async () =>
     {
         // Red on the left, blue on the right.
         var item = await Ride.Open(draw: (bitmap, _) =>
@@ -70,5 +70,7 @@ public sealed class PlayerTests(AppFixture app)
             return Enumerable.Range(0, pixels.Width).Select(x => pixels.GetPixel(x, pixels.Height / 2)).FirstOrDefault(p => p.Red + p.Blue > 200);
         }
         Assert.True(await AppFixture.Until(() => Left() is { Blue: > 150, Red: < 100 }));
+        var saved = (await ProjectRepository.LoadAndMigrateAsync(App.ViewModel.ResxDir)).First(i => i.ProjectId == item.ProjectId);
+        Assert.Equal(item.Framing, saved.Framing);
     });
 }
