@@ -111,7 +111,7 @@ public sealed class ExportTests(AppFixture app)
             canvas.DrawRect(100 + n % 3 * 8, 80, 120, 80, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.White });
         });
         var source = item.VideoFilePath;
-        ExportUi.Click(ExportUi.Main.WidgetsContainer.Children.OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Stabilize the video"));
+        ExportUi.Click(Editor.Tool(ExportUi.Main.WidgetsContainer, "Stabilize the video"));
         var stabilized = Path.Combine(Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + "_stab.mp4");
         Assert.True(await AppFixture.Until(() => App.ViewModel.MediaElement.Source?.LocalPath == stabilized && item.IsStabilized, 60));
         Assert.Contains("Video: h264", Probe(stabilized));
@@ -129,7 +129,7 @@ public sealed class ExportTests(AppFixture app)
         });
         await ExportUi.OpenVideo(path);
         var item = App.ViewModel.SelectedGalleryItem;
-        ExportUi.Click(ExportUi.Main.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Flip horizontally"));
+        ExportUi.Click(Editor.Tool(ExportUi.Main, "Flip horizontally"));
         Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && ExportUi.Main.framingToolbar.IsEnabled));
         ExportUi.Main.canvasSizePicker.SelectedItem = "1:1";
         Assert.True(await AppFixture.Until(() => item.Framing?.Ratio == "1:1" && ExportUi.Main.framingToolbar.IsEnabled));
