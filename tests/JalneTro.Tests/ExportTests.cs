@@ -101,7 +101,7 @@ public sealed class ExportTests(AppFixture app)
     });
 
     [Fact]
-    public Task Stabilize_button_writes_the_stab_copy_and_opens_it() => app.Run(async () =>
+    public Task Stabilize_button_writes_the_stab_copy_which_the_project_keeps_and_exports() => app.Run(async () =>
     {
         // A frame that shakes from side to side.
         var item = await Ride.Open(draw: (bitmap, n) =>
@@ -115,6 +115,23 @@ public sealed class ExportTests(AppFixture app)
         var stabilized = Path.Combine(Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + "_stab.mp4");
         Assert.True(await AppFixture.Until(() => App.ViewModel.MediaElement.Source?.LocalPath == stabilized && item.IsStabilized, 60));
         Assert.Contains("Video: h264", Probe(stabilized));
+        Assert.Contains("\"IsStabilized\": true", File.ReadAllText(Path.Combine(ProjectRepository.GetProjectDirectory(App.ViewModel.ResxDir, item), "project.json")));
+        // The export's square stands where the stabilized copy has it, not where the source has it.
+        var dialog = await ExportUi.Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        (model.NewFileName, model.SelectedFolder) = ("steady", Dir);
+        ExportUi.Click(dialog, "Export");
+        var output = Path.Combine(Dir, "steady.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        int Edge(string path, string at)
+        {
+            using var frame = SkiaSharp.SKBitmap.Decode(Frame(path, at));
+            return Enumerable.Range(0, frame.Width).First(x => frame.GetPixel(x, frame.Height / 2).Red > 128) * 320 / frame.Width;
+        }
+        string[] times = ["0.4", "0.8", "1.2", "1.6"];
+        Assert.All(times, at => Assert.InRange(Edge(output, at) - Edge(stabilized, at), -2, 2));
+        Assert.Contains(times, at => Math.Abs(Edge(source, at) - Edge(stabilized, at)) > 2);
+        await ExportUi.CloseShareAndProgress();
     });
 
     [Fact]

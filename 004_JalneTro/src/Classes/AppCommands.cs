@@ -240,7 +240,10 @@ namespace JalneTro.Classes
         {
             try
             {
-                await Alvilix.Metrics.Telemetry.Instance.SetupTelemetryAsync(App.ViewModel.ResxDir, currentUri);
+                // The stabilized copy plays with the GPS track kept under the project's video.
+                var item = App.ViewModel.SelectedGalleryItem;
+                await Alvilix.Metrics.Telemetry.Instance.SetupTelemetryAsync(App.ViewModel.ResxDir,
+                    item != null && currentUri == item.EffectiveVideoFilePath ? item.VideoFilePath : currentUri);
             }
             catch (Exception ex)
             {

@@ -15,6 +15,7 @@ namespace JalneTro.Exporter
         public string ExportFolder { get; set; }
         public string ExportNewFile { get; set; }
         public string ExportOriginalFile { get; set; }
+        public string? ProjectVideoFile { get; set; }
         public Size? VideoSize { get; set; }
         public IReadOnlyList<WidgetConfig> WidgetConfigs { get; set; }
         public IReadOnlyList<(double Start, double End)>? KeepSegments { get; set; }
@@ -44,7 +45,8 @@ namespace JalneTro.Exporter
                 ChromaColor = ChromaColor,
                 WidgetConfigs = WidgetConfigs,
                 KeepSegments = KeepSegments,
-                ClipAudio = ClipAudio
+                ClipAudio = ClipAudio,
+                ProjectVideoFile = ProjectVideoFile
             };
             try
             {

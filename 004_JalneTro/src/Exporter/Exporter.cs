@@ -12,6 +12,7 @@ namespace JalneTro.Exporter
         public string ExportFolder { get; set; }
         public string ExportNewFile { get; set; }
         public string ExportOriginalFile { get; set; }
+        public string? ProjectVideoFile { get; set; }
         public Size? VideoSize { get; set; }
         public IReadOnlyList<WidgetConfig> WidgetConfigs { get; set; }
         public IReadOnlyList<(double Start, double End)>? KeepSegments { get; set; }
@@ -46,6 +47,7 @@ namespace JalneTro.Exporter
                 export.ExportFolder = this.ExportFolder;
                 export.ExportNewFile = this.ExportNewFile;
                 export.ExportOriginalFile = this.ExportOriginalFile;
+                export.ProjectVideoFile = this.ProjectVideoFile;
                 export.ResxBasePath = this.ResxBasePath;
                 export.VideoFilter = this.VideoFilter;
                 export.VideoSize = this.VideoSize;

@@ -37,6 +37,11 @@ partial class Transcoder
     public IReadOnlyList<JalneTro.Models.TimedCutTransition> CutTransitions { get; set; } = Array.Empty<JalneTro.Models.TimedCutTransition>();
     public string ChromaColor { get; set; } = "#00FF00";
     public IReadOnlyList<(double Start, double End)>? KeepSegments { get; set; }
+    /// <summary>
+    /// The project's video when the input is a copy of it (the stabilized video): its GPS track
+    /// and timeline are kept under this name.
+    /// </summary>
+    public string? ProjectVideoFile { get; set; }
     public IReadOnlyList<JalneTro.Rendering.ClipAudioSpan> ClipAudio { get; set; } = Array.Empty<JalneTro.Rendering.ClipAudioSpan>();
     private unsafe SwsContext* _alphaScaleContext;
     private unsafe byte* _rgbaStaging;
@@ -270,6 +275,7 @@ partial class Transcoder
                         + TimeSpan.FromSeconds(completed),
                     _orderedTimerDuration = duration,
                     KeepSegments = new[] { interval },
+                    ProjectVideoFile = ProjectVideoFile,
                     ClipAudio = audio.Count == sequence.Count
                         ? new List<JalneTro.Rendering.ClipAudioSpan> { audio[parts.Count] }
                         : audio

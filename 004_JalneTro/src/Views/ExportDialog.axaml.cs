@@ -512,7 +512,7 @@ public partial class ExportDialog : UserControl
             var outputKind = exportModel.SelectedOutput?.Kind ?? ExportOutputKind.VideoWithWidgets;
             string exportBase = NormalizeExportBaseName(exportModel.NewFileName);
             var resourcePath = new DirectoryInfo(Path.GetFullPath(App.ViewModel.ResxDir)).FullName;
-            string sourceVideoPath = App.ViewModel.SelectedGalleryItem?.VideoFilePath
+            string sourceVideoPath = App.ViewModel.SelectedGalleryItem?.EffectiveVideoFilePath
                 ?? throw new InvalidOperationException("No source video is selected.");
             if (cbResolutions.SelectedItem is not ComboBoxItem { Tag: Avalonia.Size selectedResolution })
                 throw new InvalidOperationException("No export resolution is selected.");
@@ -664,6 +664,7 @@ public partial class ExportDialog : UserControl
             ExportNewFile = outputPath,
             ExportFolder = Path.GetDirectoryName(outputPath) ?? string.Empty,
             ExportOriginalFile = sourceVideoPath,
+            ProjectVideoFile = App.ViewModel?.SelectedGalleryItem?.VideoFilePath,
             ResxBasePath = resourcePath,
             VideoFilter = exportPlan.VideoFilter,
             VideoSize = exportPlan.VideoSize,

@@ -309,7 +309,7 @@ namespace JalneTro.Views
             App.ViewModel.IsProjectHubVisible = false;
             // The callback lets the open stop early if the version, the workspace or the selected
             // item changes while it is loading.
-            var loaded = await App.ViewModel.Commands.OpenMediaPausedAsync(ctx!.VideoFilePath!,
+            var loaded = await App.ViewModel.Commands.OpenMediaPausedAsync(ctx!.EffectiveVideoFilePath,
                 () => selectionVersion == _mediaSelectionVersion &&
                       App.ViewModel.CurrentProject == workspace &&
                       App.ViewModel.SelectedGalleryItem == ctx);

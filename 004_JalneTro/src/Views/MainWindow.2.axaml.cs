@@ -333,6 +333,7 @@ namespace JalneTro.Views
                                 var ext = Path.GetExtension(App.ViewModel.SelectedGalleryItem.VideoFilePath);
                                 string path = Path.Combine(dir, name + ext);
                                 App.ViewModel.SelectedGalleryItem.IsStabilized = true;
+                                _ = App.ViewModel.SaveProjectAsync(App.ViewModel.SelectedGalleryItem);
                                 App.ViewModel.Commands.OpenCommand.Execute(path);
 
                             }

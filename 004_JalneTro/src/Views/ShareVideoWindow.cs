@@ -70,8 +70,9 @@ public sealed class ShareVideoWindow : Window
                 await CloudAccountClient.Current.SignInAsync(lifetime.Token);
             }
             // Created on the UI thread, so callbacks update the controls on that thread. Reports
-            // run 0 to 1: 0.42 sets the bar to 42 and shows 42 percent.
-            var progressReporter = new Progress<double>(value => { progress.Value = value * 100; status.Text = $"Sending your video to Studio… {value:P0}"; });
+            // run 0 to 1: 0.42 sets the bar to 42 and shows 42 percent. One that arrives after the
+            // share ended is dropped, so the final status stays.
+            var progressReporter = new Progress<double>(value => { if (!busy) return; progress.Value = value * 100; status.Text = $"Sending your video to Studio… {value:P0}"; });
             var handoff = await new DesktopSharingClient().PrepareAsync(file, platform, title.Text ?? "", progressReporter, lifetime.Token);
             // UseShellExecute is needed to open a URL in the default browser on .NET.
             Process.Start(new ProcessStartInfo { FileName = handoff.AbsoluteUri, UseShellExecute = true });
