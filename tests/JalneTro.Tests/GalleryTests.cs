@@ -131,7 +131,7 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
     });
 
     [Fact]
-    public Task Gallery_thumbnail_dragged_onto_the_timeline_is_inserted_into_it() => Run(async () =>
+    public Task Gallery_thumbnail_dragged_onto_the_timeline_is_inserted_into_it_and_takes_a_gps_track() => Run(async () =>
     {
         await Project("Insert", Video("base.mp4"), Video("dropped.mp4"));
         var baseItem = Vm.GalleryItems.Single(item => item.Title == "base");
@@ -155,6 +155,12 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
         var result = Vm.SelectedGalleryItem;
         Assert.StartsWith(Path.Combine(Cache, "Recordings", "Timeline-"), result.VideoFilePath);
         Assert.InRange(Helpers.MediaConcatenator.Duration(result.VideoFilePath), 1.8, 2.3);
+        // Its track is kept under the video file's name, and loads again when it is reopened.
+        await Ride.ImportGps(result, Ride.Gpx("inserted.gpx", 5));
+        Assert.True(File.Exists(Path.Combine(Cache, Path.GetFileNameWithoutExtension(result.VideoFilePath) + ".gpx")));
+        await Window.galleryView.OpenProjectAsync(baseItem);
+        await Window.galleryView.OpenProjectAsync(result);
+        Assert.True(await AppFixture.Until(() => Vm.SelectedGalleryItem == result && Telemetry.Instance.TelemetryData?.Count > 0));
     });
 
     // A GoPro GPMF metadata track ('meta' handler, 'gpmd' samples) added to a made video: one

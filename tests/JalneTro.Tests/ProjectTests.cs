@@ -204,7 +204,12 @@ public sealed class ProjectTests(AppFixture app) : HubSteps(app)
         Click("OpenJalneTroProject_Click");
         Assert.True(await AppFixture.Until(() => Vm.CurrentProject?.Title == "Lake loop" && Vm.CurrentProject.MediaItems.Count == 1));
         var item = Vm.CurrentProject.MediaItems[0];
-        Assert.Equal((true, TelemetryOrigin.ImportedGpx, 4.0, 90), (item.HasTelemetry, item.TelemetryOrigin, item.TelemetryOffsetSeconds, item.VideoRotationDegrees));
+        Assert.Equal((true, TelemetryOrigin.Gpx, 4.0, 90), (item.HasTelemetry, item.TelemetryOrigin, item.TelemetryOffsetSeconds, item.VideoRotationDegrees));
+        // The track plays with its offset, and Sync GPS takes a new one.
+        Assert.True(await AppFixture.Until(() => Telemetry.Instance.TelemetryData?.Count > 0));
+        Assert.Equal(4, Telemetry.Instance.EffectiveSyncOffset.TotalSeconds);
+        await ((TelemetryViewModel)Window.importGPX.DataContext!).ApplySyncOffsetAsync(2);
+        Assert.Equal(2, Telemetry.Instance.EffectiveSyncOffset.TotalSeconds);
         Assert.True(File.Exists(Path.Combine(Cache, "packaged.gpx")));
         Assert.True(File.Exists(ProjectRepository.GetTimelinePath(Cache, item)));
         Assert.Equal(MeasurementSystem.Imperial, UserPreferences.PreferredMeasurementSystem);

@@ -53,7 +53,8 @@ class ImportHelper
                 var duration = MediaConcatenator.Duration(item.VideoFilePath);
                 // Only GPX-based tracks carry an offset into the composition; embedded telemetry
                 // contributes 0.
-                var usesGpx = item.TelemetryOrigin is TelemetryOrigin.ImportedGpx
+                var usesGpx = item.TelemetryOrigin is TelemetryOrigin.Gpx
+                           or TelemetryOrigin.Fit or TelemetryOrigin.Strava
                            or TelemetryOrigin.DerivedFromSpeed
                            or TelemetryOrigin.DerivedFromGpsPath;
                 var gpxOffset = usesGpx ? item.TelemetryOffsetSeconds : 0;
@@ -92,7 +93,7 @@ class ImportHelper
             // The merger reports GPS-to-ride seconds; the item stores the opposite sign.
             added.TelemetryOffsetSeconds = -gpsToRideSeconds;
             added.TelemetryOrigin = added.HasTelemetry
-                ? TelemetryOrigin.ImportedGpx
+                ? TelemetryOrigin.Gpx
                 : TelemetryOrigin.None;
             await ProjectRepository.SaveAsync(resourceDir, added, true);
 
@@ -421,7 +422,7 @@ class ImportHelper
             if (hasTelemetry)
             {
                 item.HasTelemetry = true;
-                item.TelemetryOrigin = TelemetryOrigin.ImportedGpx;
+                item.TelemetryOrigin = TelemetryOrigin.Gpx;
                 item.TelemetryOffsetSeconds = manifest.TelemetryOffsetSeconds;
                 // AddItem persists before recording the imported GPX origin.
                 // Repair that metadata immediately.
@@ -429,7 +430,7 @@ class ImportHelper
                 var metadata = File.Exists(metadataPath)
                     ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(metadataPath))!.AsObject()
                     : new System.Text.Json.Nodes.JsonObject();
-                metadata["TelemetryOrigin"] = TelemetryOrigin.ImportedGpx.ToString();
+                metadata["TelemetryOrigin"] = TelemetryOrigin.Gpx.ToString();
                 metadata["TelemetryOffsetSeconds"] = manifest.TelemetryOffsetSeconds;
                 File.WriteAllText(metadataPath, metadata.ToJsonString());
             }

@@ -436,8 +436,8 @@ internal class TelemetryViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The track lives at &lt;resources&gt;/&lt;title&gt;.gpx, next to the settings file
-    /// &lt;resources&gt;/&lt;title&gt;, which has no extension.
+    /// The track lives at &lt;resources&gt;/&lt;video name&gt;.gpx, next to the settings file
+    /// &lt;resources&gt;/&lt;video name&gt;, which has no extension (the video file's base name).
     /// </summary>
     private static TelemetryPaths GetTelemetryPaths(string videoName, string resourcesDirectory)
     {
@@ -449,7 +449,7 @@ internal class TelemetryViewModel : ViewModelBase
     /// </summary>
     private static bool TryGetVideoContext(out string videoName, out string resourcesDirectory)
     {
-        videoName = App.ViewModel?.SelectedGalleryItem?.Title ?? string.Empty;
+        videoName = Path.GetFileNameWithoutExtension(App.ViewModel?.SelectedGalleryItem?.VideoFilePath) ?? string.Empty;
         resourcesDirectory = App.ViewModel?.ResxDir ?? string.Empty;
         return !string.IsNullOrWhiteSpace(videoName) && !string.IsNullOrWhiteSpace(resourcesDirectory);
     }
@@ -530,8 +530,8 @@ internal class TelemetryViewModel : ViewModelBase
         var projectItem = App.ViewModel?.SelectedGalleryItem;
         if (projectItem is null) return;
 
-        var settingsPath = Path.Combine(App.ViewModel.ResxDir, projectItem.Title);
-        var path = Path.Combine(App.ViewModel.ResxDir, projectItem.Title) + ".gpx";
+        var settingsPath = Path.Combine(App.ViewModel.ResxDir, Path.GetFileNameWithoutExtension(projectItem.VideoFilePath));
+        var path = settingsPath + ".gpx";
         // Nothing changes when no imported track exists.
         if (!File.Exists(path)) return;
         File.Delete(path);
