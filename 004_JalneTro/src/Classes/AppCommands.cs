@@ -243,7 +243,7 @@ namespace JalneTro.Classes
                 // The stabilized copy plays with the GPS track kept under the project's video.
                 var item = App.ViewModel.SelectedGalleryItem;
                 await Alvilix.Metrics.Telemetry.Instance.SetupTelemetryAsync(App.ViewModel.ResxDir,
-                    item != null && currentUri == item.EffectiveVideoFilePath ? item.VideoFilePath : currentUri);
+                    item != null && currentUri == item.StabilizedVideoFilePath ? item.VideoFilePath : currentUri);
             }
             catch (Exception ex)
             {

@@ -528,9 +528,9 @@ internal class TelemetryViewModel : ViewModelBase
     private async Task RemoveExternalTelemetry()
     {
         var projectItem = App.ViewModel?.SelectedGalleryItem;
-        if (projectItem is null) return;
+        if (projectItem is null || !TryGetVideoContext(out var videoName, out var resourcesDirectory)) return;
 
-        var settingsPath = Path.Combine(App.ViewModel.ResxDir, Path.GetFileNameWithoutExtension(projectItem.VideoFilePath));
+        var settingsPath = Path.Combine(resourcesDirectory, videoName);
         var path = settingsPath + ".gpx";
         // Nothing changes when no imported track exists.
         if (!File.Exists(path)) return;
