@@ -115,7 +115,9 @@ public sealed class ExportTests(AppFixture app)
         var stabilized = Path.Combine(Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + "_stab.mp4");
         Assert.True(await AppFixture.Until(() => App.ViewModel.MediaElement.Source?.LocalPath == stabilized && item.IsStabilized, 60));
         Assert.Contains("Video: h264", Probe(stabilized));
-        Assert.Contains("\"IsStabilized\": true", File.ReadAllText(Path.Combine(ProjectRepository.GetProjectDirectory(App.ViewModel.ResxDir, item), "project.json")));
+        // The project is saved in the background once the copy is made.
+        var project = Path.Combine(ProjectRepository.GetProjectDirectory(App.ViewModel.ResxDir, item), "project.json");
+        Assert.True(await AppFixture.Until(() => File.ReadAllText(project).Contains("\"IsStabilized\": true")));
         // The export's square stands where the stabilized copy has it, not where the source has it.
         var dialog = await ExportUi.Dialog();
         var model = (ExportDialogViewModel)dialog.DataContext;
