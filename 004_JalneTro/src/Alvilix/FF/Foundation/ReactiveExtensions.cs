@@ -62,7 +62,7 @@ internal static class ReactiveExtensions
         {
             publisher.PropertyChanged += (s, e) =>
             {
-                CallbackList callbackList = null;
+                Action[] callbackList = null;
 
                 lock (SyncLock)
                 {
@@ -72,7 +72,7 @@ internal static class ReactiveExtensions
                         return;
                     }
 
-                    callbackList = Subscriptions[publisher][e.PropertyName];
+                    callbackList = Subscriptions[publisher][e.PropertyName].ToArray();
                 }
 
                 // Callbacks run after the lock is released, so other threads are not held while
