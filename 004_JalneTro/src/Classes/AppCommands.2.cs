@@ -230,7 +230,7 @@ namespace JalneTro.Classes
                     {
                         // compare the method arguement to currently opened - they equal then continue to current media
                         //&& open && paused
-                        var checkUri = (openedMediaUri as string).ToLower();
+                        var checkUri = (openedMediaUri as string)?.ToLower();
 
                         if (!string.IsNullOrEmpty(currentUri) &&
                             checkUri == currentUri.ToLower() &&
