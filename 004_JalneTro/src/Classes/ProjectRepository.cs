@@ -219,7 +219,7 @@ internal static class ProjectRepository
         var ids = workspace.MediaIds
             .Where(id => !string.IsNullOrWhiteSpace(id))
             .OrderBy(id => id, StringComparer.OrdinalIgnoreCase);
-        return string.Join("|", ids);
+        return ids.Any() ? string.Join("|", ids) : "empty:" + workspace.ProjectId;
     }
 
     private static string ResolvedWorkspaceSignature(JalneTroWorkspace workspace)
@@ -230,7 +230,7 @@ internal static class ProjectRepository
             .Select(item => string.IsNullOrWhiteSpace(item.VideoFilePath) ? item.ProjectId : Path.GetFullPath(item.VideoFilePath))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase);
-        return "sources:" + string.Join("|", sources);
+        return sources.Any() ? "sources:" + string.Join("|", sources) : "empty:" + workspace.ProjectId;
     }
 
     public static async Task SaveWorkspacesAsync(string cacheDirectory, IEnumerable<JalneTroWorkspace> workspaces)
