@@ -233,7 +233,7 @@ namespace JalneTro.Controls
                     // The upper bound of contentEnd minus the clip's duration keeps the clip's end
                     // inside the known content. When ContentEnd is zero, only the lower bound of 0
                     // applies.
-                    newStart = Math.Clamp(newStart, 0.0, contentEnd - clipDuration);
+                    newStart = Math.Clamp(newStart, 0.0, Math.Max(0.0, contentEnd - clipDuration));
                 }
                 else
                 {
@@ -294,6 +294,12 @@ namespace JalneTro.Controls
                     }
 
                     double startOffset = targetStart - currentStart; 
+                    if (_clip.SourceStart.TotalSeconds + startOffset < 0)
+                    {
+                        startOffset = -_clip.SourceStart.TotalSeconds;
+                        targetStart = currentStart + startOffset;
+                        newDuration = fixedEdge - targetStart;
+                    }
                     _clip.SourceStart += TimeSpan.FromSeconds(startOffset);
                     // SourceStart is floored at zero, so extending past the beginning of the
                     // source cannot produce a negative offset.
@@ -338,9 +344,9 @@ namespace JalneTro.Controls
             }
             else if (_resizeEdge == ResizeEdge.Right)
             {
-                // A base-video right trim applies only while the pointer lies within MaxDuration
-                // seconds of the timeline origin. Beyond that point the general branch handles it.
-                if (isClipOnBaseVideoTrack && rawPointerSeconds <= maxSourceDuration)
+                // A base-video right trim is held to MaxDuration and shifts the following clips.
+                // A clip without a known MaxDuration goes to the general branch.
+                if (isClipOnBaseVideoTrack && maxSourceDuration > 0)
                 {
                     double fixedEdge = currentStart;
                     double targetEnd = rawPointerSeconds;
