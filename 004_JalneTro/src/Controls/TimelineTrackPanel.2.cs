@@ -10,6 +10,12 @@ namespace JalneTro.Controls
         public static readonly StyledProperty<double> PixelsPerSecondProperty =
             AvaloniaProperty.Register<TimelineTrackPanel, double>(nameof(PixelsPerSecond), 80.0);
 
+        static TimelineTrackPanel()
+        {
+            AffectsMeasure<TimelineTrackPanel>(PixelsPerSecondProperty);
+            AffectsArrange<TimelineTrackPanel>(PixelsPerSecondProperty);
+        }
+
         public double PixelsPerSecond
         {
             get => GetValue(PixelsPerSecondProperty);
