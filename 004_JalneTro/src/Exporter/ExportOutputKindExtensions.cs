@@ -6,11 +6,11 @@ namespace JalneTro.Exporter;
 internal static class ExportOutputKindExtensions
 {
     /// <summary>
-    /// Everything except Mp4 and ProjectPackage counts as video-only, including any kind added
+    /// Everything except VideoWithWidgets and ProjectPackage counts as video-only, including any kind added
     /// later.
     /// </summary>
     public static bool IsVideoOnly(this ExportOutputKind kind) =>
-        kind is not ExportOutputKind.Mp4 and not ExportOutputKind.ProjectPackage;
+        kind is not ExportOutputKind.VideoWithWidgets and not ExportOutputKind.ProjectPackage;
 
     public static bool HasEmbeddedAlpha(this ExportOutputKind kind) => kind is
         ExportOutputKind.TransparentMov or ExportOutputKind.TransparentWebM or
