@@ -49,9 +49,10 @@ namespace JalneTro.Exporter;
                         ffmpeg.av_write_frame(ofmt_ctx, enc_pkt);
                     }
                 }
-                // Only the packet's data is unreferenced here; the packet allocated above is not
+                // The packet's data is unreferenced and the packet allocated above is then
                 // freed.
                 ffmpeg.av_packet_unref(enc_pkt);
+                ffmpeg.av_packet_free(&enc_pkt);
             }
             unsafe struct FilteringContext
             {
