@@ -26,6 +26,7 @@ namespace JalneTro.Exporter
                 ffmpeg.av_write_frame(ofmt_ctx, enc_pkt);
             }
             ffmpeg.av_packet_unref(enc_pkt);
+            ffmpeg.av_packet_free(&enc_pkt);
         }
 
         string INPUT_PATH = "C:\\temp\\hero5.mp4";
