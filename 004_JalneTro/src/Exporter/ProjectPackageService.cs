@@ -155,10 +155,11 @@ internal static class ProjectPackageService
             manifest.PrimaryVideoPath.StartsWith("media/source.", StringComparison.Ordinal))
         {
             // Any source path equal to the same entry name is pointed at this extracted file.
-            string videoPath = PortableProjectAssets.Extract(archive, "media/source.mp4", assetDirectory);
+            string primaryEntry = manifest.PrimaryVideoPath;
+            string videoPath = PortableProjectAssets.Extract(archive, primaryEntry, assetDirectory);
             manifest.PrimaryVideoPath = videoPath;
             manifest.SourceVideoPaths = manifest.SourceVideoPaths
-                .Select(path => path == "media/source.mp4" ? videoPath : path).ToList();
+                .Select(path => path == primaryEntry ? videoPath : path).ToList();
         }
         // Only names shaped like media/clip-0001.mp4 (exactly four digits) are extracted; other
         // paths are kept unchanged.
