@@ -766,6 +766,12 @@ unsafe class Transcoder
 
                     byte R = o[0], G = o[1], B = o[2], A = o[3];
                     if (A == 0) continue;
+                    if (A != 255)
+                    {
+                        R = (byte)Math.Min(255, R * 255 / A);
+                        G = (byte)Math.Min(255, G * 255 / A);
+                        B = (byte)Math.Min(255, B * 255 / A);
+                    }
 
                     RgbToYuv(R, G, B, out byte Y, out byte U, out byte V);
 
