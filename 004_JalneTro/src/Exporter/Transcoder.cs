@@ -927,6 +927,12 @@ partial class Transcoder
                             continue;
                         }
 
+                        if (A < 255)
+                        {
+                            R = (byte)Math.Min(255, (R * 255) / A);
+                            G = (byte)Math.Min(255, (G * 255) / A);
+                            B = (byte)Math.Min(255, (B * 255) / A);
+                        }
                         RgbToYuv(R, G, B, out byte Y, out byte U, out byte V);
                         byte* yPtr = yuvRowY + x;
                         if (A == 255)
