@@ -149,15 +149,21 @@ internal static class WidgetOverlay
         float layoutScale = treatment?.WidgetLayout == StoryWidgetLayout.Compact ? 0.82f : 1;
         float scaledWidth = exportWidth * layoutScale;
         float scaledHeight = exportHeight * layoutScale;
-        // Top-corner layouts keep the widget inside a 4% margin of the video rectangle. When the
-        // widget is wider than 92%, the upper bound collapses to 4, so it is pinned at 4% rather
-        // than made to fit.
+        // Top-corner layouts keep the widget inside a 4% margin of the visible part of the video
+        // rectangle. When the widget is wider than 92% of it, the upper bound collapses to the
+        // lower one, so it is pinned at the margin rather than made to fit.
         if (treatment?.WidgetLayout is StoryWidgetLayout.TopRight or StoryWidgetLayout.TopLeft)
         {
             double widthPercent = scaledWidth * 100d / videoLayout.Width;
             double heightPercent = scaledHeight * 100d / videoLayout.Height;
-            widgetX = Math.Clamp(widgetX, 4d, Math.Max(4d, 96d - widthPercent));
-            widgetY = Math.Clamp(widgetY, 4d, Math.Max(4d, 96d - heightPercent));
+            double minXPercent = (Math.Max(0f, videoLayout.X) - videoLayout.X) * 100d / videoLayout.Width;
+            double maxXPercent = (Math.Min(frameSize.Width, videoLayout.X + videoLayout.Width) - videoLayout.X) * 100d / videoLayout.Width;
+            double minYPercent = (Math.Max(0f, videoLayout.Y) - videoLayout.Y) * 100d / videoLayout.Height;
+            double maxYPercent = (Math.Min(frameSize.Height, videoLayout.Y + videoLayout.Height) - videoLayout.Y) * 100d / videoLayout.Height;
+            double marginX = (maxXPercent - minXPercent) * 0.04;
+            double marginY = (maxYPercent - minYPercent) * 0.04;
+            widgetX = Math.Clamp(widgetX, minXPercent + marginX, Math.Max(minXPercent + marginX, maxXPercent - marginX - widthPercent));
+            widgetY = Math.Clamp(widgetY, minYPercent + marginY, Math.Max(minYPercent + marginY, maxYPercent - marginY - heightPercent));
         }
         float xValue = videoLayout.X + (float)(widgetX * videoLayout.Width / 100.0);
         float yValue = videoLayout.Y + (float)(widgetY * videoLayout.Height / 100.0);
