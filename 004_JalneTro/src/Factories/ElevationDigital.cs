@@ -32,6 +32,18 @@ namespace JalneTro.Factories
 
 		private void OnFrameRendered(object? sender, EventArgs e) => SetValues(false);
 
+		protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+		{
+			base.OnAttachedToVisualTree(e);
+
+			if (!SubscribeToLiveFrames || App.ViewModel?.MediaElement is null)
+				return;
+
+			App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+			App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+			SetValues(false);
+		}
+
 		protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
 		{
 			base.OnDetachedFromVisualTree(e);
