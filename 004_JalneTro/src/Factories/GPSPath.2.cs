@@ -110,6 +110,20 @@ public class GPSPath : WidgetBase
         }
     }
 
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+
+        if (SubscribeToLiveFrames)
+        {
+            if (App.ViewModel?.MediaElement != null)
+            {
+                App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+            }
+        }
+    }
+
     protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
         base.OnDetachedFromVisualTree(e);
@@ -517,7 +531,7 @@ public class GPSPath : WidgetBase
 
             t = Math.Clamp(t, 0d, 1d);
 
-            var editedTime = rawSeg.EditedStart + TimeSpan.FromMilliseconds(editedDuration.TotalMilliseconds * t);
+            var editedTime = rawSeg.Samples[i].EditedTime;
 
             displaySeg.Samples.Add(new DisplayPathSample
             {
