@@ -127,6 +127,20 @@ namespace JalneTro.Factories
             }
         }
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+
+            if (SubscribeToLiveFrames)
+            {
+                if (App.ViewModel?.MediaElement != null)
+                {
+                    App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                    App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+                }
+            }
+        }
+
         /// <summary>
         /// The capture is cleared with the bitmaps so a reattached widget requests the map again.
         /// The event is unsubscribed under the same condition it was subscribed with.
