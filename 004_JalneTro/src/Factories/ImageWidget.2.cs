@@ -208,7 +208,7 @@ public class ImageWidget : WidgetBase, IWidget
         string imagePath = configs[ID].PropValue[3];
         // Alpha byte is opacity scaled to 0..255 and written as two hex digits before white, e.g.
         // 0.5 gives 127 and "#7FFFFFFF"; this is "#AARRGGBB", the form CssColor expects.
-        return [$"image,{imagePath},{w},{h},#{(int)(opacity * 0xFF):X2}FFFFFF"];
+        return [FormattableString.Invariant($"image,{imagePath},{w},{h},#{(int)(opacity * 0xFF):X2}FFFFFF")];
     }
 
     private Bitmap? GetRenderBitmap(string sourcePath)
