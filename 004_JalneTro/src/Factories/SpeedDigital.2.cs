@@ -83,6 +83,18 @@ namespace JalneTro.Factories
             SetValues(false);
         }
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+
+            if (SubscribeToLiveFrames && App.ViewModel?.MediaElement != null)
+            {
+                App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+                SetValues(false);
+            }
+        }
+
         /// <summary>
         /// Unhooks the frame handler so a removed widget is not kept alive by the media element's
         /// event and does not repaint on every frame.
