@@ -62,6 +62,18 @@ namespace JalneTro.Factories
 
         private void OnFrameRendered(object sender, EventArgs e) => SetValues();
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+
+            if (SubscribeToLiveFrames && App.ViewModel?.MediaElement != null)
+            {
+                App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+                SetValues();
+            }
+        }
+
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnDetachedFromVisualTree(e);
