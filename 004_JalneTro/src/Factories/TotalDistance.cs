@@ -100,11 +100,11 @@ namespace JalneTro.Factories
             _Unit = Unit;
             totalDistance = distance * rate;
 
-            // 1500 in metres shows as 1.5 KM. With a rate above 1 (feet), the label becomes Miles,
-            // but the value is still divided by 1000, not 5280.
+            // 1500 in metres shows as 1.5 KM. With a rate above 1 (feet), the label becomes Miles
+            // and the value is divided by 5280.
             if (totalDistance >= 1000)
             {
-                totalDistance /= 1000;
+                totalDistance /= rate > 1 ? 5280 : 1000;
                 _Unit = rate > 1 ? "Miles" : "KM";
             }
             InvalidateVisual();
