@@ -187,9 +187,7 @@ namespace JalneTro.Factories
                     case "ForeColor":
                         IBrush ForeGround = new SolidColorBrush((Avalonia.Media.Color.Parse(prop.Value)), 1);
                         var foreColorConfigs = App.ViewModel?.WidgetConfigs;
-                        // Slot 2 holds the colour as "#AARRGGBB"; the slider handler writes
-                        // opacity text into the same slot, and GetShapeString parses it as a
-                        // colour.
+                        // Slot 2 holds the colour as "#AARRGGBB".
                         foreColorConfigs[ID].PropValue[2] = ("#" + (((SolidColorBrush)ForeGround).Color).ToUInt32().ToString("X8"));
                         foreColorConfigs[ID].Shapes = GetShapeString(ID);
                         WidgetHelper.ConfigSave(foreColorConfigs);
@@ -335,7 +333,7 @@ namespace JalneTro.Factories
 
                 if(App.ViewModel?.WidgetConfigs != null && OpacityValue != null)
                 {
-                    App.ViewModel.WidgetConfigs[_id].PropValue[2] = (OpacityValue.ToString());
+                    App.ViewModel.WidgetConfigs[_id].Opacity = OpacityValue;
                     App.ViewModel.WidgetConfigs[_id].Shapes = GetShapeString(_id);
 
                     WidgetHelper.ConfigSave(App.ViewModel.WidgetConfigs);
@@ -365,9 +363,8 @@ namespace JalneTro.Factories
 
             CultureInfo culture = CultureInfo.InvariantCulture;
 
-            // Width and Height are formatted with the current culture, not the unused invariant
-            // culture above.
-            ShapeStrs.Add($"rect,0,0,{Width},{Height},#{brush.Color.ToUInt32():X8}");
+            // Width and Height are formatted with the invariant culture above.
+            ShapeStrs.Add($"rect,0,0,{Width.ToString(culture)},{Height.ToString(culture)},#{brush.Color.ToUInt32():X8}");
 
             return ShapeStrs;
         }
