@@ -69,9 +69,10 @@ namespace JalneTro.Helpers
         private static XElement NormalizeElement(XElement source)
         {
             XNamespace gpx = "http://www.topografix.com/GPX/1/1";
-            // Only elements with no namespace are moved into GPX 1.1. Extension elements keep
-            // their own namespace.
+            // Only elements with no namespace or the GPX 1.0 namespace are moved into GPX 1.1.
+            // Extension elements keep their own namespace.
             return new XElement(source.Name.NamespaceName.Length == 0
+                    || source.Name.NamespaceName == "http://www.topografix.com/GPX/1/0"
                     ? gpx + source.Name.LocalName
                     : source.Name,
                 source.Attributes().Where(attribute => !attribute.IsNamespaceDeclaration),
