@@ -351,10 +351,10 @@ internal static class TelemetryHighlightAnalyzer
         var speeds = samples.Select(item => item.SpeedKmh).OrderBy(value => value).ToList();
         var stoppedSpeedFirstQuartile = Quantile(speeds, 0.25, 0);
         var stoppedSpeedThirdQuartile = Quantile(speeds, 0.75, stoppedSpeedFirstQuartile);
-        // This lower fence on speed is floored at zero. On trips with mostly steady speed it is
-        // often 0, which means only a speed of exactly zero counts as stopped.
+        // This lower fence on speed is floored at zero, and its spread is never smaller than the
+        // first quartile, so it is 0, which means only a speed of exactly zero counts as stopped.
         var stoppedSpeedKmh = Math.Max(0,
-            stoppedSpeedFirstQuartile - 1.5 * Math.Max(0, stoppedSpeedThirdQuartile - stoppedSpeedFirstQuartile));
+            stoppedSpeedFirstQuartile - 1.5 * Math.Max(stoppedSpeedFirstQuartile, stoppedSpeedThirdQuartile - stoppedSpeedFirstQuartile));
         var movingSpeedKmh = Quantile(speeds, 0.5, stoppedSpeedKmh);
         if (movingSpeedKmh <= stoppedSpeedKmh)
         {
