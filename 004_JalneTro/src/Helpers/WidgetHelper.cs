@@ -82,8 +82,11 @@ internal class WidgetHelper
                     // The project is touched at once, even though the file is written later.
                     App.ViewModel.TouchCurrentProject();
                 }
-                // Each save replaces the pending one, whatever its path, and restarts the 350 ms
-                // timer. Only the last save in a burst is written.
+                // A pending save for another path is written first. A save to the same path replaces
+                // the pending one and restarts the 350 ms timer. Only the last save in a burst is written.
+                bool otherPending;
+                lock (_lock) otherPending = _pendingPath != null && !string.Equals(_pendingPath, filePath, StringComparison.OrdinalIgnoreCase);
+                if (otherPending) FlushPendingConfig(null);
                 lock (_lock) { _pendingJson = json; _pendingPath = filePath; _saveTimer.Change(350, Timeout.Infinite); }
             }
         }
