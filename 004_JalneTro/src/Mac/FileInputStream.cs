@@ -45,7 +45,7 @@ namespace JalneTro.Mac
                 try
                 {
                     // Each call copies at most ReadBufferLength bytes, 16 KiB.
-                    var bytesRead = BackingStream.Read(ReadBuffer, 0, ReadBuffer.Length);
+                    var bytesRead = BackingStream.Read(ReadBuffer, 0, Math.Min(ReadBuffer.Length, targetBufferLength));
                     
                     if (bytesRead > 0)
                     {
