@@ -37,7 +37,7 @@ public static class TelemetrySpeedTreatment
         var output = 0.0;
         foreach (var zone in plan.Zones.OrderBy(item => item.Start))
         {
-            var from = Math.Clamp(zone.Start.TotalSeconds, 0, target);
+            var from = Math.Clamp(Math.Max(zone.Start.TotalSeconds, cursor), 0, target);
             var to = Math.Clamp(zone.End.TotalSeconds, 0, target);
             if (from > cursor) output += from - cursor;
             if (to > from) output += IntegrateZone(zone, from, to);
