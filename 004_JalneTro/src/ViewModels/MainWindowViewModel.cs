@@ -312,10 +312,16 @@ public class MainWindowViewModel : ViewModelBase
         App.ViewModel.IsModalOpen = true;
         App.ViewModel.OpacityGrid.IsVisible = true;
         
-        // The continuation may run off the UI thread, so the flag is reset through the dispatcher.
+        // The continuation may run off the UI thread, so the flag and the dimming grid are reset
+        // through the dispatcher. A window the main window still owns (the export progress
+        // window that Export opens) keeps the grid.
         await window.ShowDialog(App.MainWindow)
             .ContinueWith(x => Dispatcher.UIThread.InvokeAsync(() =>
-                    App.ViewModel.IsModalOpen = false));
+                {
+                    App.ViewModel.IsModalOpen = false;
+                    if (App.MainWindow.OwnedWindows.Count == 0)
+                        App.ViewModel.OpacityGrid.IsVisible = false;
+                }));
             
     }
 
