@@ -1260,8 +1260,8 @@ namespace JalneTro.ViewModels
             }
 
             // Persist the recent undo/redo history with the project.
-            model.UndoHistory = _undoStack.Reverse().Take(MaxPersistentUndo).ToList();
-            model.RedoHistory = _redoStack.Reverse().Take(MaxPersistentUndo).ToList();
+            model.UndoHistory = _undoStack.Take(MaxPersistentUndo).Reverse().ToList();
+            model.RedoHistory = _redoStack.Take(MaxPersistentUndo).Reverse().ToList();
             return model;
         }
 
