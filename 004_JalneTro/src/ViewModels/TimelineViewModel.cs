@@ -1627,11 +1627,11 @@ namespace JalneTro.ViewModels
                 model.Tracks.Add(trackModel);
             }
             // Stack enumeration runs newest first, so Reverse writes oldest first. Pushing the
-            // list back in order on load rebuilds the same stack. Take keeps the first
-            // MaxPersistentUndo entries in that oldest-first order. The in-memory stacks
+            // list back in order on load rebuilds the same stack. Take keeps the newest
+            // MaxPersistentUndo entries before that reversal. The in-memory stacks
             // themselves are not capped.
-            model.UndoHistory = _undoStack.Reverse().Take(MaxPersistentUndo).ToList();
-            model.RedoHistory = _redoStack.Reverse().Take(MaxPersistentUndo).ToList();
+            model.UndoHistory = _undoStack.Take(MaxPersistentUndo).Reverse().ToList();
+            model.RedoHistory = _redoStack.Take(MaxPersistentUndo).Reverse().ToList();
             return model;
         }
 
