@@ -733,14 +733,22 @@ public class Adorner : TemplatedControl
     }
 
     /// <summary>
-    /// Tests the left and top handle positions moved by the delta against the letterboxed picture.
-    /// The right and bottom limits mirror the left and top margins across the parent's bounds, and
-    /// use the control's current size.
+    /// Tests the edge positions moved by the delta against the letterboxed picture. A resize handle
+    /// moves only its own edges; a move shifts all four. The right and bottom limits mirror the
+    /// left and top margins across the parent's bounds.
     /// </summary>
     private bool IsOutOfBounds(VectorEventArgs e)
     {
-        var x = Canvas.GetLeft(_left) + e.Vector.X;
-        var y = Canvas.GetTop(_top) + e.Vector.Y;
+        var source = e.Source;
+        var moveLeft = source == _left || source == _topLeft || source == _bottomLeft;
+        var moveRight = source == _right || source == _topRight || source == _bottomRight;
+        var moveTop = source == _top || source == _topLeft || source == _topRight;
+        var moveBottom = source == _bottom || source == _bottomLeft || source == _bottomRight;
+        var isMove = !(moveLeft || moveRight || moveTop || moveBottom);
+        var x = Canvas.GetLeft(_left) + (isMove || moveLeft ? e.Vector.X : 0);
+        var y = Canvas.GetTop(_top) + (isMove || moveTop ? e.Vector.Y : 0);
+        var r = Canvas.GetLeft(_right) + (isMove || moveRight ? e.Vector.X : 0);
+        var b = Canvas.GetTop(_bottom) + (isMove || moveBottom ? e.Vector.Y : 0);
         var media = App.ViewModel.MediaElement;
         var scale = Math.Min(media.Bounds.Width / media.NaturalVideoWidth, media.Bounds.Height / media.NaturalVideoHeight);
         var mediaLeft = (media.Bounds.Width - media.NaturalVideoWidth * scale) / 2;
@@ -749,7 +757,7 @@ public class Adorner : TemplatedControl
 
         if (x < mediaLeft || y < mediaTop)
             return true;
-        if (x + Control!.Width > view!.Bounds.Width - mediaLeft || y + Control.Height > view.Bounds.Height - mediaTop)
+        if (r > view!.Bounds.Width - mediaLeft || b > view.Bounds.Height - mediaTop)
             return true;
 
         return false;
