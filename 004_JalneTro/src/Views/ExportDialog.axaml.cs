@@ -897,7 +897,7 @@ public partial class ExportDialog : UserControl
                     onCompleted.Invoke(true);
                 else if (int.TryParse(outStr, out int exitCode) && exitCode == 0)
                     onCompleted.Invoke(false);
-                else if (!int.TryParse(outStr, out exitCode) && exitCode == -1)
+                else if (int.TryParse(outStr, out exitCode) && exitCode == -1)
                     onCompleted.Invoke(false);
             }
         };
