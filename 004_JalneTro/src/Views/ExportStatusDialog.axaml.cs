@@ -53,8 +53,8 @@ public partial class ExportStatusDialog : UserControl
             App.ViewModel.OpacityGrid.IsVisible = true;
         });
 
-        bntClose.IsVisible = false;
-        btnCloseX.IsVisible = false;
+        bntClose.IsVisible = CanCloseDialog;
+        btnCloseX.IsVisible = CanCloseDialog;
         App.ViewModel.PropertyChanged += (o, e) =>
         {
             if (e.PropertyName == nameof(App.ViewModel.IsExporting))
