@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Path = System.IO.Path;
 
 using Avalonia;
 using Avalonia.Controls;
