@@ -271,7 +271,7 @@ public partial class Timeline : UserControl
         {
             var expanded = pointerOver || marker.IsFocused || menuOpen;
             marker.Width = expanded ? 98 : 16;
-            marker.Content = expanded ? caption : null;
+            marker.Content = expanded ? caption : new Border { Width = 2, Height = trackHeight, Background = Brushes.White };
             marker.ZIndex = expanded ? 1 : 0;
             // Width changes when expanded, so the left edge is recomputed to stay centred on the
             // cut.
