@@ -422,7 +422,7 @@ namespace JalneTro.Views
             if (TopLevel.GetTopLevel(this) is MainWindow window)
                 window.HideStoryTreatment();
             UpdateTransitionVisibility();
-            if (App.ViewModel?.MediaElement is { } player && IsCurrentReview(review, player))
+            if (App.ViewModel?.MediaElement is { } player && Equals(player.Source, _smartCutsSource))
             {
                 if (System.OperatingSystem.IsWindows() || System.OperatingSystem.IsMacOS()) player.SetAudioPlaybackRanges(null);
                 player.SpeedRatio = 1;
