@@ -10,7 +10,7 @@ using Avalonia.VisualTree;
 
 namespace JalneTro.Views;
 
-public class WidgetProperties : UserControl
+public partial class WidgetProperties : UserControl
 {
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
     internal StackPanel NameStack;
