@@ -25,7 +25,7 @@ public partial class Widgets : UserControl
         if (!pointer.Properties.IsLeftButtonPressed || sender is not Panel panel) return;
 
         var dataObj = new DataTransfer();
-        var widget = panel.DataContext as WidgetItem;
+        if (panel.DataContext is not WidgetItem widget) return;
         
         // The drag carries only the widget's name as plain text.
         dataObj.Add(DataTransferItem.CreateText(widget!.Name));
