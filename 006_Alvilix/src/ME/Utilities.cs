@@ -630,13 +630,14 @@ namespace Alvilix.ME
                         if (t.MediaType != sourceType)
                             continue;
 
-                        if (readPacketCount > skip && !withInterval)
+                        if (!withInterval)
                         {
-                            frames.Add(t);
+                            if (readPacketCount > skip)
+                                frames.Add(t);
                         }
                         else
                         {
-                            if (t.StartTime.Milliseconds >= lastMilli.Milliseconds)
+                            if (t.StartTime >= lastMilli)
                             {
                                 frames.Add(t);
                                 lastMilli = lastMilli.Add(partMilli);
@@ -756,8 +757,8 @@ namespace Alvilix.ME
             var first = 0;
             var last = lastIndex - 1;
 
-            // Gives -1 unless the first item compares below value.
-            if (items[first].CompareTo(value) >= 0)
+            // Gives -1 unless the first item compares at or below value.
+            if (items[first].CompareTo(value) > 0)
                 return -1;
 
             // A value at or after the last item gives the last index.
