@@ -14,7 +14,7 @@ public static class ClipSequence
         {
             var cursor = boundaries[i];
             var next = boundaries[i + 1];
-            foreach (var cut in cuts)
+            foreach (var cut in cuts.OrderBy(cut => cut.Start))
             {
                 if (cut.End <= cursor || cut.Start >= next) continue;
                 if (cut.Start > cursor) clips.Add(new SourceInterval(cursor, Math.Min(cut.Start, next), boundaries[i]));
