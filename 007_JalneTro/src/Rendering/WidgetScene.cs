@@ -1563,9 +1563,10 @@ public static class WidgetScene
                         if (fade > 0.01)
                         {
                             var shadow = $"#091019{(int)Math.Round(100 * fade):X2}";
-                            // The colour must begin with a #RRGGBB triple. Only those first seven
-                            // characters are kept, and the fade becomes the alpha byte.
-                            var ink = $"{color[..7]}{(int)Math.Round(255 * fade):X2}";
+                            // A colour beginning with a #RRGGBB triple keeps those first seven
+                            // characters; other colours use white. The fade becomes the alpha byte.
+                            var rgb = color.StartsWith('#') && color.Length >= 7 ? color[..7] : "#FFFFFF";
+                            var ink = $"{rgb}{(int)Math.Round(255 * fade):X2}";
                             Add("route", shadow, width + 1.6 * scale, x1, y1 + scale, x2, y2 + scale);
                             Add("route", ink, width, x1, y1, x2, y2);
                         }
