@@ -202,7 +202,7 @@ namespace JalneTro.Classes
         public DelegateCommand PlayOrOpenCommand =>
             m_PlayOrOpenCommand ?? (m_PlayOrOpenCommand = new DelegateCommand(async (object o) =>
             {
-                string what = (o as string).ToLower();
+                string what = (o as string)?.ToLower();
                 var vm = App.ViewModel;
 
                 // The comparison is case-insensitive. The same file, open and paused, resumes;
