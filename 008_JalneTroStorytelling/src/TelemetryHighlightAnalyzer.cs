@@ -315,9 +315,9 @@ public static class TelemetryHighlightAnalyzer
         var speeds = samples.Select(item => item.SpeedKmh).OrderBy(value => value).ToList();
         double speedQ1 = Quantile(speeds, 0.25, 0);
         double speedQ3 = Quantile(speeds, 0.75, speedQ1);
-        // Lower Tukey fence on speed, floored at 0. Q1 = 20 and Q3 = 60 km/h give 20 − 60 → 0, so
-        // only exactly 0 counts as stopped. Q1 = 50 and Q3 = 55 give 42.5 km/h.
-        double stopSpeedKmh = Math.Max(0, speedQ1 - 1.5 * Math.Max(0, speedQ3 - speedQ1));
+        // Lower fence on speed, floored at 0, with a spread never smaller than Q1, so it is 0 and
+        // only exactly 0 counts as stopped. Q1 = 50 and Q3 = 55 km/h give 50 − 75 → 0.
+        double stopSpeedKmh = Math.Max(0, speedQ1 - 1.5 * Math.Max(speedQ1, speedQ3 - speedQ1));
         // Moving speed is the median. When the median is not above the stop speed, the top speed
         // is used instead.
         double movingSpeedKmh = Quantile(speeds, 0.5, stopSpeedKmh);
