@@ -182,7 +182,7 @@ namespace JalneTro.Factories
             // Opacity becomes an alpha byte in #AARRGGBB, e.g. 0.5 gives 127, "7F", "#7FFFFFFF".
             string strOpacity = $"{(int)(opacity * 255):X2}";
             string RGBValue = $"#{strOpacity}FFFFFF";
-            shapeValue.Add($"image,{image},{width},{height},{RGBValue}");
+            shapeValue.Add(FormattableString.Invariant($"image,{image},{width},{height},{RGBValue}"));
 
             var configs = App.ViewModel?.WidgetConfigs;
             configs[ID].Rate = rate;
@@ -331,7 +331,7 @@ namespace JalneTro.Factories
             string image = configs[ID].PropValue[3];
             string strOpacity = $"{(int)(opacity * 255):X2}";
             string RGBValue = $"#{strOpacity}FFFFFF";
-            shapeValue.Add($"image,{image},{width},{height},{RGBValue}");
+            shapeValue.Add(FormattableString.Invariant($"image,{image},{width},{height},{RGBValue}"));
 
             return shapeValue;
         }
