@@ -179,11 +179,16 @@ namespace JalneTro.Exporter
             {
                 var widthPercent = scaledWidth * 100d / layout.Width;
                 var heightPercent = scaledHeight * 100d / layout.Height;
-                // Position is kept between 4% and 96% of the layout. The Math.Max keeps the upper
-                // limit from going below 4 when the widget is wider or taller than 92%, because
-                // Math.Clamp throws when max is less than min.
-                renderWidgetX = Math.Clamp(renderWidgetX, 4, Math.Max(4, 96 - widthPercent));
-                renderWidgetY = Math.Clamp(renderWidgetY, 4, Math.Max(4, 96 - heightPercent));
+                // Position is kept 4% inside the part of the layout that lies in the frame; under
+                // Cover the layout spills past its edges. The Math.Max keeps the upper limit from
+                // going below the lower one, because Math.Clamp throws when max is less than min.
+                var minX = (Math.Max(0f, layout.X) - layout.X) * 100d / layout.Width;
+                var maxX = (Math.Min(frameSize.Width, layout.X + layout.Width) - layout.X) * 100d / layout.Width;
+                var minY = (Math.Max(0f, layout.Y) - layout.Y) * 100d / layout.Height;
+                var maxY = (Math.Min(frameSize.Height, layout.Y + layout.Height) - layout.Y) * 100d / layout.Height;
+                double marginX = (maxX - minX) * 0.04, marginY = (maxY - minY) * 0.04;
+                renderWidgetX = Math.Clamp(renderWidgetX, minX + marginX, Math.Max(minX + marginX, maxX - marginX - widthPercent));
+                renderWidgetY = Math.Clamp(renderWidgetY, minY + marginY, Math.Max(minY + marginY, maxY - marginY - heightPercent));
             }
             var widgetX = layout.X + (float)(renderWidgetX * layout.Width / 100d);
             var widgetY = layout.Y + (float)(renderWidgetY * layout.Height / 100d);
