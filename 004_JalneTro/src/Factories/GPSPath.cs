@@ -671,38 +671,11 @@ namespace JalneTro.Factories
                 return displaySeg;
             }
 
-            // Edited times are spread again by arc length along the smoothed screen path, so the
-            // marker moves at an even screen speed within a segment. This replaces the per-sample
-            // times from the raw segment. Example: cumulative distances 0, 10, 30 px over an
-            // edited span of 0–6 s give 0, 2 and 6 s.
-            var cumulative = new double[points.Count];
-            double totalDistance = 0;
-            for (int i = 1; i < points.Count; i++)
-            {
-                totalDistance += Distance(points[i - 1], points[i]);
-                cumulative[i] = totalDistance;
-            }
-
-            var editedDuration = rawSeg.EditedEnd - rawSeg.EditedStart;
-            // A path shorter than 0.001 px in total has no usable arc length, so samples are
-            // spread evenly by index instead.
-            var useCumulative = totalDistance > 0.001;
-
+            // Each point keeps its raw sample's edited time, so the marker is where the track was
+            // at that moment.
             for (int i = 0; i < points.Count; i++)
             {
-                double t;
-                if (useCumulative)
-                {
-                    t = cumulative[i] / totalDistance;
-                }
-                else
-                {
-                    t = (double)i / (points.Count - 1);
-                }
-
-                t = Math.Clamp(t, 0, 1);
-
-                var editedTime = rawSeg.EditedStart + TimeSpan.FromMilliseconds(editedDuration.TotalMilliseconds * t);
+                var editedTime = rawSeg.Samples[i].EditedTime;
 
                 displaySeg.Samples.Add(new DisplayPathSample
                 {
@@ -718,13 +691,6 @@ namespace JalneTro.Factories
             displaySeg.Samples[^1].EditedTime = rawSeg.EditedEnd;
 
             return displaySeg;
-        }
-
-        private static double Distance(Point a, Point b)
-        {
-            double dx = b.X - a.X;
-            double dy = b.Y - a.Y;
-            return Math.Sqrt(dx * dx + dy * dy);
         }
 
         private List<RawPathSegment> BuildRawDisplaySegments()
@@ -831,7 +797,7 @@ namespace JalneTro.Factories
 
         /// <summary>
         /// A sample with the same edited time as the previous one replaces it, so no two
-        /// consecutive samples share a time. This keeps zero-length spans out of the arc-length and
+        /// consecutive samples share a time. This keeps zero-length spans out of the
         /// marker interpolation.
         /// </summary>
         private static void AddRawSample(List<RawPathSample> samples, RawPathSample sample)
