@@ -42,6 +42,16 @@ namespace JalneTro.Factories
 
         private void OnFrameRendered(object sender, EventArgs e) => SetValues();
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            if (SubscribeToLiveFrames && App.ViewModel?.MediaElement != null)
+            {
+                App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+            }
+        }
+
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnDetachedFromVisualTree(e);

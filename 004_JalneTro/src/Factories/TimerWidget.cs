@@ -56,6 +56,16 @@ namespace JalneTro.Factories
                 timeline?.GetBaseVideoEditedDuration() ?? TimeSpan.Zero);
         }
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            if (SubscribeToLiveFrames && App.ViewModel?.MediaElement != null)
+            {
+                App.ViewModel.MediaElement.DataFrameRendered -= OnFrameRendered;
+                App.ViewModel.MediaElement.DataFrameRendered += OnFrameRendered;
+            }
+        }
+
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnDetachedFromVisualTree(e);
