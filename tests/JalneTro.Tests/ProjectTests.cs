@@ -255,6 +255,10 @@ public sealed class ProjectTests(AppFixture app) : HubSteps(app)
         File.Delete(Path.Combine(ProjectRepository.ProjectsRoot(cache), "workspaces.json"));
         var rebuilt = Assert.Single(await ProjectRepository.LoadWorkspacesAsync(cache, [a, b, new() { ProjectId = "c", VideoFilePath = "/v/../v/a.mp4" }]));
         Assert.Equal(("My project", 2), (rebuilt.Title, rebuilt.MediaItems.Count));
+        // Two projects with no media yet stay two projects.
+        JalneTroWorkspace alps = new() { ProjectId = "e1", Title = "Alps" }, coast = new() { ProjectId = "e2", Title = "Coast" };
+        await ProjectRepository.SaveWorkspacesAsync(cache, [alps, coast]);
+        Assert.Equal(["Alps", "Coast"], (await ProjectRepository.LoadWorkspacesAsync(cache, [])).Select(project => project.Title).Order());
     }
 
     [Fact]

@@ -130,6 +130,17 @@ public sealed class TimelineTests(AppFixture app)
         var reopened = new TimelineViewModel(_ => Task.CompletedTask);
         reopened.LoadFromSaveModel(saved);
         Assert.True(reopened.CanUndo);
+        // Past MaxPersistentUndo steps, the newest are saved: undo after a reopen goes back one edit.
+        for (int i = 0; i < TimelineViewModel.MaxPersistentUndo; i++) vm.PushUndoState();
+        vm.Playhead = S(1);
+        Editor.Click(Editor.Tool(tl, "Split"));
+        vm.Playhead = S(2);
+        Editor.Click(Editor.Tool(tl, "Split"));
+        saved = await Editor.Saved(vm, m => m.Tracks.First(t => t.IsBaseVideo).Clips.Count == 3);
+        reopened = new TimelineViewModel(_ => Task.CompletedTask);
+        reopened.LoadFromSaveModel(saved);
+        reopened.Undo();
+        Assert.Equal(2, Editor.Base(reopened).Count);
     });
 
     [Fact]
