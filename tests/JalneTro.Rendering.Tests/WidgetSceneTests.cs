@@ -90,6 +90,9 @@ public class WidgetSceneTests
         var route = WidgetScene.Build(new WidgetFrame("GPS Path", Plot: [[0, 0], [10, 20], [30, 40]], PlotInPixels: true,
             Width: 100, Height: 100)).Marks.Single(m => m.Op == "route");
         Assert.Equal([2, 0, 0, 10, 20, 20, 30, 30, 40], route.P);
+        // The circle style draws a colour without a #RRGGBB triple in white.
+        Assert.Contains(WidgetScene.Build(new WidgetFrame("GPS Path", "Circle", Color: "White", Plot: [[0, 0], [10, 20], [30, 40]],
+            Marker: [10, 20], PlotInPixels: true, Width: 100, Height: 100)).Marks, m => m.Op == "route" && m.Color.StartsWith("#FFFFFF"));
     }
 
     [Fact]

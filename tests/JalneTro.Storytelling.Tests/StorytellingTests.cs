@@ -23,6 +23,13 @@ public class StorytellingTests
     }
 
     [Fact]
+    public void ASlowerStretchOfASteadyTripIsNotAStop()
+    {
+        var track = Track().Select(s => s.Time.TotalSeconds is >= 240 and < 260 ? s with { SpeedKmh = 20 } : s).ToList();
+        Assert.DoesNotContain(TelemetryHighlightAnalyzer.Analyze(track), h => h.Kind == TelemetryHighlightKind.Stop && h.SourceTime.TotalSeconds is >= 240 and < 260);
+    }
+
+    [Fact]
     public void GapIsReportedAndNoStopIsInferredAcrossIt()
     {
         // Stopped 3 s before and 3 s after a minute without data: neither side is a 5 s stop.
