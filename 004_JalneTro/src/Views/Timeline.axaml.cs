@@ -412,7 +412,7 @@ namespace JalneTro.Views
 #if LEGACY_PENDING_EFFECTS
         // Older Cancel/Apply handlers of the pending-effect editing model (TransitionHandler,
         // AppHelper.Cut/Deselect), which is not in the tree. The Cancel and Apply buttons use
-        // OnSmartCutsHideRequested and OnSmartCutsChanged (Timeline.2.axaml.cs), which apply the
+        // OnSmartCutsHideRequested and OnSmartCutsChanged (Timeline.SmartCuts.cs), which apply the
         // review through TimelineViewModel.ApplyStoryPlan.
         async void OnCancelSmartCuts(object? sender, RoutedEventArgs e)
         {
