@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace JalneTro.Views
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
