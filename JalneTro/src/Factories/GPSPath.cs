@@ -675,12 +675,10 @@ namespace JalneTro.Factories
             // at that moment.
             for (int i = 0; i < points.Count; i++)
             {
-                var editedTime = rawSeg.Samples[i].EditedTime;
-
                 displaySeg.Samples.Add(new DisplayPathSample
                 {
                     SourceTime = rawSeg.Samples[i].SourceTime,
-                    EditedTime = editedTime,
+                    EditedTime = rawSeg.Samples[i].EditedTime,
                     Point = points[i]
                 });
             }
