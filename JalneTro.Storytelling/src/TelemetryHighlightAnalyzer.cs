@@ -313,11 +313,8 @@ public static class TelemetryHighlightAnalyzer
             intervalLimit = typicalInterval;
 
         var speeds = samples.Select(item => item.SpeedKmh).OrderBy(value => value).ToList();
-        double speedQ1 = Quantile(speeds, 0.25, 0);
-        double speedQ3 = Quantile(speeds, 0.75, speedQ1);
-        // Lower fence on speed, floored at 0, with a spread never smaller than Q1, so it is 0 and
-        // only exactly 0 counts as stopped. Q1 = 50 and Q3 = 55 km/h give 50 − 75 → 0.
-        double stopSpeedKmh = Math.Max(0, speedQ1 - 1.5 * Math.Max(speedQ1, speedQ3 - speedQ1));
+        // Only a speed of exactly 0 counts as stopped, so a slower stretch of a steady trip is not a stop.
+        double stopSpeedKmh = 0;
         // Moving speed is the median. When the median is not above the stop speed, the top speed
         // is used instead.
         double movingSpeedKmh = Quantile(speeds, 0.5, stopSpeedKmh);
