@@ -153,6 +153,8 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
         Window.MouseUp(to, MouseButton.Left);
         Assert.True(await AppFixture.Until(() => Vm.SelectedGalleryItem?.Title == "base + dropped", 60));
         var result = Vm.SelectedGalleryItem;
+        // The open resets and reloads the telemetry, so the track is imported once it has finished.
+        Assert.True(await AppFixture.Until(() => Vm.TL?.ViewModel?.SourcePath == result.VideoFilePath));
         Assert.StartsWith(Path.Combine(Cache, "Recordings", "Timeline-"), result.VideoFilePath);
         Assert.InRange(Helpers.MediaConcatenator.Duration(result.VideoFilePath), 1.8, 2.3);
         // Its track is kept under the video file's name, and loads again when it is reopened.
