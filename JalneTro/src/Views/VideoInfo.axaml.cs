@@ -1,13 +1,17 @@
+using Alvilix.ME.Common;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using FFmpeg.AutoGen;
 using JalneTro.ViewModels;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace JalneTro.Views;
 public partial class VideoInfo : UserControl
 {
+    private EventHandler<MediaOpenedEventArgs>? _mediaOpened;
+
     public VideoInfo()
     {
         InitializeComponent();
@@ -26,6 +30,8 @@ public partial class VideoInfo : UserControl
     private void OnUnloaded(object? sender, RoutedEventArgs e)
     {
         App.ViewModel.GalleryItemSelected -= ViewModel_GalleryItemSelected;
+        if (App.ViewModel.MediaElement is { } mediaElement)
+            mediaElement.MediaOpened -= _mediaOpened;
     }
 
     private void ViewModel_GalleryItemSelected(object? sender, GalleryItemSelectedEventArgs e)
@@ -35,9 +41,10 @@ public partial class VideoInfo : UserControl
         if (mediaElement is null)
             return;
 
-        // A new MediaOpened handler is attached on every selection and none is removed, so after N
-        // selections one open runs N handlers, each replacing DataContext.
-        mediaElement.MediaOpened += (s, args) =>
+        // Each selection replaces the previous selection's MediaOpened handler, so one open runs
+        // one handler; Unloaded removes it.
+        mediaElement.MediaOpened -= _mediaOpened;
+        mediaElement.MediaOpened += _mediaOpened = (s, args) =>
         {
             // A selection cleared while the video was opening (a new project, a removed item)
             // leaves no recording to describe.
@@ -70,10 +77,11 @@ public partial class VideoInfo : UserControl
 
     private DateTime GetCreationDate(IReadOnlyDictionary<string, string> creationDate)
     {
-        // Only creation_time in the exact form "2024-05-01T10:20:30.000000Z" parses; another
-        // layout throws FormatException. A missing key yields DateTime.MinValue.
-        if(creationDate.ContainsKey("creation_time"))
-            return DateTime.ParseExact(creationDate["creation_time"], "yyyy-MM-ddTHH:mm:ss.ffffffZ", null).ToUniversalTime();
+        // creation_time is read as UTC, e.g. "2024-05-01T10:20:30.000000Z" or "2024-05-01 10:20:30".
+        // A missing key, or a value that is no date, yields DateTime.MinValue.
+        if(creationDate.ContainsKey("creation_time") && DateTime.TryParse(creationDate["creation_time"], CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var created))
+            return created;
         else return DateTime.MinValue;
     }
 
