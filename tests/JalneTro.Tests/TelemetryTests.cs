@@ -216,8 +216,14 @@ public sealed class TelemetryTests(AppFixture app)
     {
         var item = await Ride.Open();
         await Ride.ImportGps(item, Ride.Gpx("remove.gpx", 20));
+        var chart = await WidgetTests.Drop("Speed Chart");
+        Assert.True(await AppFixture.Until(() => chart.Content is JalneTro.Factories.SpeedChart { Value: > 0 }));
+        var drawn = WidgetTests.Ink(chart);
         Ride.Click(Main.importGPX, "RemoveExternalTelemetry_Click");
         Assert.True(await AppFixture.Until(() => !item.HasTelemetry));
+        // The chart's next frame no longer draws the removed track's curve.
+        await App.ViewModel.MediaElement.Seek(TimeSpan.FromSeconds(1));
+        Assert.True(await AppFixture.Until(() => WidgetTests.Ink(chart) < drawn / 2));
         Assert.False(File.Exists(Path.Combine(App.ViewModel.ResxDir, item.Title + ".gpx")));
         Assert.DoesNotContain("TelemetryOrigin", Settings(item));
         Assert.True(await AppFixture.Until(() => Main.importGPX.NoTelemetryState.IsVisible));

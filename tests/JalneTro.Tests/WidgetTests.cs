@@ -47,7 +47,7 @@ public sealed class WidgetTests(AppFixture app)
     }
 
     /// <summary>Pixels a control draws (alpha above zero), rendered on its own.</summary>
-    static int Ink(Control control)
+    internal static int Ink(Control control)
     {
         using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize((int)control.Bounds.Width, (int)control.Bounds.Height));
         bitmap.Render(control);
