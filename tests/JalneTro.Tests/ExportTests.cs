@@ -78,6 +78,28 @@ public sealed class ExportTests(AppFixture app)
     });
 
     [Fact]
+    public Task Widgets_are_drawn_over_a_video_whose_creation_time_has_another_layout() => app.Run(async () =>
+    {
+        // An FLV keeps creation_time as it was written: here with a space where FFmpeg writes a T.
+        var flv = Path.Combine(Dir, "dated.flv");
+        Process.Start(Tool, ["-loglevel", "error", "-y", "-i", Source.Value, "-c", "copy", "-metadata", "creation_time=2024-05-01T10:20:30Z", flv])!.WaitForExit();
+        File.WriteAllText(flv, File.ReadAllText(flv, System.Text.Encoding.Latin1).Replace("2024-05-01T10:20", "2024-05-01 10:20"), System.Text.Encoding.Latin1);
+        await ExportUi.OpenVideo(flv);
+        await WidgetTests.Drop("Digital Speed");
+        var dialog = await ExportUi.Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        (model.NewFileName, model.SelectedFolder) = ("dated", Dir);
+        ExportUi.Click(dialog, "Export");
+        var output = Path.Combine(Dir, "dated.mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "1"));
+        using var source = SkiaSharp.SKBitmap.Decode(Frame(flv, "1"));
+        // The gauge and the Free badge change the frame; the video alone would differ by its encoding only.
+        Assert.True(frame.Pixels.Zip(source.Pixels).Count(pair => Math.Abs(pair.First.Red - pair.Second.Red) + Math.Abs(pair.First.Green - pair.Second.Green) > 80) > 300);
+        await ExportUi.CloseShareAndProgress();
+    });
+
+    [Fact]
     public Task Dialog_says_why_an_export_did_not_start_or_failed() => app.Run(async () =>
     {
         await ExportUi.OpenVideo(Source.Value);

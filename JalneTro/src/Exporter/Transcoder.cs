@@ -631,8 +631,8 @@ partial class Transcoder
     }
 
     /// <summary>
-    /// Only the exact form with six fractional digits and a trailing Z parses; other forms throw. A
-    /// file without the tag gives default(DateTime).
+    /// creation_time is read as UTC, with or without fractional digits and the trailing Z. A file
+    /// without the tag, or with a value that is no date, gives default(DateTime).
     /// </summary>
     unsafe DateTime GetCreationTime()
     {
@@ -640,8 +640,8 @@ partial class Transcoder
         if (dict.ContainsKey("creation_time"))
         {
             var creationTime = dict["creation_time"];
-            var time = DateTime.ParseExact(creationTime, "yyyy-MM-ddTHH:mm:ss.ffffffZ", null);
-            return time.ToUniversalTime();
+            if (DateTime.TryParse(creationTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var time))
+                return time;
         }
         return default;
     }
@@ -665,8 +665,7 @@ partial class Transcoder
 
         try
         {
-            // The creation time is read once per export and cached. If parsing throws, the flag
-            // stays unset and the next frame tries again.
+            // The creation time is read once per export and cached.
             if (!_hasVideoCreationTime)
             {
                 _videoCreationTime = GetCreationTime();
