@@ -104,6 +104,18 @@ public sealed class AppFixture : IDisposable
         return path;
     }
 
+    /// <summary>
+    /// An FLV copy of a video whose creation_time is "2024-05-01 10:20:30.000000Z": an FLV keeps it
+    /// as it was written, here with a space where FFmpeg writes a T.
+    /// </summary>
+    public static string DatedFlv(string video, string flv)
+    {
+        Process.Start(Path.Combine(AppContext.BaseDirectory, "Lib", "9.0.2", "ffmpeg"),
+            ["-loglevel", "error", "-y", "-i", video, "-c", "copy", "-metadata", "creation_time=2024-05-01T10:20:30Z", flv])!.WaitForExit();
+        File.WriteAllText(flv, File.ReadAllText(flv, System.Text.Encoding.Latin1).Replace("2024-05-01T10:20", "2024-05-01 10:20"), System.Text.Encoding.Latin1);
+        return flv;
+    }
+
     public void Dispose() => Session.Dispose();
 
     [DllImport("libc")]

@@ -80,10 +80,7 @@ public sealed class ExportTests(AppFixture app)
     [Fact]
     public Task Widgets_are_drawn_over_a_video_whose_creation_time_has_another_layout() => app.Run(async () =>
     {
-        // An FLV keeps creation_time as it was written: here with a space where FFmpeg writes a T.
-        var flv = Path.Combine(Dir, "dated.flv");
-        Process.Start(Tool, ["-loglevel", "error", "-y", "-i", Source.Value, "-c", "copy", "-metadata", "creation_time=2024-05-01T10:20:30Z", flv])!.WaitForExit();
-        File.WriteAllText(flv, File.ReadAllText(flv, System.Text.Encoding.Latin1).Replace("2024-05-01T10:20", "2024-05-01 10:20"), System.Text.Encoding.Latin1);
+        var flv = AppFixture.DatedFlv(Source.Value, Path.Combine(Dir, "dated.flv"));
         await ExportUi.OpenVideo(flv);
         await WidgetTests.Drop("Digital Speed");
         var dialog = await ExportUi.Dialog();

@@ -120,12 +120,7 @@ public sealed class GalleryTests(AppFixture app) : HubSteps(app)
     [Fact]
     public Task Info_panel_shows_the_open_video() => Run(async () =>
     {
-        // An FLV keeps creation_time as it was written: here with a space where FFmpeg writes a T.
-        var flv = Path.Combine(Dir, "info.flv");
-        System.Diagnostics.Process.Start(Path.Combine(AppContext.BaseDirectory, "Lib", "9.0.2", "ffmpeg"),
-            ["-loglevel", "error", "-y", "-i", Video("info.mp4"), "-c", "copy", "-metadata", "creation_time=2024-05-01T10:20:30Z", flv])!.WaitForExit();
-        File.WriteAllText(flv, File.ReadAllText(flv, Encoding.Latin1).Replace("2024-05-01T10:20", "2024-05-01 10:20"), Encoding.Latin1);
-        await Project("Info", flv);
+        await Project("Info", AppFixture.DatedFlv(Video("info.mp4"), Path.Combine(Dir, "info.flv")));
         await Window.galleryView.OpenProjectAsync(Vm.GalleryItems.Single());
         Window.menuList.SelectedItem = Window.menuList.Items.OfType<ListBoxItem>().First(item => "Info".Equals(item.Tag));
         var info = Assert.IsType<VideoInfo>(Window.sidePanelHost.Children.Single(panel => panel.IsVisible));
