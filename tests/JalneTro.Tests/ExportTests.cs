@@ -59,14 +59,7 @@ public sealed class ExportTests(AppFixture app)
         var item = await Ride.Open(draw: (bitmap, _) => bitmap.Erase(new SkiaSharp.SKColor(90, 90, 90)));
         await Ride.ImportGps(item, Ride.Gpx("export.gpx", 30));
         await WidgetTests.Drop("Digital Speed");
-        var dialog = await ExportUi.Dialog();
-        var model = (ExportDialogViewModel)dialog.DataContext;
-        model.SelectedOutput = model.OutputTypes.Single(option => option.Kind == ExportOutputKind.VideoWithWidgets);
-        (model.NewFileName, model.SelectedFolder) = ("ride", Dir);
-        ExportUi.Click(dialog, "Export");
-
-        var output = Path.Combine(Dir, "ride.mp4");
-        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        var output = await ExportUi.Export("ride", Dir, model => model.SelectedOutput = model.OutputTypes.Single(option => option.Kind == ExportOutputKind.VideoWithWidgets));
         using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "1"));
         bool Drawn(int x, int y) => Math.Abs(frame.GetPixel(x, y).Red - 90) > 40;
         int Ink(int left, int top, int right, int bottom) =>
@@ -83,12 +76,7 @@ public sealed class ExportTests(AppFixture app)
         var flv = AppFixture.DatedFlv(Source.Value, Path.Combine(Dir, "dated.flv"));
         await ExportUi.OpenVideo(flv);
         await WidgetTests.Drop("Digital Speed");
-        var dialog = await ExportUi.Dialog();
-        var model = (ExportDialogViewModel)dialog.DataContext;
-        (model.NewFileName, model.SelectedFolder) = ("dated", Dir);
-        ExportUi.Click(dialog, "Export");
-        var output = Path.Combine(Dir, "dated.mp4");
-        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        var output = await ExportUi.Export("dated", Dir);
         using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "1"));
         using var source = SkiaSharp.SKBitmap.Decode(Frame(flv, "1"));
         // The gauge and the Free badge change the frame; the video alone would differ by its encoding only.
@@ -138,12 +126,7 @@ public sealed class ExportTests(AppFixture app)
         var project = Path.Combine(ProjectRepository.GetProjectDirectory(App.ViewModel.ResxDir, item), "project.json");
         Assert.True(await AppFixture.Until(() => File.ReadAllText(project).Contains("\"IsStabilized\": true")));
         // The export's square stands where the stabilized copy has it, not where the source has it.
-        var dialog = await ExportUi.Dialog();
-        var model = (ExportDialogViewModel)dialog.DataContext;
-        (model.NewFileName, model.SelectedFolder) = ("steady", Dir);
-        ExportUi.Click(dialog, "Export");
-        var output = Path.Combine(Dir, "steady.mp4");
-        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        var output = await ExportUi.Export("steady", Dir);
         int Edge(string path, string at)
         {
             using var frame = SkiaSharp.SKBitmap.Decode(Frame(path, at));
@@ -171,12 +154,7 @@ public sealed class ExportTests(AppFixture app)
         Assert.True(await AppFixture.Until(() => item.Framing?.FlipHorizontal == true && ExportUi.Main.framingToolbar.IsEnabled));
         ExportUi.Main.canvasSizePicker.SelectedItem = "1:1";
         Assert.True(await AppFixture.Until(() => item.Framing?.Ratio == "1:1" && ExportUi.Main.framingToolbar.IsEnabled));
-        var dialog = await ExportUi.Dialog();
-        var model = (ExportDialogViewModel)dialog.DataContext;
-        (model.NewFileName, model.SelectedFolder) = ("framed", Dir);
-        ExportUi.Click(dialog, "Export");
-        var output = Path.Combine(Dir, "framed.mp4");
-        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60));
+        var output = await ExportUi.Export("framed", Dir);
         // 160x120 at 1:1 fits as 120x120; mirrored, blue is on the left.
         Assert.Contains("120x120", Probe(output));
         using var frame = SkiaSharp.SKBitmap.Decode(Frame(output, "0.5"));
@@ -308,6 +286,19 @@ static class ExportUi
         ExportDialog dialog = null;
         Assert.True(await AppFixture.Until(() => (dialog = Find<ExportDialog>()) != null));
         return dialog;
+    }
+
+    /// <summary>An MP4 exported through the dialog into folder, once its job has finished.</summary>
+    public static async Task<string> Export(string name, string folder, Action<ExportDialogViewModel> choose = null)
+    {
+        var dialog = await Dialog();
+        var model = (ExportDialogViewModel)dialog.DataContext;
+        choose?.Invoke(model);
+        (model.NewFileName, model.SelectedFolder) = (name, folder);
+        Click(dialog, "Export");
+        var output = Path.Combine(folder, name + ".mp4");
+        Assert.True(await AppFixture.Until(() => App.ViewModel.ExportingFiles.Any(job => job.OutputPath == output && job.IsFinished), 60), model.ErrorMessage);
+        return output;
     }
 
     /// <summary>Done on the share window a finished MP4 offers, then Close on the progress window.</summary>
